@@ -49,3 +49,13 @@ public sealed record IbsCbsTaxInfo
     // Description
     public string Description { get; init; } = string.Empty;
 }
+
+/// <summary>
+/// IBS/CBS details that apply only to NFe.
+/// </summary>
+public sealed record IbsCbsNfeTaxInfo;
+
+/// <summary>
+/// IBS/CBS details that apply only to NFCe.
+/// </summary>
+public sealed record IbsCbsNfceTaxInfo;

@@ -1,0 +1,22 @@
+namespace Stubs;
+
+/// <summary>
+/// Stand-in host: one small web program that answers as each outside host does, on the loopback
+/// addresses given with --urls. Tests build it in-process through Build.
+/// </summary>
+public static class StubHost
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        // Each host adds its routes here.
+        return app;
+    }
+
+    /// <summary>
+    /// The first address the started host listens on, e.g. http://127.0.0.1:54321.
+    /// </summary>
+    public static string BaseAddress(WebApplication app) => app.Urls.First();
+}
