@@ -1,0 +1,36 @@
+using Core.Domain.Gestores;
+using Core.Domain.Imports;
+
+namespace Core.Tests;
+
+public class ImportRulesTests
+{
+    [Theory]
+    [InlineData(" Product ", "products")]
+    [InlineData("SUPPLIER", "suppliers")]
+    [InlineData("product-packages", "productPackages")]
+    [InlineData("productPackages", "productPackages")]
+    public void Normalize_maps_spellings_to_the_kind(string kind, string expected)
+    {
+        Assert.Equal(expected, ImportBatchKinds.Normalize(kind));
+    }
+
+    [Fact]
+    public void Normalize_refuses_an_unknown_kind()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() => ImportBatchKinds.Normalize(null!));
+        Assert.Contains("nao suportado", error.Message);
+    }
+
+    [Fact]
+    public void Sequence_tables_follow_the_normalized_kind_and_have_code_columns()
+    {
+        Assert.Equal(GestoresSequenceTables.ProductPackagesImportRequired, GestoresSequenceTables.ForImportKind(ImportBatchKinds.Normalize("productpackage")));
+        Assert.Same(GestoresSequenceTables.PeopleImportRequired, GestoresSequenceTables.ForImportKind("Suppliers"));
+        Assert.Empty(GestoresSequenceTables.ForImportKind("stock"));
+        Assert.All(GestoresSequenceTables.ProductRegistrationRequired, table => Assert.True(GestoresSequenceColumns.TryGetCodeColumn(table.ToUpperInvariant(), out _)));
+        Assert.True(GestoresSequenceColumns.TryGetCodeColumn("pes_telefone", out var column));
+        Assert.Equal("cod_tel_pes", column);
+        Assert.False(GestoresSequenceColumns.TryGetCodeColumn("pes_email", out _));
+    }
+}
