@@ -12,6 +12,7 @@ public static class StubHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         // Each host adds its routes here.
+        UpdateFilesStub.Map(app);
         return app;
     }
 

@@ -54,6 +54,56 @@ public sealed class RuntimeUpdateServiceControl(Microsoft.Extensions.Logging.ILo
         }
     }
 
+    public async Task<bool> ExistsAsync(string serviceName, CancellationToken cancellationToken)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            // 1060 is the "service does not exist" code in sc.exe output, in any system language.
+            var output = await RunAsync("sc.exe", ["query", serviceName], allowFailure: true, cancellationToken);
+            return !output.Contains("1060", StringComparison.OrdinalIgnoreCase);
+        }
+
+        var loadState = await RunAsync("systemctl", ["show", "--property=LoadState", "--value", serviceName], allowFailure: true, cancellationToken);
+        return loadState.Trim().Equals("loaded", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public async Task<bool> IsRunningAsync(string serviceName, CancellationToken cancellationToken)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            return await WindowsServiceIsRunningAsync(serviceName, cancellationToken);
+        }
+
+        var activeState = await RunAsync("systemctl", ["show", "--property=ActiveState", "--value", serviceName], allowFailure: true, cancellationToken);
+        return activeState.Trim().Equals("active", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Registers the service for its executable when it does not exist yet, set to start with the
+    /// machine; an existing service is left as it is.
+    /// </summary>
+    public async Task EnsureInstalledAsync(string serviceName, string executablePath, string product, CancellationToken cancellationToken)
+    {
+        if (await ExistsAsync(serviceName, cancellationToken))
+        {
+            return;
+        }
+
+        logger.LogInformation("Registrando servico {ServiceName} para {Product} em {ExecutablePath}.", serviceName, product, executablePath);
+        if (OperatingSystem.IsWindows())
+        {
+            await RunAsync("sc.exe", ["create", serviceName, "binPath=", $"\"{executablePath}\"", "start=", "auto", "DisplayName=", product], allowFailure: false, cancellationToken);
+            return;
+        }
+
+        await File.WriteAllTextAsync(
+            Path.Combine("/etc/systemd/system", serviceName + ".service"),
+            $"[Unit]\nDescription={product}\n\n[Service]\nExecStart={executablePath}\nWorkingDirectory={Path.GetDirectoryName(executablePath)}\n\n[Install]\nWantedBy=multi-user.target\n",
+            cancellationToken);
+        await RunAsync("systemctl", ["daemon-reload"], allowFailure: false, cancellationToken);
+        await RunAsync("systemctl", ["enable", serviceName], allowFailure: false, cancellationToken);
+    }
+
     /// <summary>
     /// Polls sc.exe query every 2 seconds for up to 60 seconds, about 30 tries, then throws a
     /// TimeoutException.
