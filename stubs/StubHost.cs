@@ -10,9 +10,11 @@ public static class StubHost
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.AddSingleton<RemoteEngineState>();
         var app = builder.Build();
         // Each host adds its routes here.
         UpdateFilesStub.Map(app);
+        RemoteEngineStub.Map(app);
         return app;
     }
 

@@ -73,10 +73,7 @@ public sealed class BranchRules
             from cad_filiais_compartilhar_dados
             where filial_comp = @p0
             limit 1
-            """, new
-            {
-                p0 = codFilial
-            }, cancellationToken);
+            """, [codFilial], cancellationToken);
 
         // With no sharing row, the branch is its own principal and every flag is false, so every
         // data type resolves to the branch itself.

@@ -1,9 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TalneLor.Core;
-using TalneLor.Database;
 using System.Text.Json;
-using TalneLor.Web;
 
 namespace TalneLor.Sync;
 
@@ -149,7 +146,7 @@ public sealed partial class DownwardNativeSync
             ["total"] = ToDecimal(row["total"]),
             ["p_custo"] = ToDecimal(row["p_custo"]),
             ["p_venda"] = ToDecimal(row["p_venda"]),
-            ["hora"] = row["hora"]?.ToString(),
+            ["hora"] = NormalizeText(row["hora"]),
             ["id_vendedor"] = row["id_vendedor"],
             ["id_grupo"] = row["id_grupo"],
             ["id_subgrupo"] = row["id_subgrupo"],
@@ -173,7 +170,7 @@ public sealed partial class DownwardNativeSync
         // Same rule as for items: the remote last payment is fetched only when neither a forced
         // refresh nor a cursor is given.
         var lastPgto = (!forceFullRefresh && cursor is null)
-            ? await _remoteEngine.GetLastPagamentoAsync(codFilial, tenantCnpj, cancellationToken)
+            ? await _remoteEngine.GetLastVendaPagamentoAsync(codFilial, tenantCnpj, cancellationToken)
             : null;
         var cursorData = cursor?.Data ?? NormalizeText(lastPgto?.GetValueOrDefault("data"));
         var cursorId = cursor?.Id ?? ToInt(lastPgto?.GetValueOrDefault("id_vd_pgto_gestores"), 0);

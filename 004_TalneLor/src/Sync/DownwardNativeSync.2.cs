@@ -1,4 +1,3 @@
-using TalneLor.Backup;
 using TalneLor.Contracts;
 using TalneLor.Gestores;
 using TalneLor.RemoteEngine;
@@ -136,7 +135,7 @@ public sealed partial class DownwardNativeSync
             "bi_vendas_pagamentos",
             "app_vendas_pagamentos",
             "id_vd_pgto_gestores",
-            (batchSize, cursor) => GetVendasPagamentosAsync(codFilial, tenantCnpj, batchSize, cursor, forceFullRefresh, cancellationToken),
+            (batchSize, cursor) => QueryVendaPagamentoPageAsync(codFilial, tenantCnpj, cursor, forceFullRefresh, batchSize, cancellationToken),
             tenantCnpj,
             cancellationToken
         ));
@@ -145,7 +144,7 @@ public sealed partial class DownwardNativeSync
             "bi_vendas_itens",
             "app_vendas_itens",
             "id_vd_prod_gestores",
-            (batchSize, cursor) => GetVendasItensAsync(codFilial, tenantCnpj, batchSize, cursor, forceFullRefresh, cancellationToken),
+            (batchSize, cursor) => ExtractProdutoVendasAsync(codFilial, tenantCnpj, batchSize, forceFullRefresh, cursor, cancellationToken),
             tenantCnpj,
             cancellationToken
         ));

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
-using TalneLor.Configuration;
 using TalneLor.Gestores;
 using TalneLor.RemoteEngine;
 using NpgsqlTypes;
@@ -20,9 +19,9 @@ public sealed partial class DownwardNativeSync
             : await _remoteEngine.GetLastVendaAsync(codFilial, tenantCnpj, cancellationToken);
 
         var lastData = NormalizeText(last?.GetValueOrDefault("data"));
-        // An absent hora becomes empty text rather than null, so the cursor always carries three
-        // values alongside the date.
-        var lastHora = NormalizeText(last?.GetValueOrDefault("hora")) ?? string.Empty;
+        // An absent hora becomes midnight, as the query reads a null hora, so the cursor always
+        // carries three values alongside the date.
+        var lastHora = NormalizeText(last?.GetValueOrDefault("hora")) ?? "00:00:00";
         var lastIdVenda = ToInt(last?.GetValueOrDefault("id_venda_gestores"), 0);
         // The incremental query runs only when both a date and a positive id are known; with no
         // cursor, or with forceFullRefresh, every sale of the branch with situacao 1 is read.
@@ -83,7 +82,7 @@ public sealed partial class DownwardNativeSync
             ["id_operacao"] = row["id_operacao"],
             ["desc_operacao"] = row["desc_operacao"],
             ["data"] = row["data"],
-            ["hora"] = row["hora"]?.ToString(),
+            ["hora"] = NormalizeText(row["hora"]),
             ["subtotal"] = ToDecimal(row["subtotal"], 0m),
             ["desconto"] = ToDecimal(row["desconto"], 0m),
             ["acrescimo"] = ToDecimal(row["acrescimo"], 0m),
@@ -133,7 +132,7 @@ public sealed partial class DownwardNativeSync
             ["id_operacao"] = row["id_operacao"],
             ["desc_operacao"] = row["desc_operacao"],
             ["data"] = row["data"],
-            ["hora"] = row["hora"]?.ToString(),
+            ["hora"] = NormalizeText(row["hora"]),
             ["subtotal"] = ToDecimal(row["subtotal"], 0m),
             ["desconto"] = ToDecimal(row["desconto"], 0m),
             ["acrescimo"] = ToDecimal(row["acrescimo"], 0m),
@@ -189,7 +188,7 @@ public sealed partial class DownwardNativeSync
             ["total"] = ToDecimal(row["total"], 0m),
             ["p_custo"] = ToDecimal(row["p_custo"], 0m),
             ["p_venda"] = ToDecimal(row["p_venda"], 0m),
-            ["hora"] = row["hora"]?.ToString(),
+            ["hora"] = NormalizeText(row["hora"]),
             ["id_vendedor"] = row["id_vendedor"],
             ["id_grupo"] = row["id_grupo"],
             ["id_subgrupo"] = row["id_subgrupo"],

@@ -1,5 +1,4 @@
 using TalneLor.Gestores;
-using TalneLor.Integration;
 
 namespace TalneLor.Sync;
 

@@ -1,10 +1,6 @@
-using TalneLor.Common;
 using TalneLor.Gestores;
 using TalneLor.RemoteEngine;
 using TalneLor.Runtime;
-using TalneLor.Security;
-using TalneLor.Storage;
-using TalneLor.Windows;
 using Npgsql;
 using System.Net.Http.Headers;
 using System.Text.Json;
@@ -410,7 +406,15 @@ public sealed partial class DownwardNativeSync
 
     private static string? NormalizeText(object? value)
     {
-        var text = value?.ToString()?.Trim();
+        // Dates and times (Npgsql gives DateOnly/TimeOnly) become ISO text whatever the machine's
+        // culture: they go to the remote engine and come back into SQL as cursors.
+        var text = (value switch
+        {
+            DateOnly date => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            TimeOnly time => time.ToString("HH:mm:ss.FFFFFF", System.Globalization.CultureInfo.InvariantCulture),
+            DateTime dateTime => dateTime.ToString("yyyy-MM-dd HH:mm:ss.FFFFFF", System.Globalization.CultureInfo.InvariantCulture),
+            _ => value?.ToString()
+        })?.Trim();
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 
@@ -442,13 +446,13 @@ public sealed partial class DownwardNativeSync
             return null;
         }
 
-        var datePart = date.ToString();
+        var datePart = NormalizeText(date);
         if (string.IsNullOrWhiteSpace(datePart))
         {
             return null;
         }
 
-        var timePart = time?.ToString();
+        var timePart = NormalizeText(time);
         // When a time is present, the date is cut to its first 10 characters before the time is
         // appended. Without a time, the full date text is returned unchanged.
         return string.IsNullOrWhiteSpace(timePart) ? datePart : $"{datePart[..Math.Min(10, datePart.Length)]} {timePart}";
@@ -641,7 +645,7 @@ public sealed partial class DownwardNativeSync
         return string.Empty;
     }
 
-    private static int ToInt(object? value, int fallback)
+    private static int ToInt(object? value, int fallback = 0)
     {
         return int.TryParse(value?.ToString(), out var parsed) ? parsed : fallback;
     }
@@ -660,7 +664,7 @@ public sealed partial class DownwardNativeSync
         };
     }
 
-    private static decimal ToDecimal(object? value, decimal fallback)
+    private static decimal ToDecimal(object? value, decimal fallback = 0m)
     {
         return decimal.TryParse(value?.ToString(), out var parsed) ? parsed : fallback;
     }

@@ -1,5 +1,4 @@
 using TalneLor.Gestores;
-using TalneLor.Network;
 using TalneLor.RemoteEngine;
 using Npgsql;
 using System.Net.Http.Json;

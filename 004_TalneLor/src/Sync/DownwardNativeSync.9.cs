@@ -2,9 +2,7 @@ using System.Data;
 using System.IO.Compression;
 using System.Text.Json;
 using TalneLor.Gestores;
-using TalneLor.Infrastructure;
 using TalneLor.RemoteEngine;
-using TalneLor.Wms;
 
 namespace TalneLor.Sync;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using TalneLor.Gestores;
 using TalneLor.Contracts;
 using TalneLor.Runtime;
-using TalneLor.Storage;
 using TalneLor.RemoteEngine;
 
 namespace TalneLor.Sync;
@@ -139,7 +138,7 @@ public sealed partial class DownwardNativeSync
             results.Add(await RunModuleAsync("estoque", "app_produtos_estoque", () => GetEstoqueAsync(branch.CodFilial, null, cancellationToken), tenantCnpj, cancellationToken));
             // The full run asks the live modules to refresh their catalog as well; the quick run
             // passes false to skip that work.
-            await RunBiLiveModulesAsync(results, branch.CodFilial, tenantCnpj, refreshBiCatalog: true, cancellationToken);
+            await RunBiLiveModulesAsync(results, branch.CodFilial, tenantCnpj, forceFullRefresh: true, cancellationToken);
             // Integrity runs after the live modules and before the item view, so it checks what
             // was just pushed in this pass.
             await RunSmartIntegrityAsync(results, branch.CodFilial, tenantCnpj, cancellationToken);
@@ -275,7 +274,7 @@ public sealed partial class DownwardNativeSync
                 tenantCnpj,
                 branch.Cnpj);
             await RunIdentityModulesAsync(results, tenantCnpj, cancellationToken);
-            await RunBiLiveModulesAsync(results, branch.CodFilial, tenantCnpj, refreshBiCatalog: false, cancellationToken);
+            await RunBiLiveModulesAsync(results, branch.CodFilial, tenantCnpj, forceFullRefresh: false, cancellationToken);
             await RunSmartIntegrityAsync(results, branch.CodFilial, tenantCnpj, cancellationToken);
         }
         return results;
