@@ -11,10 +11,14 @@ public static class StubHost
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton<RemoteEngineState>();
+        builder.Services.AddSingleton<IntegracaoMixState>();
         var app = builder.Build();
         // Each host adds its routes here.
         UpdateFilesStub.Map(app);
         RemoteEngineStub.Map(app);
+        IntegracaoMixStub.Map(app);
+        // Stand-in for the internet probe's target (GarrobexEngine:Diagnostics:InternetProbeUrl).
+        app.MapGet("/generate_204", () => Results.NoContent());
         return app;
     }
 

@@ -208,8 +208,36 @@ public sealed class MixFiscalReviewClient
         }
     }
 
-    private static string? ReadServiceExecutable(string serviceName)
+    /// <summary>
+    /// The IntegracaoMix backend folder (the service executable's), which holds
+    /// monitor-activity-state.json and logs/. If the service is not registered, the monitor API's
+    /// folder under the same ProgramData fallback as the key file.
+    /// </summary>
+    internal static string ResolveBackendRoot()
     {
+        try
+        {
+            var backendRoot = Path.GetDirectoryName(ReadServiceExecutable("GarrobexIntegracaoMix"));
+            if (!string.IsNullOrWhiteSpace(backendRoot))
+            {
+                return backendRoot;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+        }
+
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "IntegracaoMix",
+            "Backends",
+            "monitor-api");
+    }
+
+    internal static string? ReadServiceExecutable(string serviceName)
+    {
+        // Only Windows has the registry; elsewhere the service is treated as not registered.
+        if (!OperatingSystem.IsWindows()) return null;
         using var service = Registry.LocalMachine.OpenSubKey(
             $@"SYSTEM\CurrentControlSet\Services\{serviceName}");
         var imagePath = service?.GetValue("ImagePath")?.ToString();
