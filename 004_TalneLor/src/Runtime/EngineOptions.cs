@@ -68,9 +68,13 @@ public sealed class UpdaterMaintenanceOptions
     public bool Enabled { get; set; } = true;
     public string ManifestUrl { get; set; } = "https://apk.vendor.example/garrobexengine/v2/manifest.json";
     public string UpdaterServiceName { get; set; } = "VallaNix";
-    public string UpdaterInstallDir { get; set; } = string.Empty;
-    public string CacheDir { get; set; } = string.Empty;
-    public string BackupDir { get; set; } = string.Empty;
+    /// <summary>
+    /// VallaNix sits beside the engine (VallaNix's own InstallDir is "../TalneLor"); its backups go
+    /// with VallaNix's, where ActivationStateStore looks for the engine's.
+    /// </summary>
+    public string UpdaterInstallDir { get; set; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "VallaNix"));
+    public string CacheDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garrobex", "TalneLor", "updater-cache");
+    public string BackupDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garrobex", "VallaNix", "backups");
     public int PollIntervalMinutes { get; set; } = 30;
     public bool AllowDowngrade { get; set; }
     public bool RequireHttps { get; set; } = true;
