@@ -31,6 +31,25 @@ public sealed class RemoteEngineState
     public List<(string Tenant, JsonObject Body)> Logs { get; } = [];
     /// <summary>Tables whose sync/down answers 500, to try a remote that fails.</summary>
     public HashSet<string> FailingTables { get; } = [];
+    /// <summary>Records made in the app, pending for sync/up until confirmed; the confirmation's keys merge into them.</summary>
+    public List<UpRecord> Up { get; } = [];
+    public long LastUpId { get; set; }
+
+    public sealed record UpRecord(string Tenant, string Table, JsonObject Data)
+    {
+        public bool Confirmed { get; set; }
+    }
+
+    /// <summary>Queues a record made in the app for sync/up under a new id, and answers the id.</summary>
+    public long Queue(string tenant, string table, JsonObject record)
+    {
+        lock (Gate)
+        {
+            record["id"] = ++LastUpId;
+            Up.Add(new(tenant, table, record));
+            return LastUpId;
+        }
+    }
 
     public int Count(string tenant, string table)
     {
@@ -78,6 +97,46 @@ public static class RemoteEngineStub
         // Records of the branch that are not in the engine's active list are marked cancelled.
         MapReconcile("pedidos/reconciliar-ausentes-gestores", "app_pedidos", "id_ped_venda_gestores");
         MapReconcile("nota-saida/reconciliar-ausentes-gestores", "app_nota_saida", "id_nota_saida_gestores");
+
+        // Upward: the pending records of the table and tenant, oldest first; a confirmation (by id)
+        // ends its record's wait and keeps the keys Gestores gave it.
+        api.MapGet("/engine/sync/up", (HttpRequest request, string table, int limit) =>
+        {
+            lock (state.Gate)
+                return Ok(new { records = state.Up.Where(up => up.Tenant == Tenant(request) && up.Table == table && !up.Confirmed)
+                    .Take(limit).Select(up => up.Data.DeepClone()).ToArray() });
+        });
+        api.MapPost("/engine/sync/confirm", async (HttpRequest request) =>
+        {
+            var body = await ReadAsync(request);
+            lock (state.Gate)
+            {
+                var confirmed = 0;
+                foreach (var confirmation in body["records"]!.AsArray().Select(record => record!.AsObject()))
+                {
+                    var up = state.Up.FirstOrDefault(up => up.Tenant == Tenant(request) && up.Table == (string?)body["table"]
+                        && !up.Confirmed && (long?)up.Data["id"] == (long?)confirmation["id"]);
+                    if (up is null) continue;
+                    up.Confirmed = true;
+                    foreach (var (key, value) in confirmation) up.Data[key] = value?.DeepClone();
+                    confirmed++;
+                }
+                return Ok(new { confirmed });
+            }
+        });
+
+        // An app order gets the copy Gestores holds of it.
+        api.MapPost("/engine/sync/pedidos/reconciliar-gestores", async (HttpRequest request) =>
+        {
+            var body = await ReadAsync(request);
+            lock (state.Gate)
+            {
+                var orders = state.Up.Where(up => up.Tenant == Tenant(request) && up.Table == "pedidos"
+                    && (long?)up.Data["id"] == (long?)body["appPedidoId"]).ToList();
+                orders.ForEach(order => order.Data["gestores"] = body["snapshot"]?.DeepClone());
+                return Ok(new { updated = orders.Count });
+            }
+        });
 
         api.MapPost("/engine/sync/bi-period/clear", async (HttpRequest request) =>
         {
@@ -183,6 +242,11 @@ public static class RemoteEngineStub
                 return Results.Ok(new { id = command.Id });
             }
         });
+
+        // Stand-in only: queue records made in the app, [{...}] for ?tenantCnpj&table; answers their ids.
+        app.MapPost("/stub/remote/sync/up", async (HttpRequest request, string tenantCnpj, string table) =>
+            Results.Ok((await JsonNode.ParseAsync(request.Body))!.AsArray()
+                .Select(record => state.Queue(tenantCnpj, table, record!.DeepClone().AsObject())).ToArray()));
 
         // Stand-in only: give the sale CFOP codes and queue integrity days for a try.
         app.MapPut("/stub/remote/cfop-venda", (string[] codes) =>

@@ -22,14 +22,15 @@ create table pes_pessoa (id_pessoa integer primary key, cod_pessoa integer, cod_
     razao_social text, fantasia text, email text, simples_nacional text, orgao_publico text, observacao text, id_situacao integer,
     foto text, resp1_nome text, resp1_estado_civil text, resp1_rg text, resp1_cpf text, resp1_endereco text, resp1_bairro text,
     resp1_cidade text, resp1_uf text, resp1_cep text, resp1_numero text, resp1_ibge text, resp1_cod_pais text,
-    data_in date, hora_in time, data_al date, hora_al time);
-create table pes_documento (id_pessoa integer, id_tip_documento integer, num_doc text);
+    data_in date, hora_in time, data_al date, hora_al time, data_cadastro date, pessoa text, sistema text, use_in text, use_al text);
+create table pes_documento (id_pessoa integer, id_tip_documento integer, num_doc text, id_pes_doc integer, cod_pes_doc integer,
+    cod_filial integer);
 create table pes_endereco (id_pes_end integer primary key, cod_pes_end integer, id_pessoa integer, cod_filial integer, id_tipo_end integer,
     endereco text, numero text, complemento text, bairro text, cidade text, uf text, cep text, ibge text, cod_pais text,
     ponto_referencia text, padrao text);
 create table pes_telefone (id_tel_pes integer primary key, cod_tel_pes integer, id_pessoa integer, cod_filial integer,
     id_tip_telefone integer, num_tel text, flg_def text, observacao text);
-create table pes_email (id_email integer primary key, cod_email integer, id_pessoa integer, email text);
+create table pes_email (id_email integer primary key, cod_email integer, id_pessoa integer, email text, cod_filial integer);
 create table pes_forma_pagamento (id_pessoa integer, id_forma integer);
 create table pes_condicao_pagamento (id_pessoa integer, id_condicao integer);
 create table pes_tabela_preco (id_pessoa integer, id_tabela integer);
@@ -56,7 +57,8 @@ create table est_produto (id_produto integer primary key, cod_produto integer, c
     id_tipo_produto integer, id_grupo integer, id_subgrupo integer, id_departamento integer, id_familia integer, id_secao integer,
     id_colecao integer, id_segmento integer, id_montadora integer, data_in date, hora_in time, data_al date, hora_al time);
 create table est_produto_preco (id_produto integer, cod_filial integer, preco_venda numeric, preco_custo numeric,
-    preco_custo_medio numeric, custo_contabil numeric, preco_compra numeric, data_in date, hora_in time, data_al date, hora_al time);
+    preco_custo_medio numeric, custo_contabil numeric, preco_compra numeric, data_in date, hora_in time, data_al date, hora_al time,
+    id_pr_preco serial, cod_pr_preco integer, preco_venda_anterior numeric, data_al_venda date);
 create table est_produto_mult_unid (id_mult integer primary key, id_produto integer, cod_filial integer, cod_barra text,
     embalagem numeric, preco_venda numeric, preco_pacote numeric, descricao_etiqueta text, inativo text,
     data_in date, hora_in time, data_al date, hora_al time);
@@ -127,3 +129,6 @@ create table est_promocao_produtos (id_prom_prod integer primary key, cod_prom_p
     id_produto integer, preco_promocao numeric, quantidade_minima numeric, quantidade_venda numeric, id_mult integer);
 create table est_promocao_filiais (id_fl_pro integer primary key, cod_fl_pro integer, id_pro integer, cod_filial integer,
     cod_filial_pro integer, ativo text);
+
+-- Last code handed out per table and branch (the upward sync takes the next one).
+create table seg_tabela (tabela text, cod_filial integer, seq integer);

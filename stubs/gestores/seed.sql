@@ -12,7 +12,7 @@ insert into cad_cidade values (1, 1, 'Campinas', 1, '3509502'), (2, 2, 'Sorocaba
 insert into cad_tipo_endereco values (1, 1, 1, 'Residencial', 'A'), (2, 1, 2, 'Entrega', 'A');
 insert into tab_tipo_telefone values (1, 1, 'Fixo', 'A'), (2, 1, 'Celular', 'A');
 insert into tab_tipo_documento values (1, 'CPF', 'CPF'), (2, 'CNPJ', 'CNPJ');
-insert into cad_situacao values (1, 'Liberado', 'N');
+insert into cad_situacao values (1, 'Liberado', 'N'), (2, 'NADA CONSTA', 'N');
 
 insert into cad_forma_pagamento values
     (1, 1, 1, 'Dinheiro', 'S', 'A', current_date - 10, '08:00', null, null),
@@ -127,3 +127,7 @@ insert into est_promocao (id_pro, cod_pro, cod_filial, sem_validade, data_inicia
     (1, 1, 1, 'N', current_date - 5, current_date + 5, 'Semana da Cola', 'NR', 10, 'N', 'A', current_date - 5, '08:00');
 insert into est_promocao_produtos values (1, 1, 1, 1, 11, 8.90, 1, 0, null);
 insert into est_promocao_filiais values (1, 1, 1, 1, 2, 'S');
+
+insert into seg_tabela values ('pes_pessoa', 1, 30), ('pes_documento', 1, 3), ('pes_endereco', 1, 2), ('pes_telefone', 1, 2),
+    ('pes_email', 1, 2), ('mv_pedido_venda', 1, 501), ('mv_pedido_venda_produto', 1, 2), ('est_promocao', 1, 1),
+    ('est_promocao_produtos', 1, 1), ('est_promocao_filiais', 1, 1);

@@ -171,7 +171,7 @@ public sealed partial class UpwardNativeSync
     /// Finds the branch whose data a given branch shares. New codes are drawn from that branch's
     /// sequence, so branches that share data don't hand out clashing codes.
     /// </summary>
-    private async Task<int> ResolveSharedCustomerWriteBranchAsync(
+    private static async Task<int> ResolveSharedCustomerWriteBranchAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         int codFilial,
@@ -287,8 +287,8 @@ public sealed partial class UpwardNativeSync
     }
 
     /// <summary>
-    /// Always inserts a new address, never updates one, and makes it the only default address of
-    /// the person.
+    /// Inserts the address unless the person already has it, and makes it the only default address
+    /// of the person.
     /// </summary>
     private async Task InsertEmbeddedCustomerAddressAsync(
         NpgsqlConnection connection,
@@ -306,6 +306,11 @@ public sealed partial class UpwardNativeSync
             where id_pessoa = @p0
             """;
         await ExecuteAsync(connection, transaction, clearDefaultsSql, [idPessoa], cancellationToken);
+        if (await FindCustomerAddressByValueAsync(connection, transaction, idPessoa, customer, cancellationToken) is { } existingPesEnd)
+        {
+            await ExecuteAsync(connection, transaction, "update pes_endereco set padrao = 'S' where id_pes_end = @p0", [existingPesEnd], cancellationToken);
+            return;
+        }
 
         var nextCodePesEnd = await GetNextCustomerCodeAsync(connection, transaction, "pes_endereco", codFilial, cancellationToken);
         var idPesEnd = ComposeGestoresId(codFilial, nextCodePesEnd);
@@ -433,6 +438,11 @@ public sealed partial class UpwardNativeSync
         await ExecuteAsync(connection, transaction, insertSql, [ComposeGestoresId(codFilial, nextCode), nextCode, codFilial, idPessoa, idTipoDoc, normalized], cancellationToken);
     }
 
+    /// <summary>
+    /// A person's keys. The requested number may match either IdPessoa or CodPessoa.
+    /// </summary>
+    private sealed record PersonReference(long IdPessoa, int CodPessoa, int CodFilial);
+
     private async Task<PersonReference?> FindCustomerByIdAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
@@ -486,7 +496,7 @@ public sealed partial class UpwardNativeSync
     /// Reserves the next code for a table by incrementing seg_tabela.seq. For example, a stored seq
     /// of 41 returns 42 and stores 42.
     /// </summary>
-    private async Task<int> GetNextCustomerCodeAsync(
+    internal static async Task<int> GetNextCustomerCodeAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         string table,

@@ -62,7 +62,7 @@ public sealed partial class UpwardNativeSync
             """,
             [
                 idPessoa,
-                CustomerOnlyDigits(ReadCustomerString(address, "cep")),
+                FormatCustomerPostalCodeForGestores(ReadCustomerString(address, "cep")),
                 TruncateCustomerText(ReadCustomerString(address, "endereco"), 100),
                 ReadCustomerString(address, "numero"),
                 TruncateCustomerText(ReadCustomerString(address, "bairro"), 50),
@@ -243,7 +243,7 @@ public sealed partial class UpwardNativeSync
         return command;
     }
 
-    private static async Task<int> ExecuteAsync(
+    internal static async Task<int> ExecuteAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         string sql,
@@ -254,7 +254,7 @@ public sealed partial class UpwardNativeSync
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    private static async Task<object?> ScalarAsync(
+    internal static async Task<object?> ScalarAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         string sql,
@@ -265,6 +265,48 @@ public sealed partial class UpwardNativeSync
         var value = await command.ExecuteScalarAsync(cancellationToken);
         // Both no row and a SQL NULL come back as null, so callers test only for null.
         return value is null or DBNull ? null : value;
+    }
+
+    internal static async Task<IReadOnlyList<Dictionary<string, object?>>> QueryAsync(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        string sql,
+        IReadOnlyList<object?> parameters,
+        CancellationToken cancellationToken)
+    {
+        await using var command = CreateCommand(connection, transaction, sql, parameters);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var rows = new List<Dictionary<string, object?>>();
+        while (await reader.ReadAsync(cancellationToken))
+        {
+            var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+            for (var index = 0; index < reader.FieldCount; index++)
+                row[reader.GetName(index)] = reader.IsDBNull(index) ? null : reader.GetValue(index);
+            rows.Add(row);
+        }
+
+        return rows;
+    }
+
+    /// <summary>
+    /// Reads city, UF and IBGE code by position from the first row; null when there is none.
+    /// </summary>
+    private static async Task<(string? Cidade, string? Uf, string? Ibge)?> QueryCustomerCityAsync(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        string sql,
+        IReadOnlyList<object?> parameters,
+        CancellationToken cancellationToken)
+    {
+        await using var command = CreateCommand(connection, transaction, sql, parameters);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        if (!await reader.ReadAsync(cancellationToken))
+            return null;
+
+        return (
+            reader.IsDBNull(0) ? null : reader.GetValue(0).ToString()?.Trim(),
+            reader.IsDBNull(1) ? null : reader.GetValue(1).ToString()?.Trim(),
+            reader.IsDBNull(2) ? null : reader.GetValue(2).ToString()?.Trim());
     }
 
     private static IReadOnlyList<object?> BuildAddressParameters(
@@ -326,7 +368,9 @@ public sealed partial class UpwardNativeSync
         ];
     }
 
-    private static SyncUpBatch ParseSyncUpResult(Dictionary<string, object?>? result)
+    internal sealed record SyncUpBatch(bool Success, IReadOnlyList<Dictionary<string, object?>> Records);
+
+    internal static SyncUpBatch ParseSyncUpResult(Dictionary<string, object?>? result)
     {
         // A missing or unsuccessful response gives a failed batch. A successful response with no
         // records array gives a successful empty batch, which the caller reads as nothing pending.
@@ -361,7 +405,7 @@ public sealed partial class UpwardNativeSync
         return new SyncUpBatch(true, Array.Empty<Dictionary<string, object?>>());
     }
 
-    private static int ExtractCustomerConfirmed(Dictionary<string, object?>? result)
+    internal static int ExtractCustomerConfirmed(Dictionary<string, object?>? result)
     {
         if (result is null || ReadCustomerBool(result, "success") != true)
             return 0;
@@ -381,7 +425,7 @@ public sealed partial class UpwardNativeSync
         return 0;
     }
 
-    private static object? ReadCustomerValue(Dictionary<string, object?> record, params string[] keys)
+    internal static object? ReadCustomerValue(Dictionary<string, object?> record, params string[] keys)
     {
         foreach (var key in keys)
         {
@@ -422,12 +466,12 @@ public sealed partial class UpwardNativeSync
         };
     }
 
-    private static string? ReadCustomerString(Dictionary<string, object?> record, params string[] keys)
+    internal static string? ReadCustomerString(Dictionary<string, object?> record, params string[] keys)
     {
         return ReadCustomerValue(record, keys)?.ToString()?.Trim();
     }
 
-    private static int? ReadCustomerInt(Dictionary<string, object?> record, params string[] keys)
+    internal static int? ReadCustomerInt(Dictionary<string, object?> record, params string[] keys)
     {
         var value = ReadCustomerValue(record, keys);
         return value is null || !int.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
@@ -435,7 +479,7 @@ public sealed partial class UpwardNativeSync
             : parsed;
     }
 
-    private static long? ReadCustomerLong(Dictionary<string, object?> record, params string[] keys)
+    internal static long? ReadCustomerLong(Dictionary<string, object?> record, params string[] keys)
     {
         var value = ReadCustomerValue(record, keys);
         return value is null || !long.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
@@ -463,7 +507,7 @@ public sealed partial class UpwardNativeSync
                text == "1";
     }
 
-    private static int ToCustomerInt(object? value, int fallback)
+    internal static int ToCustomerInt(object? value, int fallback = 0)
     {
         value = NormalizeJsonValue(value);
         // Parsing goes through the invariant-culture text of the value, so a decimal such as 3.0
@@ -473,7 +517,7 @@ public sealed partial class UpwardNativeSync
             : fallback;
     }
 
-    private static long ComposeGestoresId(int codFilial, int code)
+    internal static long ComposeGestoresId(int codFilial, int code)
     {
         // The id is the decimal text of the filial code followed by the code, not a sum: filial 12
         // with code 345 gives 12345. Because there is no padding, filial 1 with code 2345 gives
@@ -582,7 +626,7 @@ public sealed partial class UpwardNativeSync
                string.IsNullOrWhiteSpace(ReadCustomerString(record, "ibge"));
     }
 
-    private static async Task RollbackQuietlyAsync(NpgsqlTransaction transaction)
+    internal static async Task RollbackQuietlyAsync(NpgsqlTransaction transaction)
     {
         try
         {
@@ -616,8 +660,7 @@ public sealed partial class UpwardNativeSync
             var pending = await _remoteEngine.SyncUpAsync(ProdutosPrecosTable, batchSize, tenantCnpj, cancellationToken);
             if (!IsSuccess(pending))
             {
-                _logger.LogError("{Table}: RemoteEngine retornou erro ao buscar pendencias: {Error}", ProdutosPrecosTable, GetString(pending, "error"));
-                return totalConfirmed;
+                throw new InvalidOperationException($"{ProdutosPrecosTable}: RemoteEngine retornou erro ao buscar pendencias: {GetString(pending, "error")}");
             }
 
             var records = GetRecords(pending);
@@ -651,8 +694,7 @@ public sealed partial class UpwardNativeSync
 
             if (!IsSuccess(confirm))
             {
-                _logger.LogError("{Table}: RemoteEngine retornou erro na confirmacao: {Error}", ProdutosPrecosTable, GetString(confirm, "error"));
-                return totalConfirmed;
+                throw new InvalidOperationException($"{ProdutosPrecosTable}: RemoteEngine retornou erro na confirmacao: {GetString(confirm, "error")}");
             }
 
             // When the confirm response carries no data.confirmed value, the number of records

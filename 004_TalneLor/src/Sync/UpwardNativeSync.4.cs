@@ -1,7 +1,6 @@
 using Npgsql;
 using NpgsqlTypes;
 using TalneLor.Runtime;
-using TalneLor.Services;
 using Microsoft.Extensions.Logging;
 using System.Data;
 using System.Data.Common;
@@ -13,17 +12,25 @@ namespace TalneLor.Sync;
 public sealed partial class UpwardNativeSync
 {
     private sealed record AppHubInventoryProductInfo(int LocalId);
-    private sealed partial record AppHubProductLookupResult(
+    /// <summary>
+    /// Snapshot of a product row. Text fields are trimmed and empty values fall back (unit to "UN",
+    /// description to the product code). Current stock reads a null as 0.
+    /// </summary>
+    private sealed record AppHubProductLookupResult(
         int IdProdutoGestores,
         string CodProduto,
-        string Barcode,
+        string? Barcode,
         string Description,
-        string DescriptionPdv,
+        string? DescriptionPdv,
         string Unit,
         string Inativo,
         string Sit,
         string ExibirForcaVenda,
         decimal CurrentStock);
+    /// <summary>
+    /// Prices after rounding to cents. Both are equal when no update was needed.
+    /// </summary>
+    private sealed record AppliedProdutoPreco(decimal PrecoVendaConfirmado, decimal PrecoVendaAnterior);
 
     public async Task<IReadOnlyList<Dictionary<string, object?>>> ApplyProdutosPrecosAsync(
         IReadOnlyList<Dictionary<string, object?>> records,

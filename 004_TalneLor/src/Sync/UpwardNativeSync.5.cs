@@ -6,22 +6,6 @@ namespace TalneLor.Sync;
 
 public sealed partial class UpwardNativeSync
 {
-    /// <summary>
-    /// Snapshot of a product row. Text fields are trimmed and empty values fall back (unit to "UN",
-    /// description to the product code). Current stock reads a null as 0.
-    /// </summary>
-    private sealed record AppHubProductLookupResult(
-        int IdProdutoGestores,
-        string CodProduto,
-        string? Barcode,
-        string Description,
-        string? DescriptionPdv,
-        string Unit,
-        string Inativo,
-        string Sit,
-        string ExibirForcaVenda,
-        decimal CurrentStock);
-
     private sealed record AppHubInventoryOperationInfo(int Id, string Description);
     /// <summary>
     /// AVULSO/INSAVULSA as read from tb_geral, that is, the last values used.
@@ -39,15 +23,6 @@ public sealed partial class UpwardNativeSync
         decimal MovementQuantity,
         decimal PreviousQuantity,
         decimal ConfirmedQuantity);
-    /// <summary>
-    /// A person's keys. The requested number may match either IdPessoa or CodPessoa.
-    /// </summary>
-    private sealed record PersonReference(long IdPessoa, int CodPessoa, int CodFilial);
-    private sealed record SyncUpBatch(bool Success, IReadOnlyList<Dictionary<string, object?>> Records);
-    /// <summary>
-    /// Prices after rounding to cents. Both are equal when no update was needed.
-    /// </summary>
-    private sealed record AppliedProdutoPreco(decimal PrecoVendaConfirmado, decimal PrecoVendaAnterior);
 
     private async Task<Dictionary<string, object?>> ConfirmProductListPriceAsync(
         Dictionary<string, object?> address,

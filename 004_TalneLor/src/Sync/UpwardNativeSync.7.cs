@@ -146,10 +146,10 @@ public sealed partial class UpwardNativeSync
 
             // Documents, address and phone are written under the person's own branch, which may
             // differ from the payload branch.
-            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "CNPJ", cnpj, allowMultiple: false, cancellationToken, "CNPJ", "CNPJ");
-            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "CPF", cpf, allowMultiple: false, cancellationToken, "CPF", "CPF");
-            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "RG", ReadCustomerString(customer, "rg"), allowMultiple: true, cancellationToken, "RG", "IDENTIDADE", "REGISTRO GERAL");
-            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "IE", ReadCustomerString(customer, "inscricaoEstadual", "inscricao_estadual"), allowMultiple: true, cancellationToken, "IE", "INSCRICAO ESTADUAL", "INSCRIÇÃO ESTADUAL");
+            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "CNPJ", cnpj, preserveText: false, cancellationToken, "CNPJ", "CNPJ");
+            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "CPF", cpf, preserveText: false, cancellationToken, "CPF", "CPF");
+            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "RG", ReadCustomerString(customer, "rg"), preserveText: true, cancellationToken, "RG", "IDENTIDADE", "REGISTRO GERAL");
+            await UpsertDocumentAsync(connection, transaction, pessoa.IdPessoa, pessoa.CodFilial, "IE", ReadCustomerString(customer, "inscricaoEstadual", "inscricao_estadual"), preserveText: true, cancellationToken, "IE", "INSCRICAO ESTADUAL", "INSCRIÇÃO ESTADUAL");
 
             // The address is written only when the payload carries address data, so an empty
             // address never overwrites or adds a blank row.

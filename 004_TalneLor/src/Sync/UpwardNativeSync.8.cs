@@ -1,7 +1,5 @@
 #nullable enable
 
-using TalneLor.Models;
-using TalneLor.Services;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using System.IO.Compression;
@@ -251,7 +249,7 @@ public sealed partial class UpwardNativeSync
                 // is inserted under exactly that code.
                 if (codTel.HasValue)
                 {
-                    var existingCode = await ExecuteScalarAsync<int?>(
+                    var existingCode = await ScalarAsync(
                         connection,
                         transaction,
                         """
@@ -261,9 +259,9 @@ public sealed partial class UpwardNativeSync
                         """,
                         [customer.IdPessoa, codTel.Value],
                         cancellationToken);
-                    if (existingCode.HasValue)
+                    if (existingCode is not null)
                     {
-                        phoneCode = existingCode.Value;
+                        phoneCode = ToCustomerInt(existingCode);
                         codTel = phoneCode;
                         // The id is recomputed from branch and code, so the returned id matches
                         // the row addressed by cod_telefone.

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using TalneLor.Options;
-using TalneLor.Services;
 using Npgsql;
 using System.Security.Cryptography;
 using System.Text.Json;

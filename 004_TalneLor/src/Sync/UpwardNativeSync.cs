@@ -20,6 +20,16 @@ public sealed partial class UpwardNativeSync
     /// pending batch at once.
     /// </summary>
     private readonly SemaphoreSlim _syncLock = new(1, 1);
+    private const string ProdutosPrecosTable = "produtos_precos";
+    // Named after the remote tables the AppHub immediate lane pulls.
+    private const string AppHubInventoryAdjustmentsModule = "apphub_inventory_adjustments";
+    private const string AppHubProductLookupRequestsModule = "apphub_product_lookup_requests";
+    private readonly EngineOptions _options;
+    private readonly GestoresDatabase _database;
+    private readonly RemoteEngineClient _remoteEngine;
+    private readonly UpwardOrdersNativeSync _ordersSync;
+    private readonly UpwardPromotionsNativeSync _promotionsSync;
+    private readonly ILogger<UpwardNativeSync> _logger;
 
     public UpwardNativeSync(
         EngineOptions options,
@@ -481,10 +491,10 @@ limit 1", [search, digits, codFilial], cancellationToken);
         RunCustomerModuleAsync("clientes", tenantCnpj, ApplyCustomerAsync, cancellationToken);
 
     public Task<int> SyncClientesEnderecosAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes_enderecos", tenantCnpj, ApplyCustomerAddressAsync, cancellationToken);
+        RunCustomerModuleAsync("clientes_enderecos", tenantCnpj, UpsertRemoteCustomerAddressAsync!, cancellationToken);
 
     public Task<int> SyncClientesTelefonesAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes_telefones", tenantCnpj, ApplyCustomerPhoneRecordAsync, cancellationToken);
+        RunCustomerModuleAsync("clientes_telefones", tenantCnpj, ApplyCustomerPhoneToGestoresAsync!, cancellationToken);
 
     public Task<int> SyncClientesEmailsAsync(string tenantCnpj, CancellationToken cancellationToken) =>
         RunCustomerModuleAsync("clientes_emails", tenantCnpj, ApplyCustomerEmailAsync, cancellationToken);

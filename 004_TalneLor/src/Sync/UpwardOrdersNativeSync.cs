@@ -1,0 +1,127 @@
+using Microsoft.Extensions.Logging;
+using Npgsql;
+using TalneLor.RemoteEngine;
+using TalneLor.Runtime;
+using static TalneLor.Sync.UpwardNativeSync;
+
+namespace TalneLor.Sync;
+
+/// <summary>
+/// Upward "pedidos": orders placed in the app become mv_pedido_venda and mv_pedido_venda_produto
+/// rows, read from the same keys the down sync sends for app_pedidos.
+/// </summary>
+public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
+{
+    private const string PedidosTable = "pedidos";
+
+    public UpwardOrdersNativeSync(EngineOptions options, RemoteEngineClient remoteEngine, ILogger<UpwardOrdersNativeSync> logger)
+        : base(options, remoteEngine, logger)
+    {
+    }
+
+    public Task<int> SyncPedidosAsync(string tenantCnpj, CancellationToken cancellationToken) =>
+        DrainAsync(PedidosTable, tenantCnpj, (connection, transaction, pedido, token) => ApplyPedidoAsync(connection, transaction, pedido, tenantCnpj, token), cancellationToken);
+
+    private async Task<Dictionary<string, object?>?> ApplyPedidoAsync(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        Dictionary<string, object?> pedido,
+        string tenantCnpj,
+        CancellationToken cancellationToken)
+    {
+        var remoteId = ReadCustomerValue(pedido, "id");
+        var idPedidoApp = ReadCustomerString(pedido, "id_pedido_app") ?? remoteId?.ToString();
+        var codFilial = ReadCustomerInt(pedido, "cod_filial");
+        var idPessoa = ReadCustomerLong(pedido, "id_pessoa_gestores");
+        var itens = ReadChildren(pedido, "itens");
+        if (string.IsNullOrWhiteSpace(idPedidoApp) || codFilial is null || idPessoa is null || itens.Count == 0)
+        {
+            Logger.LogWarning("Pedido {RemoteId}: filial, cliente ou itens ausentes.", remoteId);
+            return null;
+        }
+
+        if (await ScalarAsync(connection, transaction, "select 1 from pes_pessoa where id_pessoa = @p0", [idPessoa], cancellationToken) is null)
+        {
+            Logger.LogWarning("Pedido {RemoteId}: cliente Gestores {IdPessoa} nao encontrado.", remoteId, idPessoa);
+            return null;
+        }
+
+        // An order Gestores already holds (its app id in xped, or the Gestores id it was confirmed
+        // with) is not written again: the remote gets the Gestores copy to reconcile with.
+        var existing = await QueryAsync(connection, transaction, """
+            select id_ped_venda as id_ped_venda_gestores, cod_ped_venda as cod_ped_venda_gestores, cod_filial,
+                   id_pessoa as id_pessoa_gestores, total as valor_total, sit
+            from mv_pedido_venda
+            where xped = @p0 or id_ped_venda = @p1
+            order by id_ped_venda
+            limit 1
+            """, [idPedidoApp, ReadCustomerLong(pedido, "id_ped_venda_gestores") ?? 0L], cancellationToken);
+        if (existing.Count > 0)
+        {
+            await RemoteEngine.ReconcilePedidoGestoresSnapshotAsync(ToCustomerInt(remoteId), existing[0], tenantCnpj, cancellationToken);
+            return Confirmation(remoteId, existing[0]["id_ped_venda_gestores"], existing[0]["cod_ped_venda_gestores"], existing[0]["cod_filial"]);
+        }
+
+        var codPedVenda = await GetNextCustomerCodeAsync(connection, transaction, "mv_pedido_venda", codFilial.Value, cancellationToken);
+        var idPedVenda = ComposeGestoresId(codFilial.Value, codPedVenda);
+        var bonificacao = string.Equals(ReadCustomerString(pedido, "tipo"), "BONIFICACAO", StringComparison.OrdinalIgnoreCase);
+        await ExecuteAsync(connection, transaction, """
+            insert into mv_pedido_venda (
+                id_ped_venda, cod_ped_venda, cod_filial, id_pessoa, id_vendedor, id_tabela, id_forma, id_condicao,
+                data, subtotal, desconto, desconto_p, acrescimo, acrescimo_p, frete, seguro, outras_despesas, total,
+                observacao, bonificacao, xped, sit, data_in, hora_in
+            ) values (
+                @p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7,
+                coalesce(@p8::date, current_date), @p9, @p10, @p11, @p12, @p13, @p14, @p15, @p16, @p17,
+                @p18, @p19, @p20, 'A', current_date, localtime(0)
+            )
+            """,
+        [
+            idPedVenda, codPedVenda, codFilial, idPessoa,
+            ReadCustomerInt(pedido, "id_vendedor"),
+            ReadCustomerInt(pedido, "id_tabela_preco"),
+            ReadCustomerInt(pedido, "id_forma_gestores", "id_forma_pagamento"),
+            ReadCustomerInt(pedido, "id_condicao_pagamento"),
+            ReadCustomerString(pedido, "data_pedido"),
+            ReadDecimal(pedido, "subtotal"), ReadDecimal(pedido, "desconto"), ReadDecimal(pedido, "desconto_percentual"),
+            ReadDecimal(pedido, "acrescimo"), ReadDecimal(pedido, "acrescimo_percentual"), ReadDecimal(pedido, "frete"),
+            ReadDecimal(pedido, "seguro"), ReadDecimal(pedido, "outras_despesas"), ReadDecimal(pedido, "valor_total"),
+            ReadCustomerString(pedido, "observacoes"),
+            bonificacao ? "S" : "N",
+            idPedidoApp
+        ], cancellationToken);
+
+        var ordem = 0;
+        foreach (var item in itens)
+        {
+            var codItem = await GetNextCustomerCodeAsync(connection, transaction, "mv_pedido_venda_produto", codFilial.Value, cancellationToken);
+            ordem++;
+            await ExecuteAsync(connection, transaction, """
+                insert into mv_pedido_venda_produto (
+                    id_ped_item, id_ped_venda, id_produto, quantidade, preco_unitario, valor_unitario,
+                    desconto, desconto_p, acrescimo, acrescimo_p, total, item
+                ) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)
+                """,
+            [
+                ComposeGestoresId(codFilial.Value, codItem), idPedVenda,
+                ReadCustomerInt(item, "id_produto_gestores"),
+                ReadDecimal(item, "quantidade"), ReadDecimal(item, "preco_unitario"), ReadDecimal(item, "preco_negociado"),
+                ReadDecimal(item, "desconto_valor"), ReadDecimal(item, "desconto_percentual"),
+                ReadDecimal(item, "acrescimo_valor"), ReadDecimal(item, "acrescimo_percentual"),
+                ReadDecimal(item, "valor_total"),
+                ReadCustomerInt(item, "ordem") ?? ordem
+            ], cancellationToken);
+        }
+
+        return Confirmation(remoteId, idPedVenda, codPedVenda, codFilial);
+    }
+
+    private static Dictionary<string, object?> Confirmation(object? remoteId, object? idPedVenda, object? codPedVenda, object? codFilial) => new()
+    {
+        ["id"] = remoteId,
+        ["idPedVendaGestores"] = idPedVenda,
+        ["codPedVenda"] = codPedVenda,
+        ["codFilial"] = codFilial,
+        ["status"] = "synced"
+    };
+}
