@@ -12,11 +12,13 @@ public static class StubHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton<RemoteEngineState>();
         builder.Services.AddSingleton<IntegracaoMixState>();
+        builder.Services.AddSingleton<OneState>();
         var app = builder.Build();
         // Each host adds its routes here.
         UpdateFilesStub.Map(app);
         RemoteEngineStub.Map(app);
         IntegracaoMixStub.Map(app);
+        OneStub.Map(app);
         // Stand-in for the internet probe's target (GarrobexEngine:Diagnostics:InternetProbeUrl).
         app.MapGet("/generate_204", () => Results.NoContent());
         return app;

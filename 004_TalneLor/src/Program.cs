@@ -66,6 +66,7 @@ static void RunNativeService(string[] args)
     builder.Services.AddSingleton<UpwardPromotionsNativeSync>();
     builder.Services.AddSingleton<UpwardNativeSync>();
     builder.Services.AddSingleton<NativeSyncOrchestrator>();
+    builder.Services.AddSingleton<OneGestoresUserLoadSync>();
     builder.Services.AddHostedService<Worker>();
     builder.Services.AddHostedService<UpdaterMaintenanceWorker>();
     var host = builder.Build();
