@@ -10,8 +10,10 @@ namespace TalneLor.Tests;
 
 /// <summary>
 /// The start as Program.cs builds it (its entry point, on the stand-ins and a seeded Gestores),
-/// and the part after activation, begun with an EngineActivationState built here.
+/// and the part after activation, begun with an EngineActivationState built here. In the collection
+/// of the other tests that run Worker cycles, as the console it reads is the process's.
 /// </summary>
+[Collection(IntegracaoMixCollection.Name)]
 public sealed class StartTests
 {
     private const string Cnpj = "11222333000181";

@@ -46,6 +46,17 @@ public sealed class LocalDiagnosticsReader
     }
 
     /// <summary>
+    /// The services the diagnostics list, which the "service" command may also start and stop.
+    /// </summary>
+    internal IReadOnlyList<(string Name, string DisplayName)> Services =>
+    [
+        ("TalneLor", "GarrobexEngine V2"),
+        (_options.UpdaterMaintenance.UpdaterServiceName, "VallaNix"),
+        (_options.CoreLocal.ServiceName, "Garrobex Core"),
+        ("GarrobexIntegracaoMix", "IntegracaoMix")
+    ];
+
+    /// <summary>
     /// The authorized tenants are those of the activation; ForTenant then picks one of them.
     /// </summary>
     public async Task<LocalDiagnosticsSnapshot> ReadAsync(EngineActivationState activation, CancellationToken cancellationToken)
@@ -58,13 +69,7 @@ public sealed class LocalDiagnosticsReader
         var companies = await ReadCompaniesAsync(tenants, cancellationToken);
         var internet = await ProbeInternetAsync(cancellationToken);
         var services = new List<LocalServiceDiagnostic>();
-        foreach (var (name, displayName) in new[]
-        {
-            ("TalneLor", "GarrobexEngine V2"),
-            (_options.UpdaterMaintenance.UpdaterServiceName, "VallaNix"),
-            (_options.CoreLocal.ServiceName, "Garrobex Core"),
-            ("GarrobexIntegracaoMix", "IntegracaoMix")
-        })
+        foreach (var (name, displayName) in Services)
         {
             services.Add(await ReadServiceAsync(name, displayName, cancellationToken));
         }

@@ -1,0 +1,190 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Stubs;
+using TalneLor.Compatibility;
+using TalneLor.Contracts;
+using TalneLor.Gestores;
+using TalneLor.One;
+using TalneLor.Runtime;
+using TalneLor.RuntimeUpdates;
+using TalneLor.Sync;
+
+namespace TalneLor.Tests;
+
+/// <summary>
+/// The management heartbeat of the Worker: commands queued at the remote engine stand-in, carried
+/// out through the engine's classes (IntegracaoMix stand-in, systemctl stand-in, seeded Gestores),
+/// and their answers read back at the stand-in.
+/// </summary>
+[Collection(IntegracaoMixCollection.Name)]
+public sealed class ManagementCommandsTests
+{
+    private const string T1 = "11222333000181", T2 = "11222333000262";
+
+    // Built here (the One activation stays a licence check).
+    private static readonly EngineActivationState Activation =
+        new(true, 1, T1, [T1, T2], "token-de-teste", DateTimeOffset.UtcNow, new SyncOptions(), null);
+
+    /// <summary>
+    /// The Worker with its classes registered as Program.cs registers them, the remote configured.
+    /// </summary>
+    private static Worker BuildWorker(TalneLorEnv env)
+    {
+        env.Options.OneBackendUrl = StubHost.BaseAddress(env.Stubs);
+        env.Options.Diagnostics.InternetProbeEnabled = false;
+        env.RemoteState.CfopVenda.Add("5102");
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = Directory.CreateTempSubdirectory().FullName });
+        builder.Services.AddSingleton(env.Options).AddSingleton(env.Remote).AddHttpClient<OneActivationClient>();
+        foreach (var type in new[]
+        {
+            typeof(InstanceIdentity), typeof(MachineIdentity), typeof(GestoresDatabase), typeof(GestoresCnpjDiscovery),
+            typeof(GestoresCredentialStore), typeof(GestoresVersionReader), typeof(GestoresUserLoadReader), typeof(BranchRules),
+            typeof(ConsoleTelemetry), typeof(LocalDiagnosticsReader), typeof(MixFiscalReviewClient), typeof(MixFiscalRuntimeClient),
+            typeof(ThirdPartyTokenStore), typeof(CompatibilityReporter), typeof(RuntimeUpdateServiceControl), typeof(DownwardNativeSync),
+            typeof(UpwardOrdersNativeSync), typeof(UpwardPromotionsNativeSync), typeof(UpwardNativeSync), typeof(NativeSyncOrchestrator),
+            typeof(OneGestoresUserLoadSync), typeof(Worker)
+        })
+            builder.Services.AddSingleton(type);
+        env.Remote.Configure(env.Options, Activation);
+        return builder.Build().Services.GetRequiredService<Worker>();
+    }
+
+    private static async Task<int> QueueAsync(TalneLorEnv env, string type, object? payload = null)
+    {
+        using var http = new HttpClient();
+        var response = await http.PostAsJsonAsync(StubHost.BaseAddress(env.Stubs) + "/stub/remote/management/command", new { tenantCnpj = T1, type, payload });
+        return (int)(await response.Content.ReadFromJsonAsync<JsonObject>())!["id"]!;
+    }
+
+    private static JsonObject Answer(TalneLorEnv env, int id)
+    {
+        lock (env.RemoteState.Gate) return env.RemoteState.CommandResults.Single(item => (int)item.Body["commandId"]! == id).Body;
+    }
+
+    private static long[] Ids(TalneLorEnv env, string tenant, string table, string key)
+    {
+        lock (env.RemoteState.Gate)
+            return env.RemoteState.Rows.Where(row => row.Tenant == tenant && row.Table == table).Select(row => (long)row.Data[key]!).Order().ToArray();
+    }
+
+    [Fact]
+    public async Task Sync_commands_run_through_the_orchestrator_and_the_full_load_completes_on_the_next_cycle()
+    {
+        await using var env = await TalneLorEnv.StartAsync();
+        var worker = BuildWorker(env);
+        var today = DateTime.Today;
+        lock (env.RemoteState.Gate)
+            env.RemoteState.Rows.Add(new(T1, "app_vendas", new JsonObject { ["id_venda_gestores"] = 999, ["cod_filial"] = 1, ["data"] = today.AddDays(-1).ToString("yyyy-MM-dd") }));
+        var carga = await QueueAsync(env, "carga_geral");
+        var users = await QueueAsync(env, "gestores_users", new { targetTenantCnpj = "11.222.333/0002-62" });
+        var reload = await QueueAsync(env, "bi_period_reload",
+            new { startDate = today.AddDays(-2).ToString("yyyy-MM-dd"), endDate = today.ToString("yyyy-MM-dd"), targetTenantCnpjs = new[] { T1 } });
+
+        await worker.SendManagementHeartbeatAsync(Activation, default);
+
+        foreach (var id in new[] { carga, users, reload }) Assert.True((bool)Answer(env, id)["success"]!, (string?)Answer(env, id)["error"]);
+        lock (env.RemoteState.Gate)
+        {
+            // No cycle ran yet: the status is the preview of the next one; both tenants beat.
+            Assert.Equal([(T1, "bi_live_sync"), (T2, "bi_live_sync")], env.RemoteState.Heartbeats.Select(item => (item.Tenant, (string)item.Body["syncStatus"]!)));
+            Assert.Equal([T1], env.RemoteState.CargaGeralQueue);
+        }
+        // Only the target's branch (2) ran the user modules, under the activation's tenant.
+        Assert.Equal(3, (int)Answer(env, users)["result"]!["successfulModules"]!);
+        Assert.Equal((2, 0), (env.RemoteState.Count(T1, "app_usuarios"), env.RemoteState.Count(T2, "app_usuarios")));
+        // The period was cleared (sale 999 is gone) and reloaded from Gestores.
+        Assert.Equal([101, 102, 103], Ids(env, T1, "app_vendas", "id_venda_gestores"));
+        Assert.Equal(0, env.RemoteState.Count(T1, "app_lojas"));
+
+        await worker.RunCycleTickAsync(Activation, default);
+
+        lock (env.RemoteState.Gate)
+        {
+            Assert.Equal((T1, true), env.RemoteState.CargaGeralDone.Select(done => (done.Tenant, done.Success)).Single());
+            Assert.Empty(env.RemoteState.CargaGeralQueue);
+            Assert.Equal("success", (string)env.RemoteState.Heartbeats[^1].Body["syncStatus"]!);
+        }
+        // The full load's stores, one per branch.
+        Assert.Equal(2, env.RemoteState.Count(T1, "app_lojas"));
+    }
+
+    [Fact]
+    public async Task Local_commands_reach_IntegracaoMix_the_diagnostics_and_the_service_manager()
+    {
+        await using var env = await TalneLorEnv.StartAsync();
+        var worker = BuildWorker(env);
+        var units = Directory.CreateTempSubdirectory("talnelor-units-").FullName;
+        File.WriteAllText(Path.Combine(units, "VallaNix"), "inactive");
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
+        using var http = new HttpClient();
+        await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = "1", branchName = "Centro", branchCnpj = T1, pendingItems = 4 });
+        var runtime = await QueueAsync(env, "mixfiscal_runtime", new { targetCnpj = T1, branchEnabled = true, token = "token-mixfiscal" });
+        var operation = await QueueAsync(env, "mixfiscal_operation",
+            new { targetCnpj = T1, action = "send_products", operationId = Guid.NewGuid().ToString("N"), expiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
+        var report = await QueueAsync(env, "mixfiscal_review_report", new { targetTenantCnpj = T1, reportKind = "divergences" });
+        var mixDiagnostics = await QueueAsync(env, "mixfiscal_diagnostics",
+            new { targetCnpj = T1, fromUtc = DateTimeOffset.UtcNow.AddHours(-1), toUtc = DateTimeOffset.UtcNow.AddMinutes(1) });
+        var diagnostics = await QueueAsync(env, "diagnostics");
+        var start = await QueueAsync(env, "service", new { serviceName = "VallaNix", action = "start" });
+
+        await worker.SendManagementHeartbeatAsync(Activation, default);
+
+        foreach (var id in new[] { runtime, operation, report, mixDiagnostics, diagnostics, start })
+            Assert.True((bool)Answer(env, id)["success"]!, (string?)Answer(env, id)["error"]);
+        Assert.Equal((true, true), ((bool)Answer(env, runtime)["result"]!["branchEnabled"]!, (bool)Answer(env, runtime)["result"]!["tokenConfigured"]!));
+        Assert.Equal("sent", (string)Answer(env, operation)["result"]!["operations"]!["sendProducts"]!["status"]!);
+        var file = Answer(env, report)["result"]!;
+        Assert.Equal("divergences-" + T1 + ".csv", (string)file["fileName"]!);
+        Assert.Contains("Centro", Encoding.UTF8.GetString(Convert.FromBase64String((string)file["content"]!)));
+        var codes = Answer(env, mixDiagnostics)["result"]!["diagnostics"]!["rows"]!.AsArray().Select(row => (string)row!["code"]!);
+        Assert.Contains("operation_requested", codes);
+        Assert.NotNull(Answer(env, mixDiagnostics)["result"]!["localEvidence"]);
+        var snapshot = Answer(env, diagnostics)["result"]!;
+        Assert.Equal(Environment.MachineName, (string)snapshot["hostname"]!);
+        Assert.Equal([T1], snapshot["mixFiscalReviews"]!.AsArray().Select(item => (string)item!["branchCnpj"]!));
+        Assert.Equal(T1, (string)snapshot["mixFiscalRuntime"]!["targetCnpj"]!);
+        Assert.Equal(("VallaNix", "running"), ((string)Answer(env, start)["result"]!["serviceName"]!, (string)Answer(env, start)["result"]!["status"]!));
+        Assert.Equal("active", File.ReadAllText(Path.Combine(units, "VallaNix")).Trim());
+    }
+
+    [Fact]
+    public async Task Unknown_or_rejected_commands_answer_the_error_and_a_failed_cycle_goes_out_as_logs()
+    {
+        await using var env = await TalneLorEnv.StartAsync();
+        var worker = BuildWorker(env);
+        env.RemoteState.FailingTables.Add("app_formas_pagamento");
+        var unknown = await QueueAsync(env, "reiniciar_maquina");
+        var rejected = await QueueAsync(env, "mixfiscal_runtime", new { targetCnpj = T1 });
+        var service = await QueueAsync(env, "service", new { serviceName = "sshd", action = "stop" });
+        var period = await QueueAsync(env, "bi_period_reload", new { startDate = "ontem", endDate = "hoje" });
+
+        await worker.RunCycleTickAsync(Activation, default);
+
+        Assert.Equal(
+            [
+                "Tipo de comando desconhecido: reiniciar_maquina.",
+                "Parametros da configuracao MixFiscal invalidos.",
+                "Servico ou acao invalidos para o comando de servico.",
+                "Periodo invalido para o reprocessamento do BI."
+            ],
+            new[] { unknown, rejected, service, period }.Select(id => (bool)Answer(env, id)["success"]! ? "" : (string)Answer(env, id)["error"]!));
+        lock (env.RemoteState.Gate)
+        {
+            var heartbeat = env.RemoteState.Heartbeats.First(item => item.Tenant == T1).Body;
+            Assert.Equal("error", (string)heartbeat["syncStatus"]!);
+            var log = env.RemoteState.Logs.Single(item => item.Tenant == T1).Body["logs"]!.AsArray().Single()!;
+            Assert.Equal(((string)heartbeat["syncError"]!, "error"), ((string)log["message"]!, (string)log["level"]!));
+            Assert.NotEmpty((string)heartbeat["syncError"]!);
+        }
+
+        // A sync server that stopped answering costs the heartbeat, not the engine.
+        await env.Stubs.StopAsync();
+        await worker.SendManagementHeartbeatAsync(Activation, default);
+    }
+}
