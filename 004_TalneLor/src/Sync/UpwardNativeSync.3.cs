@@ -273,20 +273,7 @@ public sealed partial class UpwardNativeSync
         string sql,
         IReadOnlyList<object?> parameters,
         CancellationToken cancellationToken)
-    {
-        await using var command = CreateCommand(connection, transaction, sql, parameters);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<Dictionary<string, object?>>();
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-            for (var index = 0; index < reader.FieldCount; index++)
-                row[reader.GetName(index)] = reader.IsDBNull(index) ? null : reader.GetValue(index);
-            rows.Add(row);
-        }
-
-        return rows;
-    }
+        => await GestoresDatabase.ExecuteAsync(connection, transaction, sql, parameters, cancellationToken);
 
     /// <summary>
     /// Reads city, UF and IBGE code by position from the first row; null when there is none.

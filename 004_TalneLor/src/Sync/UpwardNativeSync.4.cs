@@ -92,7 +92,7 @@ public sealed partial class UpwardNativeSync
         decimal precoVenda,
         CancellationToken cancellationToken)
     {
-        await using var connection = new NpgsqlConnection(BuildGestoresConnectionString());
+        await using var connection = new NpgsqlConnection(BuildGestoresConnectionString(_options.Gestores));
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
 
@@ -259,9 +259,8 @@ limit 1
         return value is null or DBNull ? fallback : Convert.ToDecimal(value);
     }
 
-    private string BuildGestoresConnectionString()
+    internal static string BuildGestoresConnectionString(GestoresOptions settings)
     {
-        var settings = _options.Gestores;
         return new NpgsqlConnectionStringBuilder
         {
             Host = settings.Host,

@@ -54,7 +54,7 @@ public sealed partial class UpwardNativeSync
         // digit-only comparisons off.
         var digits = new string(search.Where(char.IsDigit).ToArray());
 
-        await using var connection = new NpgsqlConnection(BuildGestoresConnectionString());
+        await using var connection = new NpgsqlConnection(BuildGestoresConnectionString(_options.Gestores));
         await connection.OpenAsync(cancellationToken);
         // The lookup only reads, but it runs in a transaction that is committed right after the
         // single query.

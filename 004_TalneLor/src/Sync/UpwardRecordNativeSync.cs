@@ -78,18 +78,7 @@ public abstract class UpwardRecordNativeSync
         Func<NpgsqlConnection, NpgsqlTransaction, Dictionary<string, object?>, CancellationToken, Task<Dictionary<string, object?>?>> apply,
         CancellationToken cancellationToken)
     {
-        var settings = _options.Gestores;
-        await using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
-        {
-            Host = settings.Host,
-            Port = settings.Port,
-            Database = settings.Database,
-            Username = settings.Username,
-            Password = settings.Password,
-            Pooling = true,
-            Timeout = 15,
-            CommandTimeout = 120
-        }.ConnectionString);
+        await using var connection = new NpgsqlConnection(BuildGestoresConnectionString(_options.Gestores));
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         try
