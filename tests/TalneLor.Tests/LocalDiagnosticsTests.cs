@@ -46,7 +46,6 @@ public sealed class LocalDiagnosticsTests : IDisposable
         if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
-        File.WriteAllText(Path.Combine(_root, "activation-state.json"), JsonSerializer.Serialize(_activation));
         using var http = new HttpClient();
         foreach (var cnpj in new[] { "11222333000181", "11222333000262" })
             await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = cnpj[^3..], branchCnpj = cnpj, pendingItems = 2 });
@@ -67,7 +66,8 @@ public sealed class LocalDiagnosticsTests : IDisposable
         Assert.Equal(new[] { ("TalneLor", "running"), ("VallaNix", "stopped"), ("GarrobexCore", "not_installed"), ("GarrobexIntegracaoMix", "not_installed") },
             snapshot.Services.Select(service => (service.ServiceName, service.Status)));
         Assert.Equal((true, "online", (int?)204), (snapshot.Network.Internet.Reachable, snapshot.Network.Internet.Status, snapshot.Network.Internet.StatusCode));
-        Assert.Equal(("not_configured", "Configuracao local do CORE nao encontrada"), (snapshot.MixFiscalToken.Status, snapshot.MixFiscalToken.Message));
+        // No activation file in this content root: the engine's missing file is reported first.
+        Assert.Equal(("not_configured", "Arquivo de ativacao nao encontrado"), (snapshot.MixFiscalToken.Status, snapshot.MixFiscalToken.Message));
         Assert.Equal("attention", snapshot.Status);
         Assert.Contains("Servico VallaNix parado", snapshot.Summary);
 
