@@ -8,7 +8,7 @@ public class FiscalDescriptionServiceTests
     private readonly FiscalDescriptionService _service = new();
 
     [Fact]
-    public void Builds_icms_and_pis_cofins_descriptions()
+    public void BuildsIcmsAndPisCofinsDescriptions()
     {
         var icms = _service.BuildIcmsDescription(new IcmsTaxInfo { CstSaida = "60", Fecp = 2m }, "sp123");
         var pisCofins = _service.BuildPisCofinsDescription(new PisCofinsTaxInfo
@@ -25,13 +25,13 @@ public class FiscalDescriptionServiceTests
     [InlineData("", "102", "ICMS CSOSN 102 - SIMPLES SEM CREDITO - SEM FCP - SEM BENEFICIO")]
     [InlineData("x", "", "ICMS - TRIBUTACAO NAO IDENTIFICADA - SEM FCP - SEM BENEFICIO")]
     [InlineData("99", "", "ICMS CST 099 - TRIBUTACAO ICMS - SEM FCP - SEM BENEFICIO")]
-    public void Icms_takes_cst_before_csosn_and_pads_codes(string cst, string csosn, string expected)
+    public void IcmsTakesCstBeforeCsosnAndPadsCodes(string cst, string csosn, string expected)
     {
         Assert.Equal(expected, _service.BuildIcmsDescription(new IcmsTaxInfo { CstSaida = cst, Csosn = csosn }));
     }
 
     [Fact]
-    public void Icms_is_cut_to_100_characters()
+    public void IcmsIsCutTo100Characters()
     {
         var text = _service.BuildIcmsDescription(new IcmsTaxInfo { CstSaida = "10" }, new string('B', 120));
 
@@ -40,7 +40,7 @@ public class FiscalDescriptionServiceTests
     }
 
     [Fact]
-    public void Pis_cofins_entry_cst_falls_back_to_exit_cst_and_missing_codes_to_zeros()
+    public void PisCofinsEntryCstFallsBackToExitCstAndMissingCodesToZeros()
     {
         Assert.Equal("PIS/COFINS CST 06 - Nat 000 - Ent 06", _service.BuildPisCofinsDescription(new PisCofinsTaxInfo { CstSaidaPis = "6" }));
         Assert.Equal("PIS/COFINS CST 00 - Nat ABC - Ent 00", _service.BuildPisCofinsDescription(new PisCofinsTaxInfo { NaturezaReceita = "abcd" }));

@@ -10,20 +10,20 @@ public class ImportRulesTests
     [InlineData("SUPPLIER", "suppliers")]
     [InlineData("product-packages", "productPackages")]
     [InlineData("productPackages", "productPackages")]
-    public void Normalize_maps_spellings_to_the_kind(string kind, string expected)
+    public void NormalizeMapsSpellingsToTheKind(string kind, string expected)
     {
         Assert.Equal(expected, ImportBatchKinds.Normalize(kind));
     }
 
     [Fact]
-    public void Normalize_refuses_an_unknown_kind()
+    public void NormalizeRefusesAnUnknownKind()
     {
         var error = Assert.Throws<InvalidOperationException>(() => ImportBatchKinds.Normalize(null!));
         Assert.Contains("nao suportado", error.Message);
     }
 
     [Fact]
-    public void Sequence_tables_follow_the_normalized_kind_and_have_code_columns()
+    public void SequenceTablesFollowTheNormalizedKindAndHaveCodeColumns()
     {
         Assert.Equal(GestoresSequenceTables.ProductPackagesImportRequired, GestoresSequenceTables.ForImportKind(ImportBatchKinds.Normalize("productpackage")));
         Assert.Same(GestoresSequenceTables.PeopleImportRequired, GestoresSequenceTables.ForImportKind("Suppliers"));

@@ -35,7 +35,7 @@ public sealed class LocalDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task Snapshot_compares_gestores_with_the_activation_and_ForTenant_keeps_only_that_tenant()
+    public async Task SnapshotComparesGestoresWithTheActivationAndForTenantKeepsOnlyThatTenant()
     {
         await using var env = await TalneLorEnv.StartAsync();
         var units = Path.Combine(_root, "units");
@@ -82,7 +82,7 @@ public sealed class LocalDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task Unreachable_internet_and_gestores_are_reported_not_thrown()
+    public async Task UnreachableInternetAndGestoresAreReportedNotThrown()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -71,7 +71,7 @@ public sealed class ManagementCommandsTests
     }
 
     [Fact]
-    public async Task Sync_commands_run_through_the_orchestrator_and_the_full_load_completes_on_the_next_cycle()
+    public async Task SyncCommandsRunThroughTheOrchestratorAndTheFullLoadCompletesOnTheNextCycle()
     {
         await using var env = await TalneLorEnv.StartAsync();
         var worker = BuildWorker(env);
@@ -112,7 +112,7 @@ public sealed class ManagementCommandsTests
     }
 
     [Fact]
-    public async Task Local_commands_reach_IntegracaoMix_the_diagnostics_and_the_service_manager()
+    public async Task LocalCommandsReachIntegracaoMixTheDiagnosticsAndTheServiceManager()
     {
         await using var env = await TalneLorEnv.StartAsync();
         var worker = BuildWorker(env);
@@ -154,7 +154,7 @@ public sealed class ManagementCommandsTests
     }
 
     [Fact]
-    public async Task Unknown_or_rejected_commands_answer_the_error_and_a_failed_cycle_goes_out_as_logs()
+    public async Task UnknownOrRejectedCommandsAnswerTheErrorAndAFailedCycleGoesOutAsLogs()
     {
         await using var env = await TalneLorEnv.StartAsync();
         var worker = BuildWorker(env);

@@ -20,7 +20,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
         new(target, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddMinutes(1));
 
     [Fact]
-    public async Task Review_summaries_keep_branches_with_a_full_cnpj_and_the_report_comes_as_a_file()
+    public async Task ReviewSummariesKeepBranchesWithAFullCnpjAndTheReportComesAsAFile()
     {
         using var http = new HttpClient();
         await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches",
@@ -40,7 +40,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
     }
 
     [Fact]
-    public async Task Runtime_configuration_operation_credential_and_diagnostics_go_through_the_contract()
+    public async Task RuntimeConfigurationOperationCredentialAndDiagnosticsGoThroughTheContract()
     {
         var client = new MixFiscalRuntimeClient();
 
@@ -70,7 +70,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
     }
 
     [Fact]
-    public async Task A_payload_the_contract_rejects_is_refused_with_its_error_and_never_sent()
+    public async Task APayloadTheContractRejectsIsRefusedWithItsErrorAndNeverSent()
     {
         var client = new MixFiscalRuntimeClient();
         var before = host.State.Events.Count;
@@ -88,7 +88,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
     }
 
     [Fact]
-    public async Task A_wrong_key_gives_nothing()
+    public async Task AWrongKeyGivesNothing()
     {
         const string other = "99888777000166";
         var client = new MixFiscalRuntimeClient();
@@ -111,7 +111,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
     }
 
     [Fact]
-    public async Task Local_evidence_reads_the_activity_and_the_failures_of_the_backend_logs()
+    public async Task LocalEvidenceReadsTheActivityAndTheFailuresOfTheBackendLogs()
     {
         var now = DateTime.Now;
         var utc = DateTimeOffset.UtcNow;

@@ -19,7 +19,7 @@ public sealed class StartTests
     private const string Cnpj = "11222333000181";
 
     [Fact]
-    public async Task Start_OneRefusesActivation_NothingIsSavedOrSynced()
+    public async Task StartOneRefusesActivationNothingIsSavedOrSynced()
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
@@ -41,7 +41,7 @@ public sealed class StartTests
     }
 
     [Fact]
-    public async Task Start_DamagedActivationWithoutCopy_StopsWithoutAskingOne()
+    public async Task StartDamagedActivationWithoutCopyStopsWithoutAskingOne()
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
@@ -55,7 +55,7 @@ public sealed class StartTests
     }
 
     [Fact]
-    public async Task Activated_RunsCycleBannerPricesAndUsersLoad()
+    public async Task ActivatedRunsCycleBannerPricesAndUsersLoad()
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
@@ -80,7 +80,7 @@ public sealed class StartTests
     }
 
     [Fact]
-    public async Task Activated_LoopbackRemoteWithoutAllowPrivateUrl_CycleWaits()
+    public async Task ActivatedLoopbackRemoteWithoutAllowPrivateUrlCycleWaits()
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
@@ -97,7 +97,7 @@ public sealed class StartTests
     }
 
     [Fact]
-    public async Task ActivationStore_RecoversThroughPrevious_RefusesAnotherMachine()
+    public async Task ActivationStoreRecoversThroughPreviousRefusesAnotherMachine()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var store = new ActivationStateStore(dir, Path.Combine(dir, "backups"));
