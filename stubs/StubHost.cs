@@ -1,3 +1,4 @@
+// Host of the stand-ins for the outside hosts (README, "Stand-ins"): one small web program on the loopback addresses given with --urls.
 namespace Stubs;
 
 /// <summary>
