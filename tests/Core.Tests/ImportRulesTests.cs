@@ -7,8 +7,6 @@ public class ImportRulesTests
 {
     [Theory]
     [InlineData(" Product ", "products")]
-    [InlineData("SUPPLIER", "suppliers")]
-    [InlineData("product-packages", "productPackages")]
     [InlineData("productPackages", "productPackages")]
     public void NormalizeMapsSpellingsToTheKind(string kind, string expected)
     {

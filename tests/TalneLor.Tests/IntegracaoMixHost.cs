@@ -25,11 +25,15 @@ public sealed class IntegracaoMixHost : IAsyncLifetime
     public string Key { get; } = Guid.NewGuid().ToString("N");
     public string BackendRoot { get; } = Path.Combine(Root, "Backends", "monitor-api");
 
+    // A key file that was there before the tests is put back afterwards.
+    private string? _previousKey;
+
     public void WriteKey(string key) => File.WriteAllText(IntegracaoMixState.KeyPath, key + "\n");
 
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(IntegracaoMixState.KeyPath)!);
+        _previousKey = File.Exists(IntegracaoMixState.KeyPath) ? File.ReadAllText(IntegracaoMixState.KeyPath) : null;
         WriteKey(Key);
         await App.StartAsync();
     }
@@ -37,6 +41,8 @@ public sealed class IntegracaoMixHost : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await App.DisposeAsync();
-        Directory.Delete(Root, recursive: true);
+        if (_previousKey is null) File.Delete(IntegracaoMixState.KeyPath);
+        else File.WriteAllText(IntegracaoMixState.KeyPath, _previousKey);
+        if (Directory.Exists(BackendRoot)) Directory.Delete(BackendRoot, recursive: true);
     }
 }

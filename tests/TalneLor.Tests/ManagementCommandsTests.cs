@@ -20,8 +20,13 @@ namespace TalneLor.Tests;
 /// and their answers read back at the stand-in.
 /// </summary>
 [Collection(IntegracaoMixCollection.Name)]
-public sealed class ManagementCommandsTests
+public sealed class ManagementCommandsTests : IDisposable
 {
+    // The content root and the units folder of each test lie here and go with it.
+    private readonly string _root = Directory.CreateTempSubdirectory("talnelor-management-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
     private const string T1 = "11222333000181", T2 = "11222333000262";
 
     // Built here (the One activation stays a licence check).
@@ -31,12 +36,12 @@ public sealed class ManagementCommandsTests
     /// <summary>
     /// The Worker with its classes registered as Program.cs registers them, the remote configured.
     /// </summary>
-    private static Worker BuildWorker(TalneLorEnv env)
+    private Worker BuildWorker(TalneLorEnv env)
     {
         env.Options.OneBackendUrl = StubHost.BaseAddress(env.Stubs);
         env.Options.Diagnostics.InternetProbeEnabled = false;
         env.RemoteState.CfopVenda.Add("5102");
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = Directory.CreateTempSubdirectory().FullName });
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = Directory.CreateDirectory(Path.Combine(_root, "content")).FullName });
         builder.Services.AddSingleton(env.Options).AddSingleton(env.Remote).AddHttpClient<OneActivationClient>();
         foreach (var type in new[]
         {
@@ -116,7 +121,7 @@ public sealed class ManagementCommandsTests
     {
         await using var env = await TalneLorEnv.StartAsync();
         var worker = BuildWorker(env);
-        var units = Directory.CreateTempSubdirectory("talnelor-units-").FullName;
+        var units = Directory.CreateDirectory(Path.Combine(_root, "units")).FullName;
         File.WriteAllText(Path.Combine(units, "VallaNix"), "inactive");
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))

@@ -14,9 +14,11 @@ namespace TalneLor.Tests;
 /// of the other tests that run Worker cycles, as the console it reads is the process's.
 /// </summary>
 [Collection(IntegracaoMixCollection.Name)]
-public sealed class StartTests
+public sealed class StartTests : IDisposable
 {
     private const string Cnpj = "11222333000181";
+    // Every folder a test makes lies here and goes with the test.
+    private readonly string _root = Directory.CreateTempSubdirectory("talnelor-start-").FullName;
 
     [Fact]
     public async Task StartOneRefusesActivationNothingIsSavedOrSynced()
@@ -24,7 +26,7 @@ public sealed class StartTests
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
         // The Gestores connection comes from its XML only (the password is blank in the settings).
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = NewDir();
         var g = env.Options.Gestores;
         await File.WriteAllTextAsync(Path.Combine(dir, "conexao.xml"),
             $"<Gestores><Conexao><Host>{g.Host}</Host><Port>{g.Port}</Port><Database>{g.Database}</Database><Username>{g.Username}</Username><Password>{g.Password}</Password></Conexao></Gestores>");
@@ -45,7 +47,7 @@ public sealed class StartTests
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = NewDir();
         await File.WriteAllTextAsync(Path.Combine(dir, "activation-state.json"), "{");
         var (_, _, run) = await StartProgramAsync(env, dir);
 
@@ -99,7 +101,7 @@ public sealed class StartTests
     [Fact]
     public async Task ActivationStoreRecoversThroughPreviousRefusesAnotherMachine()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = NewDir();
         var store = new ActivationStateStore(dir, Path.Combine(dir, "backups"));
         var saved = new EngineActivationState(true, 7, Cnpj, null, "token-de-teste", DateTimeOffset.UtcNow, new SyncOptions(), null, "ME2-A");
         await store.SaveAsync(saved, default);
@@ -113,15 +115,19 @@ public sealed class StartTests
         Assert.Equal("activation_state_recovery_required", refused.Message);
     }
 
+    private string NewDir() => Directory.CreateDirectory(Path.Combine(_root, Path.GetRandomFileName())).FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
     private static OneState One(TalneLorEnv env) => env.Stubs.Services.GetRequiredService<OneState>();
 
     /// <summary>
     /// Runs Program.cs's entry point with the settings on its command line and hands back the host
     /// it builds (announced on the "Microsoft.Extensions.Hosting" diagnostic listener).
     /// </summary>
-    private static async Task<(string Dir, IHost Host, Task Run)> StartProgramAsync(TalneLorEnv env, string? dir = null, string[]? args = null)
+    private async Task<(string Dir, IHost Host, Task Run)> StartProgramAsync(TalneLorEnv env, string? dir = null, string[]? args = null)
     {
-        dir ??= Directory.CreateTempSubdirectory().FullName;
+        dir ??= NewDir();
         var gestores = env.Options.Gestores;
         string[] all =
         [

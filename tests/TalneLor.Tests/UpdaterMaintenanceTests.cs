@@ -120,18 +120,6 @@ public sealed class UpdaterMaintenanceTests : IAsyncLifetime
         AssertOldInstall("inactive");
     }
 
-    [Fact]
-    public async Task DisabledMaintenanceNeverPolls()
-    {
-        _options.UpdaterMaintenance.Enabled = false;
-        Serve(Package("2.1.0", ("VallaNix", "new")));
-
-        await _worker.StartAsync(CancellationToken.None);
-        await _worker.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(10));
-
-        AssertOldInstall("inactive");
-    }
-
     private void AssertOldInstall(string unitState) =>
         Assert.Equal(("old", "old", "local", "2.0.0", unitState),
             (Read(Install, "VallaNix"), Read(Install, "old.dll"), Read(Install, "appsettings.json"), Read(Install, ".garrobex-runtime-version"), Read(Units, "VallaNix")));

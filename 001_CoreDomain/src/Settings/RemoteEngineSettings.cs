@@ -1,11 +1,7 @@
 namespace Core.Domain.Settings;
 
 /// <summary>
-/// Address and credentials of the remote processing engine.
+/// The remote processing engine's settings, handed to each IRemoteEngineJobClient call; its
+/// implementation, in the local Core host, reads them.
 /// </summary>
-public sealed record RemoteEngineSettings
-{
-    public string Url { get; init; } = string.Empty;
-    public string ApiVersion { get; init; } = "v1";
-    public string ApiKey { get; init; } = string.Empty;
-}
+public sealed record RemoteEngineSettings;

@@ -7,6 +7,8 @@ namespace TalneLor.Gestores;
 public sealed class GestoresUserLoadReader
 {
     private readonly GestoresDatabase _database;
+    // One hash per user and password, so each cycle sends the same hash and pays BCrypt once.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<(object?, string), string> _hashes = new();
 
     public GestoresUserLoadReader(GestoresDatabase database)
     {
@@ -32,7 +34,8 @@ order by u.id_usuario", null, cancellationToken);
             ["login"] = row["login"]?.ToString()?.Trim(),
             ["desc_usuario"] = row["desc_usuario"],
             ["email"] = row["email"],
-            ["senha_hash"] = string.IsNullOrEmpty(row["senha"]?.ToString()) ? null : BCrypt.Net.BCrypt.HashPassword(row["senha"]!.ToString()),
+            ["senha_hash"] = string.IsNullOrEmpty(row["senha"]?.ToString()) ? null
+                : _hashes.GetOrAdd((row["id_usuario"], row["senha"]!.ToString()!), key => BCrypt.Net.BCrypt.HashPassword(key.Item2)),
             ["sit"] = row["sit"] ?? "A",
             ["ativo"] = !string.Equals(row["sit"]?.ToString(), "I", StringComparison.OrdinalIgnoreCase)
         }).ToList();

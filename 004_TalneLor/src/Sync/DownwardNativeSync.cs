@@ -136,8 +136,8 @@ public sealed partial class DownwardNativeSync
             results.Add(await RunIncrementalModuleAsync("produtos_tabelas_preco", "app_produtos_tabelas_preco", since => GetProdutosTabelasPrecoAsync(since, cancellationToken), tenantCnpj, cancellationToken));
             results.Add(await RunModuleAsync("seg_acoes", "app_acoes", () => GetSegAcoesAsync(cancellationToken), tenantCnpj, cancellationToken));
             results.Add(await RunModuleAsync("estoque", "app_produtos_estoque", () => GetEstoqueAsync(branch.CodFilial, null, cancellationToken), tenantCnpj, cancellationToken));
-            // The full run asks the live modules to refresh their catalog as well; the quick run
-            // passes false to skip that work.
+            // The full run reloads the BI month by month (forceFullRefresh); the quick run passes
+            // false and sends only what is new.
             await RunBiLiveModulesAsync(results, branch.CodFilial, tenantCnpj, forceFullRefresh: true, cancellationToken);
             // Integrity runs after the live modules and before the item view, so it checks what
             // was just pushed in this pass.

@@ -24,13 +24,14 @@ public sealed partial class UpwardNativeSync
         var idProduto = ReadCustomerInt(adjustment, "idProdutoGestores", "id_produto_gestores");
         var codFilial = ReadCustomerInt(adjustment, "codFilial", "cod_filial");
         var confirmedValue = ReadCustomerValue(adjustment, "confirmedQuantity", "confirmed_quantity");
-        if (idProduto is not > 0 || codFilial is null || confirmedValue is null)
+        // A quantity that is not a number leaves the adjustment pending rather than zeroing the stock.
+        if (idProduto is not > 0 || codFilial is null ||
+            !decimal.TryParse(Convert.ToString(confirmedValue, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out var confirmedQuantity))
         {
             _logger.LogWarning("Ajuste de estoque {RemoteId}: produto, filial ou quantidade confirmada ausente.", remoteId);
             return null;
         }
 
-        var confirmedQuantity = ToDecimal(confirmedValue, 0m);
         await using var connection = await OpenConnectionAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         try

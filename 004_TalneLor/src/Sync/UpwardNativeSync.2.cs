@@ -298,8 +298,8 @@ public sealed partial class UpwardNativeSync
         Dictionary<string, object?> customer,
         CancellationToken cancellationToken)
     {
-        // Every existing address loses its default flag, because the insert below writes padrao =
-        // 'S'.
+        // Every existing address loses its default flag, because the address kept or inserted below
+        // gets padrao = 'S'.
         const string clearDefaultsSql = """
             update pes_endereco
             set padrao = 'N'

@@ -64,7 +64,7 @@ public sealed partial class UpwardNativeSync
                 idPessoa,
                 FormatCustomerPostalCodeForGestores(ReadCustomerString(address, "cep")),
                 TruncateCustomerText(ReadCustomerString(address, "endereco"), 100),
-                ReadCustomerString(address, "numero"),
+                ParseNullableInt(ReadCustomerString(address, "numero"))?.ToString(),
                 TruncateCustomerText(ReadCustomerString(address, "bairro"), 50),
                 TruncateCustomerText(ReadCustomerString(address, "cidade"), 50)
             ],

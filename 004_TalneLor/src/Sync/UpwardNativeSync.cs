@@ -419,7 +419,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
         return fallback;
     }
 
-    private static bool IsSuccess(Dictionary<string, object?> response)
+    internal static bool IsSuccess(Dictionary<string, object?>? response)
     {
         // A missing "success" key counts as failure. Strings are accepted only if bool.TryParse
         // reads them as true.

@@ -36,13 +36,13 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
         var itens = ReadChildren(pedido, "itens");
         if (string.IsNullOrWhiteSpace(idPedidoApp) || codFilial is null || idPessoa is null || itens.Count == 0)
         {
-            Logger.LogWarning("Pedido {RemoteId}: filial, cliente ou itens ausentes.", remoteId);
+            _logger.LogWarning("Pedido {RemoteId}: filial, cliente ou itens ausentes.", remoteId);
             return null;
         }
 
         if (await ScalarAsync(connection, transaction, "select 1 from pes_pessoa where id_pessoa = @p0", [idPessoa], cancellationToken) is null)
         {
-            Logger.LogWarning("Pedido {RemoteId}: cliente Gestores {IdPessoa} nao encontrado.", remoteId, idPessoa);
+            _logger.LogWarning("Pedido {RemoteId}: cliente Gestores {IdPessoa} nao encontrado.", remoteId, idPessoa);
             return null;
         }
 
@@ -58,7 +58,9 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
             """, [idPedidoApp, ReadCustomerLong(pedido, "id_ped_venda_gestores") ?? 0L], cancellationToken);
         if (existing.Count > 0)
         {
-            await RemoteEngine.ReconcilePedidoGestoresSnapshotAsync(ToCustomerInt(remoteId), existing[0], tenantCnpj, cancellationToken);
+            var reconciled = await _remoteEngine.ReconcilePedidoGestoresSnapshotAsync(ToCustomerInt(remoteId), existing[0], tenantCnpj, cancellationToken);
+            // Confirmed only once the remote holds the Gestores copy.
+            if (!IsSuccess(reconciled)) return null;
             return Confirmation(remoteId, existing[0]["id_ped_venda_gestores"], existing[0]["cod_ped_venda_gestores"], existing[0]["cod_filial"]);
         }
 

@@ -44,7 +44,7 @@ public sealed class UpwardPromotionsNativeSync : UpwardRecordNativeSync
         var codFilial = ReadCustomerInt(promocao, "cod_filial");
         if (codFilial is null || string.IsNullOrWhiteSpace(ReadCustomerString(promocao, "desc_promocao")))
         {
-            Logger.LogWarning("Promocao {RemoteId}: filial ou descricao ausente.", remoteId);
+            _logger.LogWarning("Promocao {RemoteId}: filial ou descricao ausente.", remoteId);
             return null;
         }
 

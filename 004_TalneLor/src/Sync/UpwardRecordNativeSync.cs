@@ -11,20 +11,20 @@ namespace TalneLor.Sync;
 /// <summary>
 /// Drains one remote table as the customer modules of UpwardNativeSync do: pull a batch, apply
 /// each record in its own Gestores transaction, confirm the applied ones, and go on while full
-/// batches keep coming (at most SyncUpMaxRoundsPerCycle rounds). Problems are thrown, so the
-/// caller's module result reports them.
+/// batches keep coming (at most SyncUpMaxRoundsPerCycle rounds). A record that cannot be applied is
+/// logged and left pending; a remote failure is thrown, so the caller's module result reports it.
 /// </summary>
 public abstract class UpwardRecordNativeSync
 {
     private readonly EngineOptions _options;
-    protected readonly RemoteEngineClient RemoteEngine;
-    protected readonly ILogger Logger;
+    protected readonly RemoteEngineClient _remoteEngine;
+    protected readonly ILogger _logger;
 
     protected UpwardRecordNativeSync(EngineOptions options, RemoteEngineClient remoteEngine, ILogger logger)
     {
         _options = options;
-        RemoteEngine = remoteEngine;
-        Logger = logger;
+        _remoteEngine = remoteEngine;
+        _logger = logger;
     }
 
     protected async Task<int> DrainAsync(
@@ -37,7 +37,7 @@ public abstract class UpwardRecordNativeSync
         var batchSize = Math.Max(5000, _options.BatchSize);
         for (var round = 0; round < Math.Max(1, _options.SyncUpMaxRoundsPerCycle); round++)
         {
-            var batch = ParseSyncUpResult(await RemoteEngine.SyncUpAsync(table, batchSize, tenantCnpj, cancellationToken));
+            var batch = ParseSyncUpResult(await _remoteEngine.SyncUpAsync(table, batchSize, tenantCnpj, cancellationToken));
             if (!batch.Success)
                 throw new InvalidOperationException($"{table}: RemoteEngine recusou sync/up.");
             if (batch.Records.Count == 0)
@@ -55,17 +55,17 @@ public abstract class UpwardRecordNativeSync
             if (confirmations.Count == 0)
                 throw new InvalidOperationException($"{table}: nenhum registro aplicado com sucesso no lote; interrompendo para evitar loop.");
 
-            var confirmed = ExtractCustomerConfirmed(await RemoteEngine.ConfirmAsync(table, confirmations, tenantCnpj, cancellationToken));
+            var confirmed = ExtractCustomerConfirmed(await _remoteEngine.ConfirmAsync(table, confirmations, tenantCnpj, cancellationToken));
             if (confirmed == 0)
                 throw new InvalidOperationException($"{table}: RemoteEngine nao confirmou o lote; interrompendo para evitar loop.");
 
             totalConfirmed += confirmed;
-            Logger.LogInformation("{Table}: {Confirmed} registro(s) confirmados no lote.", table, confirmed);
+            _logger.LogInformation("{Table}: {Confirmed} registro(s) confirmados no lote.", table, confirmed);
             if (batch.Records.Count < batchSize)
                 return totalConfirmed;
         }
 
-        Logger.LogInformation("{Table}: limite de rounds ascendentes atingido neste ciclo; continuara no proximo ciclo.", table);
+        _logger.LogInformation("{Table}: limite de rounds ascendentes atingido neste ciclo; continuara no proximo ciclo.", table);
         return totalConfirmed;
     }
 
@@ -93,7 +93,7 @@ public abstract class UpwardRecordNativeSync
         catch (Exception ex)
         {
             await RollbackQuietlyAsync(transaction);
-            Logger.LogError(ex, "{Table}: erro ao aplicar registro {RemoteId}.", table, ReadCustomerValue(record, "id"));
+            _logger.LogError(ex, "{Table}: erro ao aplicar registro {RemoteId}.", table, ReadCustomerValue(record, "id"));
             return null;
         }
     }
