@@ -69,7 +69,7 @@ public sealed class UpwardSyncTests : IAsyncLifetime
     {
         const string customer = """
             "razaoSocial": "Padaria Sol Ltda", "codFilial": 1, "cnpj": "33.444.555/0001-10", "email": "contato@padariasol.com",
-            "endereco": "Rua das Flores", "numero": "45", "bairro": "Centro", "cidade": "Campinas", "uf": "SP", "cep": "13010-100",
+            "endereco": "Rua das Flores", "numero": "045", "bairro": "Centro", "cidade": "Campinas", "uf": "SP", "cep": "13010-100",
             "telefone": "(19) 3232-4545"
             """;
         var first = Queue("clientes", "{" + customer + "}");
