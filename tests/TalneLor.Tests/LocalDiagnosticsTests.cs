@@ -42,10 +42,7 @@ public sealed class LocalDiagnosticsTests : IDisposable
         Directory.CreateDirectory(units);
         File.WriteAllText(Path.Combine(units, "TalneLor"), "active");
         File.WriteAllText(Path.Combine(units, "VallaNix"), "inactive");
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
-        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
+        TalneLorEnv.UseSystemctlStandIn(units);
         using var http = new HttpClient();
         foreach (var cnpj in new[] { "11222333000181", "11222333000262" })
             await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = cnpj[^3..], branchCnpj = cnpj, pendingItems = 2 });

@@ -123,10 +123,7 @@ public sealed class ManagementCommandsTests : IDisposable
         var worker = BuildWorker(env);
         var units = Directory.CreateDirectory(Path.Combine(_root, "units")).FullName;
         File.WriteAllText(Path.Combine(units, "VallaNix"), "inactive");
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
-        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
+        TalneLorEnv.UseSystemctlStandIn(units);
         using var http = new HttpClient();
         await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = "1", branchName = "Centro", branchCnpj = T1, pendingItems = 4 });
         var runtime = await QueueAsync(env, "mixfiscal_runtime", new { targetCnpj = T1, branchEnabled = true, token = "token-mixfiscal" });

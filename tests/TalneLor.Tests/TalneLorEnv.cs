@@ -51,6 +51,18 @@ public sealed class TalneLorEnv : IAsyncDisposable
     public EngineActivationState Activation { get; } =
         new(true, 1, null, null, "token-de-teste", DateTimeOffset.UtcNow, new SyncOptions(), null);
 
+    /// <summary>
+    /// Puts stubs/systemctl first on PATH with its units kept in the given folder (process-wide:
+    /// the tests that use it share the IntegracaoMix collection).
+    /// </summary>
+    public static void UseSystemctlStandIn(string units)
+    {
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
+    }
+
     public static async Task<TalneLorEnv> StartAsync(bool seed = true)
     {
         var admin = Environment.GetEnvironmentVariable("GARROBEX_TEST_PG")

@@ -29,10 +29,7 @@ public sealed class UpdaterMaintenanceTests : IAsyncLifetime
     {
         Directory.CreateDirectory(Updates);
         Directory.CreateDirectory(Units);
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
-        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", Units);
+        TalneLorEnv.UseSystemctlStandIn(Units);
         File.WriteAllText(Path.Combine(Units, "VallaNix"), "inactive");
         Directory.CreateDirectory(Install);
         foreach (var (file, content) in new[] { ("VallaNix", "old"), ("old.dll", "old"), ("appsettings.json", "local"), (".garrobex-runtime-version", "2.0.0") })
