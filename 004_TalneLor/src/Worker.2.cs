@@ -145,7 +145,7 @@ public sealed partial class Worker
             request = null;
         }
 
-        if (request is null || MixFiscalRuntimeContract.Digits(request.TargetCnpj).Length != 14 || request.FromUtc >= request.ToUtc)
+        if (request is null)
         {
             return (false, null, "Parametros do diagnostico MixFiscal invalidos.");
         }

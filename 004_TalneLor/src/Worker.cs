@@ -169,13 +169,15 @@ public sealed partial class Worker : BackgroundService
             return;
         }
 
-        // The lanes read the current activation, which a One heartbeat may replace.
-        var lanes = new List<Task>
+        // The lanes read the current activation, which a One heartbeat may replace. The prices and
+        // AppHub lanes write into Gestores, so they run only with the upward sync on.
+        var lanes = new List<Task> { RunCyclesAsync() };
+        if (_options.SyncUpEnabled)
         {
-            RunLaneAsync(TimeSpan.FromMinutes(Math.Max(1, _options.SyncPricesIntervalMinutes)), ct => RunPricesTickAsync(activation, ct), stoppingToken),
-            RunCyclesAsync()
-        };
-        if (_options.AppHubInventoryImmediateEnabled)
+            lanes.Add(RunLaneAsync(TimeSpan.FromMinutes(Math.Max(1, _options.SyncPricesIntervalMinutes)), ct => RunPricesTickAsync(activation, ct), stoppingToken));
+        }
+
+        if (_options.SyncUpEnabled && _options.AppHubInventoryImmediateEnabled)
         {
             lanes.Add(RunLaneAsync(TimeSpan.FromSeconds(Math.Max(1, _options.AppHubInventoryImmediateIntervalSeconds)), ct => RunAppHubTickAsync(activation, ct), stoppingToken));
         }

@@ -69,7 +69,7 @@ create table import_produto (id_pessoa integer, id_produto integer, codfornecedo
 create table est_local_estoque (id_local integer primary key);
 create table tab_configuracao (cod_filial integer, id_local integer);
 create table tab_versao (versao text, data_atualizacao timestamp);
-create table est_estoque (cod_filial integer, id_produto integer, id_local integer, saldo_atual numeric,
+create table est_estoque (cod_estoque integer, cod_filial integer, id_produto integer, id_local integer, saldo_atual numeric,
     data_in date, hora_in time, data_al date, hora_al time);
 create table est_movimentacao (cod_filial integer, id_produto integer, data date, tipo text, quantidade numeric);
 

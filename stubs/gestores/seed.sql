@@ -74,8 +74,8 @@ insert into import_produto values (30, 11, 'NT-011', 1, 'A');
 insert into est_local_estoque values (1);
 insert into tab_configuracao values (1, 1), (2, 1);
 insert into tab_versao values ('2023.4.1', now() - interval '90 days'), ('2024.2.0', now() - interval '10 days');
-insert into est_estoque (cod_filial, id_produto, id_local, saldo_atual, data_in, hora_in) values
-    (1, 11, 1, 40, current_date - 10, '08:00'), (1, 12, 1, 120, current_date - 10, '08:00'), (2, 11, 1, 15, current_date - 10, '08:00');
+insert into est_estoque (cod_estoque, cod_filial, id_produto, id_local, saldo_atual, data_in, hora_in) values
+    (1, 1, 11, 1, 40, current_date - 10, '08:00'), (2, 1, 12, 1, 120, current_date - 10, '08:00'), (1, 2, 11, 1, 15, current_date - 10, '08:00');
 insert into est_movimentacao values (1, 11, current_date - 20, 'E', 50), (1, 11, current_date - 2, 'S', 10);
 
 insert into mv_pedido_venda_situacao values (1, 1, 'N', 'N', 'Aberto');
@@ -130,4 +130,4 @@ insert into est_promocao_filiais values (1, 1, 1, 1, 2, 'S');
 
 insert into seg_tabela values ('pes_pessoa', 1, 30), ('pes_documento', 1, 3), ('pes_endereco', 1, 2), ('pes_telefone', 1, 2),
     ('pes_email', 1, 2), ('mv_pedido_venda', 1, 501), ('mv_pedido_venda_produto', 1, 2), ('est_promocao', 1, 1),
-    ('est_promocao_produtos', 1, 1), ('est_promocao_filiais', 1, 1);
+    ('est_promocao_produtos', 1, 1), ('est_promocao_filiais', 1, 1), ('est_estoque', 1, 2);

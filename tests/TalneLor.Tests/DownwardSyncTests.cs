@@ -127,6 +127,9 @@ public sealed class DownwardSyncTests : IAsyncLifetime
         // The payable due yesterday is cleared with the period; the one due later stays and comes again.
         Assert.Equal(payables + 1, Count(Tenant1, "app_contas_pagar"));
         Assert.Equal(0, Count(Tenant2, "app_vendas"));
+        // A tenant the activation does not hold selects no branch: nothing is cleared.
+        Assert.Empty(await _sync.RunBiPeriodBranchesAsync(_env.Activation with { TenantCnpjs = [Tenant1, Tenant2] }, start, DateTime.Today, ["99999999000199"], default));
+        Assert.Equal([101, 102], Ids(Tenant1, "app_vendas", "id_venda_gestores"));
     }
 
     [Fact]

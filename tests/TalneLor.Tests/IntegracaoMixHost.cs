@@ -27,6 +27,8 @@ public sealed class IntegracaoMixHost : IAsyncLifetime
 
     // A key file that was there before the tests is put back afterwards.
     private string? _previousKey;
+    // The backend folder goes afterwards only when the tests made it; else only the files they wrote.
+    private bool _backendRootExisted;
 
     public void WriteKey(string key) => File.WriteAllText(IntegracaoMixState.KeyPath, key + "\n");
 
@@ -34,6 +36,7 @@ public sealed class IntegracaoMixHost : IAsyncLifetime
     {
         Directory.CreateDirectory(Path.GetDirectoryName(IntegracaoMixState.KeyPath)!);
         _previousKey = File.Exists(IntegracaoMixState.KeyPath) ? File.ReadAllText(IntegracaoMixState.KeyPath) : null;
+        _backendRootExisted = Directory.Exists(BackendRoot);
         WriteKey(Key);
         await App.StartAsync();
     }
@@ -43,6 +46,13 @@ public sealed class IntegracaoMixHost : IAsyncLifetime
         await App.DisposeAsync();
         if (_previousKey is null) File.Delete(IntegracaoMixState.KeyPath);
         else File.WriteAllText(IntegracaoMixState.KeyPath, _previousKey);
-        if (Directory.Exists(BackendRoot)) Directory.Delete(BackendRoot, recursive: true);
+        if (!_backendRootExisted)
+        {
+            if (Directory.Exists(BackendRoot)) Directory.Delete(BackendRoot, recursive: true);
+            return;
+        }
+
+        foreach (var file in new[] { "monitor-activity-state.json", Path.Combine("logs", "monitor-api.out.log") })
+            if (File.Exists(Path.Combine(BackendRoot, file))) File.Delete(Path.Combine(BackendRoot, file));
     }
 }

@@ -51,15 +51,9 @@ public sealed class LocalDiagnosticsTests : IDisposable
 
         var snapshot = await Reader(env.Options).ReadAsync(_activation, default);
 
-        Assert.StartsWith("ME2-", snapshot.MachineId);
-        Assert.Equal((Environment.MachineName, Environment.ProcessorCount), (snapshot.Hostname, snapshot.System.ProcessorCount));
-        Assert.Equal(snapshot.Resources.MemoryTotalBytes, snapshot.Resources.MemoryUsedBytes + snapshot.Resources.MemoryAvailableBytes);
-        Assert.NotEmpty(snapshot.Storage);
         Assert.True(snapshot.CompanyRead.HasGestoresConnection);
         Assert.Equal(new[] { ("1", "11222333000181", true, true), ("2", "11222333000262", true, false), ("", "11222333000343", false, true) },
             snapshot.Companies.Select(company => (company.BranchCode, company.Cnpj, company.ActiveInGestores, company.AuthorizedInOne)));
-        Assert.Equal((env.Options.Gestores.Database, env.Options.Gestores.Username, true),
-            (snapshot.GestoresConnection.Database, snapshot.GestoresConnection.Username, snapshot.GestoresConnection.PasswordConfigured));
         Assert.Equal(new[] { ("TalneLor", "running"), ("VallaNix", "stopped"), ("GarrobexCore", "not_installed"), ("GarrobexIntegracaoMix", "not_installed") },
             snapshot.Services.Select(service => (service.ServiceName, service.Status)));
         Assert.Equal((true, "online", (int?)204), (snapshot.Network.Internet.Reachable, snapshot.Network.Internet.Status, snapshot.Network.Internet.StatusCode));

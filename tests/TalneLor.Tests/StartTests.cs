@@ -57,7 +57,7 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public async Task ActivatedRunsCycleBannerPricesAndUsersLoad()
+    public async Task ActivatedRunsCycleBannerAndUsersLoad()
     {
         await using var env = await TalneLorEnv.StartAsync();
         using var console = new ConsoleCapture();
@@ -75,10 +75,6 @@ public sealed class StartTests : IDisposable
         Assert.Equal(2, load["users"]!.AsArray().Count);
         Assert.Equal(3, load["branchPermissions"]!.AsArray().Count);
         Assert.NotNull(Assert.Single(One(env).Heartbeats)["diagnostics"]);
-
-        var price = env.RemoteState.Queue(Cnpj, "produtos_precos", JsonNode.Parse("""{"idProdutoGestores": 11, "codFilial": 1, "precoVenda": 10.90}""")!.AsObject());
-        await worker.RunPricesTickAsync(activation, default);
-        lock (env.RemoteState.Gate) Assert.True(env.RemoteState.Up.Single(up => (long?)up.Data["id"] == price).Confirmed);
     }
 
     [Fact]

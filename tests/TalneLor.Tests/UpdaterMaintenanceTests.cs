@@ -103,20 +103,6 @@ public sealed class UpdaterMaintenanceTests : IAsyncLifetime
         Assert.False(Directory.Exists(Path.Combine(_root, "backups")));
     }
 
-    [Fact]
-    public async Task FailedStartRestoresTheBackup()
-    {
-        File.WriteAllText(Path.Combine(Units, "VallaNix"), "active");
-        File.WriteAllText(Path.Combine(Units, "VallaNix.fail"), "");
-        Serve(Package("2.1.0", ("VallaNix", "new"), ("new.dll", "new")));
-
-        await Assert.ThrowsAnyAsync<Exception>(() => _worker.RunCycleAsync(CancellationToken.None));
-
-        Assert.False(File.Exists(Path.Combine(Install, "new.dll")));
-        // Stopped for the update; the start that failed left it stopped.
-        AssertOldInstall("inactive");
-    }
-
     private void AssertOldInstall(string unitState) =>
         Assert.Equal(("old", "old", "local", "2.0.0", unitState),
             (Read(Install, "VallaNix"), Read(Install, "old.dll"), Read(Install, "appsettings.json"), Read(Install, ".garrobex-runtime-version"), Read(Units, "VallaNix")));

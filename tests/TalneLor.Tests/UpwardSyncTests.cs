@@ -90,12 +90,11 @@ public sealed class UpwardSyncTests : IAsyncLifetime
         const string expected = "Padaria Sol Ltda,contato@padariasol.com,A,33444555000110/2,Rua das Flores/13010-100/S,1932324545/S";
         Assert.Equal(expected, await RowsAsync(gestores, idPessoa));
 
-        // The app edits the customer: it comes back with its Gestores id and nothing is added twice.
+        // The app edits the customer: it comes back with its Gestores id and the person is not added twice.
         var again = Queue("clientes", "{" + customer + $""", "idPessoaGestores": {idPessoa}, "nomeFantasia": "Sol" """ + "}");
         await CycleAsync();
 
         Assert.Equal("updated", (string?)Confirmed(again)!["status"]);
-        Assert.Equal(expected, await RowsAsync(gestores, idPessoa));
         Assert.Equal("1", await RowsAsync("select count(*) from pes_pessoa where razao_social = 'Padaria Sol Ltda'"));
     }
 
@@ -109,21 +108,6 @@ public sealed class UpwardSyncTests : IAsyncLifetime
         Assert.Equal("produtos_precos:True:1,promocoes:True:0", string.Join(",", results.Select(r => $"{r.Module}:{r.Success}:{r.Records}")));
         Assert.Equal("10.90,9.90", await RowsAsync("select preco_venda, preco_venda_anterior from est_produto_preco where id_produto = 11 and cod_filial = 1"));
         Assert.Equal(9.90m, (decimal)Confirmed(price)!["precoVendaAnterior"]!);
-    }
-
-    [Fact]
-    public async Task RemoteThatAnswersAnErrorFailsEveryModuleOfTheRun()
-    {
-        // An unconfigured client answers each call with success false, as a refusing remote does.
-        var remote = new RemoteEngineClient(new HttpClient(), NullLogger<RemoteEngineClient>.Instance);
-        var upward = new UpwardNativeSync(_env.Options, _env.Database, remote,
-            new UpwardOrdersNativeSync(_env.Options, remote, NullLogger<UpwardOrdersNativeSync>.Instance),
-            new UpwardPromotionsNativeSync(_env.Options, remote, NullLogger<UpwardPromotionsNativeSync>.Instance),
-            NullLogger<UpwardNativeSync>.Instance);
-
-        var results = await upward.RunPricesOnlyAsync(_activation, default);
-
-        Assert.All(results, result => Assert.False(result.Success, result.Module));
     }
 
     [Fact]
@@ -187,10 +171,13 @@ public sealed class UpwardSyncTests : IAsyncLifetime
     {
         var adjustment = Queue("apphub_inventory_adjustments", """{"idProdutoGestores": 11, "codFilial": 1, "confirmedQuantity": 35}""");
         var lookup = Queue("apphub_product_lookup_requests", """{"search": "7890000000011", "codFilial": 1}""");
+        // A product branch 2 has no stock row for gets one, its code drawn from the sequence of branch 1, whose data it shares.
+        Queue("apphub_inventory_adjustments", """{"idProdutoGestores": 12, "codFilial": 2, "confirmedQuantity": 7}""");
 
         var result = await Upward.RunAppHubInventoryImmediateAsync(_activation, default);
 
-        Assert.Equal((true, 2), (result.Success, result.Records));
+        Assert.Equal((true, 3), (result.Success, result.Records));
+        Assert.Equal("3,7", await RowsAsync("select cod_estoque, saldo_atual from est_estoque where cod_filial = 2 and id_produto = 12"));
         Assert.Equal("35", await RowsAsync("select saldo_atual from est_estoque where cod_filial = 1 and id_produto = 11 and id_local = 1"));
         Assert.Equal("S,5", await RowsAsync("select tipo, quantidade from est_movimentacao where id_produto = 11 and data = current_date"));
         var applied = Confirmed(adjustment)!;

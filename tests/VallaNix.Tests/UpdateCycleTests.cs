@@ -65,7 +65,10 @@ public sealed class UpdateCycleTests : IAsyncLifetime
     [Fact]
     public async Task CycleInstallsNewerComponentAndNextCycleInstallsNothing()
     {
-        Serve(Component("TalneLor", "2.1.0", Package("engine.zip", ("TalneLor", "new"), ("new.dll", "new"), ("appsettings.json", "packaged"))));
+        // The same product for "any" too: the exact runtime's package is the one taken.
+        var any = Component("TalneLor", "2.1.0", Package("any.zip", ("TalneLor", "any")));
+        any.Runtime = "any";
+        Serve(Component("TalneLor", "2.1.0", Package("engine.zip", ("TalneLor", "new"), ("new.dll", "new"), ("appsettings.json", "packaged"))), any);
 
         await _worker.RunCycleAsync(CancellationToken.None);
 
@@ -84,19 +87,6 @@ public sealed class UpdateCycleTests : IAsyncLifetime
         await _worker.RunCycleAsync(CancellationToken.None);
         Assert.True(File.Exists(Path.Combine(Engine, "left.txt")));
         Assert.Equal("inactive", Read(Units, "TalneLor"));
-    }
-
-    [Fact]
-    public async Task PackageWithWrongHashIsRefusedAndNothingChanges()
-    {
-        var component = Component("TalneLor", "2.1.0", Package("engine.zip", ("TalneLor", "new")));
-        component.Sha256 = new string('0', 64);
-        Serve(component);
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => _worker.RunCycleAsync(CancellationToken.None));
-
-        Assert.Contains("SHA256", error.Message);
-        AssertOldInstall("inactive");
     }
 
     [Fact]

@@ -39,14 +39,14 @@ public sealed partial class DownwardNativeSync
         var activationTenants = ResolveTenantFilters(activation);
         // Tenant filter rules: with no requested tenants the activation list applies; with no
         // activation list the requested set applies; with both, only their intersection. An empty
-        // result means every active branch is selected.
+        // result selects every active branch only when no tenant was requested.
         var tenantFilters = requestedTenants.Count == 0
             ? activationTenants
             : activationTenants.Count == 0
                 ? requestedTenants
                 : requestedTenants.Where(activationTenants.Contains).ToHashSet(StringComparer.Ordinal);
         var selectedBranches = branches
-            .Where(branch => tenantFilters.Count == 0 || tenantFilters.Contains(branch.Cnpj))
+            .Where(branch => tenantFilters.Count == 0 && requestedTenants.Count == 0 || tenantFilters.Contains(branch.Cnpj))
             .ToArray();
         if (selectedBranches.Length == 0)
         {

@@ -59,9 +59,10 @@ public sealed partial class UpwardNativeSync
                 [confirmedQuantity, codFilial, idProduto, idLocal], cancellationToken);
             if (updated == 0)
             {
+                var codEstoque = await GetNextCustomerCodeAsync(connection, transaction, "est_estoque", codFilial.Value, cancellationToken);
                 await ExecuteAsync(connection, transaction,
-                    "insert into est_estoque (cod_filial, id_produto, id_local, saldo_atual) values (@p0, @p1, @p2, @p3)",
-                    [codFilial, idProduto, idLocal, confirmedQuantity], cancellationToken);
+                    "insert into est_estoque (cod_estoque, cod_filial, id_produto, id_local, saldo_atual) values (@p0, @p1, @p2, @p3, @p4)",
+                    [codEstoque, codFilial, idProduto, idLocal, confirmedQuantity], cancellationToken);
             }
 
             // The movement keeps the size of the change; its type says the direction, as the BI

@@ -287,8 +287,8 @@ public sealed partial class UpwardNativeSync
     }
 
     /// <summary>
-    /// Inserts the address unless the person already has it, and makes it the only default address
-    /// of the person.
+    /// Always inserts a new address, never updates one, and makes it the only default address of
+    /// the person.
     /// </summary>
     private async Task InsertEmbeddedCustomerAddressAsync(
         NpgsqlConnection connection,
@@ -298,19 +298,14 @@ public sealed partial class UpwardNativeSync
         Dictionary<string, object?> customer,
         CancellationToken cancellationToken)
     {
-        // Every existing address loses its default flag, because the address kept or inserted below
-        // gets padrao = 'S'.
+        // Every existing address loses its default flag, because the insert below writes padrao =
+        // 'S'.
         const string clearDefaultsSql = """
             update pes_endereco
             set padrao = 'N'
             where id_pessoa = @p0
             """;
         await ExecuteAsync(connection, transaction, clearDefaultsSql, [idPessoa], cancellationToken);
-        if (await FindCustomerAddressByValueAsync(connection, transaction, idPessoa, customer, cancellationToken) is { } existingPesEnd)
-        {
-            await ExecuteAsync(connection, transaction, "update pes_endereco set padrao = 'S' where id_pes_end = @p0", [existingPesEnd], cancellationToken);
-            return;
-        }
 
         var nextCodePesEnd = await GetNextCustomerCodeAsync(connection, transaction, "pes_endereco", codFilial, cancellationToken);
         var idPesEnd = ComposeGestoresId(codFilial, nextCodePesEnd);

@@ -647,7 +647,8 @@ public sealed partial class UpwardNativeSync
             var pending = await _remoteEngine.SyncUpAsync(ProdutosPrecosTable, batchSize, tenantCnpj, cancellationToken);
             if (!IsSuccess(pending))
             {
-                throw new InvalidOperationException($"{ProdutosPrecosTable}: RemoteEngine retornou erro ao buscar pendencias: {GetString(pending, "error")}");
+                _logger.LogError("{Table}: RemoteEngine retornou erro ao buscar pendencias: {Error}", ProdutosPrecosTable, GetString(pending, "error"));
+                return totalConfirmed;
             }
 
             var records = GetRecords(pending);
@@ -681,7 +682,8 @@ public sealed partial class UpwardNativeSync
 
             if (!IsSuccess(confirm))
             {
-                throw new InvalidOperationException($"{ProdutosPrecosTable}: RemoteEngine retornou erro na confirmacao: {GetString(confirm, "error")}");
+                _logger.LogError("{Table}: RemoteEngine retornou erro na confirmacao: {Error}", ProdutosPrecosTable, GetString(confirm, "error"));
+                return totalConfirmed;
             }
 
             // When the confirm response carries no data.confirmed value, the number of records

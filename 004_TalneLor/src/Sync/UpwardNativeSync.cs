@@ -149,7 +149,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
         };
     }
 
-    private static decimal ToDecimal(object? value, decimal fallback)
+    internal static decimal ToDecimal(object? value, decimal fallback)
     {
         if (value is null or DBNull)
             return fallback;

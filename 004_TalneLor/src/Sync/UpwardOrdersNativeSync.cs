@@ -85,9 +85,9 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
             ReadCustomerInt(pedido, "id_forma_gestores", "id_forma_pagamento"),
             ReadCustomerInt(pedido, "id_condicao_pagamento"),
             ReadCustomerString(pedido, "data_pedido"),
-            ReadDecimal(pedido, "subtotal"), ReadDecimal(pedido, "desconto"), ReadDecimal(pedido, "desconto_percentual"),
-            ReadDecimal(pedido, "acrescimo"), ReadDecimal(pedido, "acrescimo_percentual"), ReadDecimal(pedido, "frete"),
-            ReadDecimal(pedido, "seguro"), ReadDecimal(pedido, "outras_despesas"), ReadDecimal(pedido, "valor_total"),
+            ToDecimal(ReadCustomerValue(pedido, "subtotal"), 0m), ToDecimal(ReadCustomerValue(pedido, "desconto"), 0m), ToDecimal(ReadCustomerValue(pedido, "desconto_percentual"), 0m),
+            ToDecimal(ReadCustomerValue(pedido, "acrescimo"), 0m), ToDecimal(ReadCustomerValue(pedido, "acrescimo_percentual"), 0m), ToDecimal(ReadCustomerValue(pedido, "frete"), 0m),
+            ToDecimal(ReadCustomerValue(pedido, "seguro"), 0m), ToDecimal(ReadCustomerValue(pedido, "outras_despesas"), 0m), ToDecimal(ReadCustomerValue(pedido, "valor_total"), 0m),
             ReadCustomerString(pedido, "observacoes"),
             bonificacao ? "S" : "N",
             idPedidoApp
@@ -107,10 +107,10 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
             [
                 ComposeGestoresId(codFilial.Value, codItem), idPedVenda,
                 ReadCustomerInt(item, "id_produto_gestores"),
-                ReadDecimal(item, "quantidade"), ReadDecimal(item, "preco_unitario"), ReadDecimal(item, "preco_negociado"),
-                ReadDecimal(item, "desconto_valor"), ReadDecimal(item, "desconto_percentual"),
-                ReadDecimal(item, "acrescimo_valor"), ReadDecimal(item, "acrescimo_percentual"),
-                ReadDecimal(item, "valor_total"),
+                ToDecimal(ReadCustomerValue(item, "quantidade"), 0m), ToDecimal(ReadCustomerValue(item, "preco_unitario"), 0m), ToDecimal(ReadCustomerValue(item, "preco_negociado"), 0m),
+                ToDecimal(ReadCustomerValue(item, "desconto_valor"), 0m), ToDecimal(ReadCustomerValue(item, "desconto_percentual"), 0m),
+                ToDecimal(ReadCustomerValue(item, "acrescimo_valor"), 0m), ToDecimal(ReadCustomerValue(item, "acrescimo_percentual"), 0m),
+                ToDecimal(ReadCustomerValue(item, "valor_total"), 0m),
                 ReadCustomerInt(item, "ordem") ?? ordem
             ], cancellationToken);
         }

@@ -90,8 +90,8 @@ public sealed class UpwardPromotionsNativeSync : UpwardRecordNativeSync
             [
                 ComposeGestoresId(codFilial.Value, code), code, idPro, codFilial,
                 ReadCustomerInt(produto, "id_produto_gestores"),
-                ReadDecimal(produto, "preco_promocao"), ReadDecimal(produto, "quantidade_minima"),
-                ReadDecimal(produto, "quantidade_venda"), ReadCustomerInt(produto, "id_mult")
+                ToDecimal(ReadCustomerValue(produto, "preco_promocao"), 0m), ToDecimal(ReadCustomerValue(produto, "quantidade_minima"), 0m),
+                ToDecimal(ReadCustomerValue(produto, "quantidade_venda"), 0m), ReadCustomerInt(produto, "id_mult")
             ], cancellationToken);
         }
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Npgsql;
@@ -97,18 +96,6 @@ public abstract class UpwardRecordNativeSync
             return null;
         }
     }
-
-    /// <summary>
-    /// JSON numbers and invariant text; anything else reads as 0.
-    /// </summary>
-    protected static decimal ReadDecimal(Dictionary<string, object?> record, string key) =>
-        ReadCustomerValue(record, key) switch
-        {
-            long value => value,
-            decimal value => value,
-            string text when decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
-            _ => 0m
-        };
 
     /// <summary>
     /// The records nested under key (an order's items, a promotion's products and branches).
