@@ -635,8 +635,8 @@ public sealed partial class UpwardNativeSync
     {
         var totalConfirmed = 0;
         var round = 0;
-        var batchSize = SyncUpBatchSize();
-        var maxRounds = SyncUpMaxRoundsPerCycle();
+        var batchSize = SyncUpBatchSize(_options);
+        var maxRounds = SyncUpMaxRoundsPerCycle(_options);
 
         // Drains the remote queue in rounds of at most batchSize records, stopping after maxRounds
         // so one cycle cannot run forever; anything left over is picked up in the next cycle.

@@ -316,8 +316,8 @@ limit 1", [search, digits, codFilial], cancellationToken);
     {
         var totalConfirmed = 0;
         var rounds = 0;
-        var batchSize = SyncUpBatchSize();
-        var maxRounds = SyncUpMaxRoundsPerCycle();
+        var batchSize = SyncUpBatchSize(_options);
+        var maxRounds = SyncUpMaxRoundsPerCycle(_options);
 
         // Each round pulls one batch, applies it and confirms it. The loop stops on an empty
         // batch, on a short batch, on zero confirmations or after maxRounds. Anything left waits
@@ -480,12 +480,12 @@ limit 1", [search, digits, codFilial], cancellationToken);
     /// The batch size is never below 5000. A configured BatchSize of 200 still requests 5000, and
     /// 8000 requests 8000.
     /// </summary>
-    private int SyncUpBatchSize() => Math.Max(5000, _options.BatchSize);
+    internal static int SyncUpBatchSize(EngineOptions options) => Math.Max(5000, options.BatchSize);
 
     /// <summary>
     /// At least one round always runs, even when the setting is 0 or negative.
     /// </summary>
-    private int SyncUpMaxRoundsPerCycle() => Math.Max(1, _options.SyncUpMaxRoundsPerCycle);
+    internal static int SyncUpMaxRoundsPerCycle(EngineOptions options) => Math.Max(1, options.SyncUpMaxRoundsPerCycle);
 
     public Task<int> SyncClientesAsync(string tenantCnpj, CancellationToken cancellationToken) =>
         RunCustomerModuleAsync("clientes", tenantCnpj, ApplyCustomerAsync, cancellationToken);
@@ -499,16 +499,29 @@ limit 1", [search, digits, codFilial], cancellationToken);
     public Task<int> SyncClientesEmailsAsync(string tenantCnpj, CancellationToken cancellationToken) =>
         RunCustomerModuleAsync("clientes_emails", tenantCnpj, ApplyCustomerEmailAsync, cancellationToken);
 
-    private async Task<int> RunCustomerModuleAsync(
+    private Task<int> RunCustomerModuleAsync(
         string table,
         string tenantCnpj,
         Func<Dictionary<string, object?>, CancellationToken, Task<Dictionary<string, object?>>> apply,
+        CancellationToken cancellationToken) =>
+        DrainUpAsync(_remoteEngine, _logger, _options, table, tenantCnpj, apply!, cancellationToken);
+
+    /// <summary>
+    /// The customer modules' loop, which the order and promotion modules run too.
+    /// </summary>
+    internal static async Task<int> DrainUpAsync(
+        RemoteEngineClient remoteEngine,
+        ILogger logger,
+        EngineOptions options,
+        string table,
+        string tenantCnpj,
+        Func<Dictionary<string, object?>, CancellationToken, Task<Dictionary<string, object?>?>> apply,
         CancellationToken cancellationToken)
     {
         var totalConfirmed = 0;
         var rounds = 0;
-        var batchSize = SyncUpBatchSize();
-        var maxRounds = SyncUpMaxRoundsPerCycle();
+        var batchSize = SyncUpBatchSize(options);
+        var maxRounds = SyncUpMaxRoundsPerCycle(options);
 
         // Unlike RunUpModuleAsync, this loop reports every problem by throwing, and
         // RunExistingModuleAsync turns the throw into a failed result. Cancellation is checked
@@ -516,11 +529,11 @@ limit 1", [search, digits, codFilial], cancellationToken);
         while (!cancellationToken.IsCancellationRequested && rounds < maxRounds)
         {
             rounds++;
-            var up = await _remoteEngine.SyncUpAsync(table, batchSize, tenantCnpj, cancellationToken);
+            var up = await remoteEngine.SyncUpAsync(table, batchSize, tenantCnpj, cancellationToken);
             var batch = ParseSyncUpResult(up);
             if (!batch.Success)
             {
-                _logger.LogWarning("{Table}: RemoteEngine recusou sync/up.", table);
+                logger.LogWarning("{Table}: RemoteEngine recusou sync/up.", table);
                 throw new InvalidOperationException($"{table}: RemoteEngine recusou sync/up.");
             }
             // An empty batch means nothing is pending, so the total so far is returned as success.
@@ -541,16 +554,16 @@ limit 1", [search, digits, codFilial], cancellationToken);
             if (confirmedRecords.Count == 0)
             {
                 var message = $"{table}: nenhum registro aplicado com sucesso no lote; interrompendo para evitar loop.";
-                _logger.LogWarning("{Table}: nenhum registro aplicado com sucesso no lote; interrompendo para evitar loop.", table);
+                logger.LogWarning("{Table}: nenhum registro aplicado com sucesso no lote; interrompendo para evitar loop.", table);
                 throw new InvalidOperationException(message);
             }
-            var confirm = await _remoteEngine.ConfirmAsync(table, confirmedRecords, tenantCnpj, cancellationToken);
+            var confirm = await remoteEngine.ConfirmAsync(table, confirmedRecords, tenantCnpj, cancellationToken);
             // A null confirm response is read as an empty dictionary, which has no success flag
             // and is treated as failure.
             if (!(ReadCustomerBool(confirm ?? [], "success") ?? false))
             {
                 var error = ReadCustomerValue(confirm ?? [], "error", "message")?.ToString();
-                _logger.LogError("{Table}: erro ao confirmar lote no RemoteEngine: {Error}.", table, error);
+                logger.LogError("{Table}: erro ao confirmar lote no RemoteEngine: {Error}.", table, error);
                 throw new InvalidOperationException($"{table}: erro ao confirmar lote no RemoteEngine: {error ?? "falha sem detalhe"}.");
             }
 
@@ -562,7 +575,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
             if (confirmedCount == 0)
             {
                 var message = $"{table}: confirmacao retornou 0 registro(s); interrompendo para evitar loop.";
-                _logger.LogWarning("{Table}: confirmacao retornou 0 registro(s); interrompendo para evitar loop.", table);
+                logger.LogWarning("{Table}: confirmacao retornou 0 registro(s); interrompendo para evitar loop.", table);
                 throw new InvalidOperationException(message);
             }
 
@@ -573,7 +586,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
         // This log is written only when the round limit is the reason the loop stopped. A
         // cancelled loop with rounds left returns without it.
         if (rounds >= maxRounds)
-            _logger.LogInformation("{Table}: limite de {Rounds} round(s) ascendente(s) atingido neste ciclo; continuara no proximo ciclo.", table, maxRounds);
+            logger.LogInformation("{Table}: limite de {Rounds} round(s) ascendente(s) atingido neste ciclo; continuara no proximo ciclo.", table, maxRounds);
 
         return totalConfirmed;
     }

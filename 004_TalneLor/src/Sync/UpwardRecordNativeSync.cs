@@ -8,10 +8,9 @@ using static TalneLor.Sync.UpwardNativeSync;
 namespace TalneLor.Sync;
 
 /// <summary>
-/// Drains one remote table as the customer modules of UpwardNativeSync do: pull a batch, apply
-/// each record in its own Gestores transaction, confirm the applied ones, and go on while full
-/// batches keep coming (at most SyncUpMaxRoundsPerCycle rounds). A record that cannot be applied is
-/// logged and left pending; a remote failure is thrown, so the caller's module result reports it.
+/// Drains one remote table through the customer modules' loop (UpwardNativeSync.DrainUpAsync),
+/// each record applied in its own Gestores transaction. A record that cannot be applied is logged
+/// and left pending; a remote failure is thrown, so the caller's module result reports it.
 /// </summary>
 public abstract class UpwardRecordNativeSync
 {
@@ -26,47 +25,12 @@ public abstract class UpwardRecordNativeSync
         _logger = logger;
     }
 
-    protected async Task<int> DrainAsync(
+    protected Task<int> DrainAsync(
         string table,
         string tenantCnpj,
         Func<NpgsqlConnection, NpgsqlTransaction, Dictionary<string, object?>, CancellationToken, Task<Dictionary<string, object?>?>> apply,
-        CancellationToken cancellationToken)
-    {
-        var totalConfirmed = 0;
-        var batchSize = Math.Max(5000, _options.BatchSize);
-        for (var round = 0; round < Math.Max(1, _options.SyncUpMaxRoundsPerCycle); round++)
-        {
-            var batch = ParseSyncUpResult(await _remoteEngine.SyncUpAsync(table, batchSize, tenantCnpj, cancellationToken));
-            if (!batch.Success)
-                throw new InvalidOperationException($"{table}: RemoteEngine recusou sync/up.");
-            if (batch.Records.Count == 0)
-                return totalConfirmed;
-
-            var confirmations = new List<Dictionary<string, object?>>();
-            foreach (var record in batch.Records)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                if (await ApplyInTransactionAsync(table, record, apply, cancellationToken) is { } confirmation)
-                    confirmations.Add(confirmation);
-            }
-
-            // Confirming nothing would bring the same batch back endlessly.
-            if (confirmations.Count == 0)
-                throw new InvalidOperationException($"{table}: nenhum registro aplicado com sucesso no lote; interrompendo para evitar loop.");
-
-            var confirmed = ExtractCustomerConfirmed(await _remoteEngine.ConfirmAsync(table, confirmations, tenantCnpj, cancellationToken));
-            if (confirmed == 0)
-                throw new InvalidOperationException($"{table}: RemoteEngine nao confirmou o lote; interrompendo para evitar loop.");
-
-            totalConfirmed += confirmed;
-            _logger.LogInformation("{Table}: {Confirmed} registro(s) confirmados no lote.", table, confirmed);
-            if (batch.Records.Count < batchSize)
-                return totalConfirmed;
-        }
-
-        _logger.LogInformation("{Table}: limite de rounds ascendentes atingido neste ciclo; continuara no proximo ciclo.", table);
-        return totalConfirmed;
-    }
+        CancellationToken cancellationToken) =>
+        DrainUpAsync(_remoteEngine, _logger, _options, table, tenantCnpj, (record, token) => ApplyInTransactionAsync(table, record, apply, token), cancellationToken);
 
     /// <summary>
     /// A null from apply, or a throw, rolls the record back and leaves it pending at the remote.
