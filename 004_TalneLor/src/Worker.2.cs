@@ -204,10 +204,8 @@ public sealed partial class Worker
     /// The first IPv4 address of an active, non-loopback adapter; empty when there is none.
     /// </summary>
     private static string LocalIpAddress()
-        => System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-            .Where(adapter => adapter.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
-                && adapter.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
-            .SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)
-            .Select(address => address.Address)
-            .FirstOrDefault(address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString() ?? string.Empty;
+        => LocalDiagnosticsReader.ReadAdapters()
+            .Where(adapter => adapter.Status == nameof(System.Net.NetworkInformation.OperationalStatus.Up))
+            .SelectMany(adapter => adapter.Ipv4Addresses)
+            .FirstOrDefault() ?? string.Empty;
 }

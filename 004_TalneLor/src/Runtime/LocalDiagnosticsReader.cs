@@ -218,7 +218,7 @@ public sealed class LocalDiagnosticsReader
             Percent(drive.TotalSize - drive.TotalFreeSpace, drive.TotalSize)))
         .ToArray();
 
-    private static IReadOnlyList<LocalNetworkAdapterDiagnostic> ReadAdapters() => NetworkInterface.GetAllNetworkInterfaces()
+    internal static IReadOnlyList<LocalNetworkAdapterDiagnostic> ReadAdapters() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(adapter => adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .Select(adapter =>
         {
