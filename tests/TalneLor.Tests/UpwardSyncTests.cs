@@ -99,6 +99,32 @@ public sealed class UpwardSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CustomerPhoneTakesTheRequestedTypeWhenTheTypeTableHasNoStatus()
+    {
+        await _env.ExecAsync("alter table tab_tipo_telefone drop column sit");
+        var customer = Queue("clientes", """{"razaoSocial": "Bar Lua", "codFilial": 1, "telefone": "(19) 3030-1010", "idTipoTelefone": 1}""");
+
+        await Upward.RunAllAsync(_activation, default);
+
+        var idPessoa = (long)Confirmed(customer)!["idPessoaGestores"]!;
+        Assert.Equal("1930301010,1", await RowsAsync("select num_tel, id_tip_telefone from pes_telefone where id_pessoa = @p0", idPessoa));
+    }
+
+    [Fact]
+    public async Task AddressSentAgainIsFoundAsStoredAndNotAddedTwice()
+    {
+        // Branch 2 has no address types, so only the match by value keeps the second from a new row.
+        const string address = """{"idPessoaGestores": 21, "endereco": "Rua Nova", "numero": "12A", "bairro": "Centro", "cidade": "Sorocaba", "uf": "SP", "cep": "18010100"}""";
+        var first = Queue("clientes_enderecos", address);
+        var again = Queue("clientes_enderecos", address);
+
+        await Upward.RunAllAsync(_activation, default);
+
+        Assert.Equal((long?)Confirmed(first)!["idPesEndGestores"], (long?)Confirmed(again)!["idPesEndGestores"]);
+        Assert.Equal("Rua Nova,,18010-100", await RowsAsync("select endereco, numero, cep from pes_endereco where id_pessoa = 21"));
+    }
+
+    [Fact]
     public async Task PricesOnlyUpdatesTheProductPriceKeepingThePreviousOne()
     {
         var price = Queue("produtos_precos", """{"idProdutoGestores": 11, "codFilial": 1, "precoVenda": 10.90}""");
@@ -108,6 +134,24 @@ public sealed class UpwardSyncTests : IAsyncLifetime
         Assert.Equal("produtos_precos:True:1,promocoes:True:0", string.Join(",", results.Select(r => $"{r.Module}:{r.Success}:{r.Records}")));
         Assert.Equal("10.90,9.90", await RowsAsync("select preco_venda, preco_venda_anterior from est_produto_preco where id_produto = 11 and cod_filial = 1"));
         Assert.Equal(9.90m, (decimal)Confirmed(price)!["precoVendaAnterior"]!);
+    }
+
+    [Fact]
+    public async Task PriceSentAsTextReadsItsDotAsDecimalsOnACommaHost()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+        try
+        {
+            Queue("produtos_precos", """{"idProdutoGestores": 11, "codFilial": 1, "precoVenda": "10.90"}""");
+            await Upward.RunPricesOnlyAsync(_activation, default);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.Equal("10.90", await RowsAsync("select preco_venda from est_produto_preco where id_produto = 11 and cod_filial = 1"));
     }
 
     [Fact]

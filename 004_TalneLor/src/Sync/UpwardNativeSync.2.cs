@@ -210,15 +210,15 @@ public sealed partial class UpwardNativeSync
             return;
         }
 
-        const string typeSql = """
-            select id_tip_telefone
-            from tab_tipo_telefone
-            where upper(nom_tip_tel) in ('COMERCIAL', 'CELULAR', 'PRINCIPAL')
-              and (sit = 'A' or sit is null)
-            order by id_tip_telefone
-            limit 1
-            """;
-        var idTipoTelefone = await ScalarAsync(connection, transaction, typeSql, [], cancellationToken);
+        // The type comes from the resolver above, as in the phone module: the requested type of
+        // the person's branch, else a preferred one, whatever the type table's name and columns.
+        var idTipoTelefone = await ResolveCustomerPhoneTypeAsync(
+            connection,
+            transaction,
+            codFilial,
+            ReadCustomerInt(customer, "idTipoTelefone", "id_tipo_telefone"),
+            ReadCustomerString(customer, "descTipoTelefone", "desc_tipo_telefone"),
+            cancellationToken);
 
         // Stored numbers are stripped to digits before comparing, because older rows may have been
         // saved with punctuation. If several rows match, the one that is already the default is

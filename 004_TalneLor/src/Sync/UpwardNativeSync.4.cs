@@ -439,7 +439,7 @@ limit 1
                 return Assign(out value, l);
             case JsonElement element when element.ValueKind == JsonValueKind.Number && element.TryGetDecimal(out var number):
                 return Assign(out value, number);
-            case JsonElement element when element.ValueKind == JsonValueKind.String && decimal.TryParse(element.GetString(), out var parsed):
+            case JsonElement element when element.ValueKind == JsonValueKind.String && decimal.TryParse(element.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsed):
                 return Assign(out value, parsed);
             default:
                 // Parsing uses the current culture, so the decimal separator depends on the host.

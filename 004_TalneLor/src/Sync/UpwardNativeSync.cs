@@ -184,7 +184,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
                 var labelSuffix = tenantCnpj.Length == 14 ? $" ({tenantCnpj})" : string.Empty;
                 // When the primary CNPJ has no digits, every tenant counts as primary. The product
                 // and promotion modules then run for each of them.
-                var isPrimaryTenant = string.IsNullOrWhiteSpace(primaryTenantCnpj) || tenantCnpj == primaryTenantCnpj;
+                var isPrimaryTenant = string.IsNullOrWhiteSpace(primaryTenantCnpj) || OnlyDigits(tenantCnpj) == primaryTenantCnpj;
 
                 // Each module runs in this fixed order for each tenant. A failure is caught inside
                 // RunExistingModuleAsync, so later modules still run.
