@@ -27,6 +27,10 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
             new { branchId = "7", branchName = "Loja Sete", branchCnpj = "11.222.333/0007-77", pendingItems = 3, taxStatus = new { icms = "ok" } });
         await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches",
             new { branchId = "8", branchName = "Sem CNPJ", branchCnpj = "123", pendingItems = 1 });
+        await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches",
+            new { branchId = "9", branchName = "Loja Nove", branchCnpj = "11222333000939", pendingItems = (int?)null });
+        await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches",
+            new { branchId = "10", branchName = "Loja Dez", branchCnpj = "11222333001004", pendingItems = "4" });
         var client = new MixFiscalReviewClient();
 
         var summaries = await client.GetSummariesAsync(default);
@@ -34,6 +38,8 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
 
         var branch = Assert.Single(summaries, item => item.BranchId is "7" or "8");
         Assert.Equal(("11222333000777", 3, "ok"), (branch.BranchCnpj, branch.PendingItems, branch.TaxStatus?.GetProperty("icms").GetString()));
+        // A pending count that is null or a string counts as none.
+        Assert.Equal([0, 0], summaries.Where(item => item.BranchId is "9" or "10").Select(item => item.PendingItems));
         Assert.True(report.Success, report.Error);
         Assert.Equal("divergences-11222333000777.csv", report.FileName);
         Assert.Contains("Loja Sete", Encoding.UTF8.GetString(report.Content!));
@@ -119,6 +125,7 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
         await File.WriteAllTextAsync(Path.Combine(host.BackendRoot, "monitor-activity-state.json"), JsonSerializer.Serialize(new object[]
         {
             new { key = "mixfiscal-returns", status = "success", title = "Retornos PIS/COFINS", startedAt = utc.AddMinutes(-3), updatedAt = utc.AddMinutes(-2), productsAnalyzed = 40 },
+            new { key = "mixfiscal-returns", status = "running", title = "Retornos NCM", updatedAt = utc.AddMinutes(-4), productsAnalyzed = (int?)null },
             new { key = "mixfiscal-returns", status = "failed", title = "Retornos ICMS", updatedAt = utc.AddDays(-2) }
         }));
         await File.WriteAllTextAsync(Path.Combine(host.BackendRoot, "logs", "monitor-api.out.log"),
@@ -133,6 +140,25 @@ public sealed class MixFiscalTests(IntegracaoMixHost host)
             log => Assert.Equal(("monitor_log", "failed", "apply", "normalize", "database", "57014", "ncm", "PostgresException"),
                 (log.Source, log.Status, log.Phase, log.Operation, log.Code, log.SqlState, log.Identifier, log.ExceptionType)),
             activity => Assert.Equal(("monitor_activity", "pis_cofins", "activity_success", 60_000, 40),
-                (activity.Source, activity.Subject, activity.Code, activity.DurationMs ?? 0, activity.ProductsAnalyzed ?? 0)));
+                (activity.Source, activity.Subject, activity.Code, activity.DurationMs ?? 0, activity.ProductsAnalyzed ?? 0)),
+            running => Assert.Equal(("ncm_cest", "activity_running", null), (running.Subject, running.Code, running.ProductsAnalyzed)));
+    }
+
+    [Fact]
+    public async Task AnEarlierWindowIsFoundInALargeLogWhoseNewestLinesComeAfterIt()
+    {
+        var now = DateTime.Now;
+        Directory.CreateDirectory(Path.Combine(host.BackendRoot, "logs"));
+        // One failure inside the window, then more than the 6.5 MiB read limit of lines after it.
+        var later = $"[{now.AddMinutes(-30):yyyy-MM-ddTHH:mm:ss}] Monitor ativo, nenhuma pendencia nova.\n";
+        await File.WriteAllTextAsync(Path.Combine(host.BackendRoot, "logs", "monitor-api.out.log"),
+            $"[{now.AddMinutes(-90):yyyy-MM-ddTHH:mm:ss}] MixFiscal return polling failed. System.TimeoutException: tempo esgotado\n" +
+            string.Concat(Enumerable.Repeat(later, 7_340_032 / later.Length)));
+
+        var evidence = await MixFiscalLocalEvidenceReader.ReadAsync(
+            new(Target, DateTimeOffset.UtcNow.AddHours(-2), DateTimeOffset.UtcNow.AddHours(-1)), default);
+
+        var row = Assert.Single(evidence.Rows, row => row.Source == "monitor_log");
+        Assert.Equal(("failed", "return_polling", "timeout"), (row.Status, row.Operation, row.Code));
     }
 }

@@ -50,8 +50,12 @@ public static class MixFiscalDiagnosticsClient
             buffer.Write(bytes, 0, read);
         }
 
-        using var document = JsonDocument.Parse(buffer.ToArray());
-        return MixFiscalDiagnosticsContract.TryProject(document.RootElement,
-            request, out var result) ? result : null;
+        try
+        {
+            using var document = JsonDocument.Parse(buffer.ToArray());
+            return MixFiscalDiagnosticsContract.TryProject(document.RootElement,
+                request, out var result) ? result : null;
+        }
+        catch (JsonException) { return null; }
     }
 }

@@ -204,8 +204,9 @@ public static class MixFiscalLocalEvidenceReader
             return (stamp, read);
         }
 
+        // A tail stamped before the request end means the whole file precedes it; else bisect.
         var first = await Sample(Math.Max(0, length - 8_192));
-        if (first.Stamp is null || first.Stamp.Value >= toUtc)
+        if (first.Stamp is null || first.Stamp.Value < toUtc)
             return (length, charged);
 
         var low = 0L;
@@ -568,6 +569,6 @@ public static class MixFiscalLocalEvidenceReader
     /// Negative or non-int32 counts are reported as absent rather than as a value.
     /// </summary>
     private static int? Number(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) &&
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number &&
         value.TryGetInt32(out var result) && result >= 0 ? result : null;
 }

@@ -276,7 +276,7 @@ public sealed class MixFiscalReviewClient
     /// Negative counts clamp to 0. A missing, non-integer or out-of-range value also gives 0.
     /// </summary>
     private static int ReadInt(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) && value.TryGetInt32(out var number)
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)
             ? Math.Max(0, number)
             : 0;
 
