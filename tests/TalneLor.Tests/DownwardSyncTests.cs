@@ -79,6 +79,27 @@ public sealed class DownwardSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task LiveBiPagesADayByIdWhateverTheHour()
+    {
+        // A full page of today's 08:00 sale, then a 09:00 sale whose item and payment have lower ids.
+        await _env.ExecAsync("""
+            insert into mv_venda (id_venda, cod_filial, id_caixa, id_vendedor, id_operacao, data, hora, total, situacao, cfop)
+                values (106, 1, 1, 20, 1, current_date, '08:00:00', 1, 1, 5102), (107, 1, 1, 20, 1, current_date, '09:00:00', 1, 1, 5102);
+            insert into mv_venda_produto (id_vd_prod, id_venda, cod_filial, id_produto, item, situacao, quantidade, total)
+                select id, 106, 1, 12, 1, 1, 1, 1 from generate_series(20001, 24996) id union all select 20000, 107, 1, 12, 1, 1, 1, 1;
+            insert into mv_venda_pagamento select id, 106, 1, 1, 1 from generate_series(20001, 24997) id union all select 20000, 107, 1, 1, 1;
+            """);
+
+        var results = await _sync.RunBiLiveBranchesAsync(_env.Activation, default);
+
+        Assert.All(results, result => Assert.True(result.Success, result.Error));
+        var items = Ids(Tenant1, "app_vendas_itens", "id_vd_prod_gestores");
+        var payments = Ids(Tenant1, "app_vendas_pagamentos", "id_vd_pgto_gestores");
+        Assert.Equal((5001, 5001, 5001, 5001), (items.Length, items.Distinct().Count(), payments.Length, payments.Distinct().Count()));
+        Assert.Equal((true, true), (items.Contains(20000), payments.Contains(20000)));
+    }
+
+    [Fact]
     public async Task IncrementalModuleResumesFromItsWatermark()
     {
         await _sync.RunOperationalCatalogBranchesAsync(_env.Activation, false, default);
@@ -150,6 +171,38 @@ public sealed class DownwardSyncTests : IAsyncLifetime
         _env.RemoteState.IntegrityQueue.Add(new(Tenant1, 1, day, Guid.NewGuid()));
         await _sync.RunBiLiveBranchesAsync(_env.Activation, default);
         Assert.Equal(["probe", "chunk", "chunk", "chunk", "chunk", "finish", "probe"], _env.RemoteState.IntegrityReceived.Select(item => item.Operation));
+    }
+
+    [Fact]
+    public async Task ProductWithNoStatusIsSyncedAsActive()
+    {
+        await _env.ExecAsync("""
+            insert into est_produto (id_produto, cod_produto, cod_filial, desc_produto, inativo, sit, exibir_forca_venda, data_in, hora_in)
+                values (15, 15, 1, 'Sem Situacao', 'N', null, 'S', current_date - 1, '08:00');
+            insert into est_produto_preco (id_produto, cod_filial, preco_venda) values (15, 1, 3.00);
+            """);
+
+        await _sync.RunAllBranchesAsync(_env.Activation, default);
+
+        Assert.All(new[] { "app_produtos", "app_produtos_precos_filial", "app_bi_visao_item" },
+            table => Assert.Contains(15L, Ids(Tenant1, table, "id_produto_gestores")));
+    }
+
+    [Fact]
+    public async Task FullLoadIsNotCompletedWhileDownSyncIsOff()
+    {
+        (_env.Options.SyncDownEnabled, _env.Options.SyncUpEnabled) = (false, false);
+        var activation = _env.Activation with { TenantCnpj = Tenant1 };
+        _env.Remote.Configure(_env.Options, activation);
+        var upward = new UpwardNativeSync(_env.Options, _env.Database, _env.Remote,
+            new UpwardOrdersNativeSync(_env.Options, _env.Remote, NullLogger<UpwardOrdersNativeSync>.Instance),
+            new UpwardPromotionsNativeSync(_env.Options, _env.Remote, NullLogger<UpwardPromotionsNativeSync>.Instance), NullLogger<UpwardNativeSync>.Instance);
+        await _env.Remote.StartCargaGeralAsync(Tenant1, default);
+
+        await new NativeSyncOrchestrator(NullLogger<NativeSyncOrchestrator>.Instance, _env.Options, _sync, upward, _env.Remote).RunCycleAsync(activation, default);
+
+        // The full load never ran, so it goes back failed, not completed.
+        lock (_env.RemoteState.Gate) Assert.False(Assert.Single(_env.RemoteState.CargaGeralDone).Success);
     }
 
     [Fact]

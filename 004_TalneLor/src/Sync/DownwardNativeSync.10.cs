@@ -98,7 +98,7 @@ public sealed partial class DownwardNativeSync
                     v.data > @p1::date
                     or (v.data = @p1::date and vp.id_vd_prod > @p2)
                   )
-                order by v.data asc, v.hora asc nulls first, vp.id_vd_prod asc
+                order by v.data asc, vp.id_vd_prod asc
                 limit @p3
                 """
             : """
@@ -114,7 +114,7 @@ public sealed partial class DownwardNativeSync
                 where vp.cod_filial = @p0
                   and v.situacao = 1
                   and vp.situacao = 1
-                order by v.data asc, v.hora asc nulls first, vp.id_vd_prod asc
+                order by v.data asc, vp.id_vd_prod asc
                 limit @p1
                 """;
 

@@ -24,9 +24,8 @@ public sealed partial class DownwardNativeSync
         // the first payment of the branch.
         var hasWatermark = !string.IsNullOrWhiteSpace(lastDate) && lastId > 0;
 
-        // The keyset filter matches the ordering only on data and id; hora sits between them in
-        // the order by, so within one day rows come back by hour while the filter compares ids
-        // only.
+        // The keyset filter and the ordering are both on data then id, so a page cut within one
+        // day resumes at the next id whatever the hour.
         var sql = hasWatermark
             ? """
               select vp.id_vd_pgto, v.id_venda, v.data, v.cod_filial, vp.id_forma,
@@ -40,7 +39,7 @@ public sealed partial class DownwardNativeSync
                   v.data > @p1::date
                   or (v.data = @p1::date and vp.id_vd_pgto > @p2)
                 )
-              order by v.data asc, v.hora asc nulls first, vp.id_vd_pgto asc
+              order by v.data asc, vp.id_vd_pgto asc
               limit @p3
               """
             : """
@@ -51,7 +50,7 @@ public sealed partial class DownwardNativeSync
               left join cad_forma_pagamento fp on vp.id_forma = fp.id_forma
               where v.cod_filial = @p0
                 and v.situacao = 1
-              order by v.data asc, v.hora asc nulls first, vp.id_vd_pgto asc
+              order by v.data asc, vp.id_vd_pgto asc
               limit @p1
               """;
 

@@ -102,7 +102,7 @@ left join cad_unidade u on ep.id_unidade = u.id_unidade
 left join est_tipo_produto tp on tp.id_tipo_produto = ep.id_tipo_produto
 left join est_produto_preco epp on epp.id_produto = ep.id_produto and epp.cod_filial = @p1
 where (ep.sit = 'A' or ep.sit is null)
-  and ep.sit != 'E'
+  and coalesce(ep.sit, 'A') != 'E'
   and ep.inativo = 'N'
   and ep.exibir_forca_venda = 'S'
   and ep.cod_filial = @p0
@@ -147,7 +147,7 @@ order by coalesce(ep.data_al, ep.data_in) nulls first, coalesce(ep.hora_al, ep.h
     {
         var queryBranch = await _branchRules.GetDataBranchAsync(codFilial, "produtos", cancellationToken);
         // The condition is the opposite of the visible-product filter in GetProdutosAsync, except
-        // for null sit or null flags, which match neither query.
+        // for null flags, which match neither query.
         var rows = await _database.QueryAsync(@"select id_produto
 from est_produto
 where cod_filial = @p0
@@ -270,7 +270,7 @@ from est_produto_preco pp
 inner join est_produto ep on ep.id_produto = pp.id_produto
 where ep.inativo = 'N'
   and (ep.sit = 'A' or ep.sit is null)
-  and ep.sit != 'E'
+  and coalesce(ep.sit, 'A') != 'E'
   and ep.exibir_forca_venda = 'S'
   and pp.preco_venda is not null
   and pp.cod_filial = @p0
@@ -395,8 +395,8 @@ where e.saldo_atual is not null
   and p.inativo = 'N'
   and p.exibir_forca_venda = 'S'
   and e.cod_filial = @p0
-  and (cast(@p1 as timestamp) is null or {stockTimestampExpression} >= cast(@p1 as timestamp))
 group by e.cod_filial, e.id_produto, p.cod_produto
+having cast(@p1 as timestamp) is null or max({stockTimestampExpression}) >= cast(@p1 as timestamp)
 order by source_updated_at nulls first, e.cod_filial, p.cod_produto, e.id_produto",
             new object?[] { codFilial, since },
             cancellationToken);

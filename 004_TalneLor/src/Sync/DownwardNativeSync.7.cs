@@ -55,7 +55,7 @@ public sealed partial class DownwardNativeSync
               on pc.cod_filial = @p1
              and pc.id_produto = ep.id_produto
             where (ep.sit = 'A' or ep.sit is null)
-              and ep.sit != 'E'
+              and coalesce(ep.sit, 'A') != 'E'
               and coalesce(ep.inativo, 'N') <> 'S'
               and ep.exibir_forca_venda = 'S'
               and ep.cod_filial = @p0

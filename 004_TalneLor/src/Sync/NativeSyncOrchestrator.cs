@@ -80,14 +80,17 @@ public sealed class NativeSyncOrchestrator
             if (isCargaGeralForThisTenant)
             {
                 var failedModules = results.Where(result => !result.Success).ToArray();
-                if (failedModules.Length == 0)
+                if (failedModules.Length == 0 && runFullDownSync)
                 {
                     await _remoteEngine.CompleteCargaGeralAsync(cargaGeralTenantCnpj, cancellationToken);
                 }
                 else
                 {
-                    // Example: "bi_visao_item: timeout; vendas: falha sem detalhe".
-                    var failedSummary = string.Join("; ", failedModules.Select(result => $"{result.Module}: {result.Error ?? "falha sem detalhe"}"));
+                    // Example: "bi_visao_item: timeout; vendas: falha sem detalhe". With down sync
+                    // disabled the full load never ran, so it fails as such.
+                    var failedSummary = runFullDownSync
+                        ? string.Join("; ", failedModules.Select(result => $"{result.Module}: {result.Error ?? "falha sem detalhe"}"))
+                        : "Sync descendente desabilitado; carga geral nao executada.";
                     await _remoteEngine.FailCargaGeralAsync(cargaGeralTenantCnpj, failedSummary, cancellationToken);
                 }
             }
@@ -98,7 +101,7 @@ public sealed class NativeSyncOrchestrator
             // up sync is skipped for this cycle.
             if (isCargaGeralForThisTenant)
             {
-                await _remoteEngine.FailCargaGeralAsync(cargaGeralTenantCnpj, ex.Message, cancellationToken);
+                await _remoteEngine.FailCargaGeralAsync(cargaGeralTenantCnpj, ex.Message, CancellationToken.None);
             }
 
             throw;
