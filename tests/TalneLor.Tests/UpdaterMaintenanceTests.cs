@@ -90,6 +90,17 @@ public sealed class UpdaterMaintenanceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FourPartVersionsCompareByNumber()
+    {
+        File.WriteAllText(Path.Combine(Install, ".garrobex-runtime-version"), "2.0.0.9");
+        Serve(Package("2.0.0.10", ("VallaNix", "new")));
+
+        await _worker.RunCycleAsync(CancellationToken.None);
+
+        Assert.Equal(("new", "2.0.0.10"), (Read(Install, "VallaNix"), Read(Install, ".garrobex-runtime-version")));
+    }
+
+    [Fact]
     public async Task PackageWhoseHashDoesNotMatchChangesNothing()
     {
         var component = Package("2.1.0", ("VallaNix", "new"));

@@ -135,7 +135,7 @@ public sealed class FileSystemUpdateInstaller
 
             // Version markers are written before services start. A failed start restores the
             // backup, which also restores the old marker copied with InstallDir.
-            WriteInstalledVersion(manifest);
+            WriteInstalledVersion(manifest, components);
 
             try
             {
@@ -167,7 +167,7 @@ public sealed class FileSystemUpdateInstaller
                 // per-component backup folder keyed by component.Name.
                 foreach (var component in components)
                 {
-                    RestoreBackup(component, Path.Combine(backupPath, component.Name));
+                    await RestoreBackupAsync(component, Path.Combine(backupPath, component.Name));
                 }
 
                 await TryStartStoppedServicesAsync(
@@ -381,7 +381,7 @@ public sealed class FileSystemUpdateInstaller
 
                 foreach (var component in components)
                 {
-                    RestoreBackup(component, Path.Combine(backupPath, component.Name));
+                    await RestoreBackupAsync(component, Path.Combine(backupPath, component.Name));
                 }
 
                 await TryStartStoppedServicesAsync(
@@ -781,6 +781,7 @@ public sealed class FileSystemUpdateInstaller
         string backupRoot,
         CancellationToken cancellationToken)
     {
+        var replacing = false;
         try
         {
             await _telemetry.SendAsync(
@@ -800,6 +801,7 @@ public sealed class FileSystemUpdateInstaller
             PreserveLocalFiles(component, Path.Combine(preserveRoot, component.Name));
             BackupCurrentInstall(component, Path.Combine(backupRoot, component.Name));
             TerminateProcessesUsingInstallDir(component);
+            replacing = true;
             await ReplaceInstallFilesAsync(component, cancellationToken);
             RestoreLocalFiles(component, Path.Combine(preserveRoot, component.Name));
             // Runs after the local files are restored, so service registration and the tray
@@ -828,6 +830,13 @@ public sealed class FileSystemUpdateInstaller
                 $"Falha ao atualizar {component.Product} {component.Version}.",
                 ex,
                 CancellationToken.None);
+            // Once its files were being replaced, the component gets its backup back, so its
+            // service is restarted on the old install rather than a half-replaced one.
+            if (replacing)
+            {
+                await RestoreBackupAsync(component, Path.Combine(backupRoot, component.Name));
+            }
+
             throw;
         }
     }
@@ -836,7 +845,10 @@ public sealed class FileSystemUpdateInstaller
     {
         if (!string.IsNullOrWhiteSpace(component.ServiceName))
         {
-            var executablePath = Path.Combine(component.InstallDir, component.ExpectedExecutable);
+            // With no ExpectedExecutable set, the same fallback as ValidatePayload.
+            var executablePath = Path.Combine(component.InstallDir, string.IsNullOrWhiteSpace(component.ExpectedExecutable)
+                ? OperatingSystem.IsWindows() ? component.Product + ".exe" : component.Product
+                : component.ExpectedExecutable);
             // Called for every component with a ServiceName, before starting, so that newly
             // introduced services exist when StartServicesAsync checks them.
             await _serviceControl.EnsureInstalledAsync(component.ServiceName, executablePath, component.Product, cancellationToken);
@@ -1210,7 +1222,7 @@ public sealed class FileSystemUpdateInstaller
     /// Without a backup folder, which happens when InstallDir did not exist before, it does nothing
     /// and the new files remain.
     /// </summary>
-    private static void RestoreBackup(ComponentUpdate component, string backupPath)
+    private async Task RestoreBackupAsync(ComponentUpdate component, string backupPath)
     {
         if (!Directory.Exists(backupPath))
         {
@@ -1220,22 +1232,29 @@ public sealed class FileSystemUpdateInstaller
         if (Directory.Exists(component.InstallDir))
         {
             // The install folder is wiped before copying the backup back, so files added by the
-            // failed update do not survive the rollback.
-            Directory.Delete(component.InstallDir, recursive: true);
+            // failed update do not survive the rollback. A service already started from it holds
+            // its files, so they are freed as when the files were replaced.
+            await DeleteFileSystemEntryWithRetryAsync(component.InstallDir, () => TerminateProcessesUsingInstallDir(component), CancellationToken.None);
         }
 
         CopyDirectory(backupPath, component.InstallDir, overwrite: true);
     }
 
-    private void WriteInstalledVersion(UpdateManifest manifest)
+    private void WriteInstalledVersion(UpdateManifest manifest, IReadOnlyList<ComponentUpdate> components)
     {
-        Directory.CreateDirectory(_options.InstallDir);
-        File.WriteAllText(Path.Combine(_options.InstallDir, _options.CurrentVersionFile), manifest.Version);
-        File.WriteAllText(Path.Combine(_options.InstallDir, "last-update-manifest.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
+        // Only a folder that a component of this cycle was installed into gets the markers; a
+        // component deferred or missing from the package keeps its version for a later cycle.
+        var installedDirs = components.Select(component => component.InstallDir).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (installedDirs.Contains(_options.InstallDir))
+        {
+            Directory.CreateDirectory(_options.InstallDir);
+            File.WriteAllText(Path.Combine(_options.InstallDir, _options.CurrentVersionFile), manifest.Version);
+            File.WriteAllText(Path.Combine(_options.InstallDir, "last-update-manifest.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
+        }
 
         // The Core folder receives the same markers only when it differs from InstallDir, which
         // avoids writing the same file twice.
-        if (!string.Equals(_options.CoreInstallDir, _options.InstallDir, StringComparison.OrdinalIgnoreCase))
+        if (installedDirs.Contains(_options.CoreInstallDir) && !string.Equals(_options.CoreInstallDir, _options.InstallDir, StringComparison.OrdinalIgnoreCase))
         {
             Directory.CreateDirectory(_options.CoreInstallDir);
             File.WriteAllText(Path.Combine(_options.CoreInstallDir, _options.CurrentVersionFile), manifest.Version);
@@ -1371,8 +1390,8 @@ public sealed class FileSystemUpdateInstaller
         // suffix remains.
         var coreAndPrerelease = version.Split('-', '+')[0];
         var parts = coreAndPrerelease.Split('.', StringSplitOptions.RemoveEmptyEntries).ToList();
-        // Pads to three parts so that the build number appended below always lands in the fourth
-        // slot.
+        // Pads to three parts so that the build number appended below lands in the fourth slot; a
+        // version that has its own fourth part keeps it and takes no build number.
         while (parts.Count < 3)
         {
             parts.Add("0");
@@ -1383,7 +1402,10 @@ public sealed class FileSystemUpdateInstaller
         var buildText = version.Contains('+', StringComparison.Ordinal)
             ? version[(version.IndexOf('+') + 1)..].Split('-', '.')[0]
             : "0";
-        parts.Add(int.TryParse(buildText, out var build) ? build.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0");
+        if (parts.Count < 4)
+        {
+            parts.Add(int.TryParse(buildText, out var build) ? build.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0");
+        }
 
         return Version.TryParse(string.Join('.', parts), out parsed!);
     }

@@ -29,7 +29,12 @@ public static class RuntimeUpdateVersion
         var buildMetadata = version.Contains('+', StringComparison.Ordinal)
             ? version[(version.IndexOf('+') + 1)..].Split('-', '.')[0]
             : "0";
-        normalized.Add(int.TryParse(buildMetadata, out var build) ? build.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0");
+        // The build number takes the fourth part only when the version has none of its own.
+        if (normalized.Count < 4)
+        {
+            normalized.Add(int.TryParse(buildMetadata, out var build) ? build.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0");
+        }
+
         return Version.TryParse(string.Join('.', normalized), out parsed!);
     }
 }
