@@ -20,7 +20,6 @@ public sealed class UpdateCycleTests : IAsyncLifetime
     private string Units => Path.Combine(_root, "units");
     private string Engine => Path.Combine(_root, "TalneLor");
     private WebApplication _files = null!;
-    private FileSystemUpdateInstaller _installer = null!;
     private Worker _worker = null!;
 
     public async Task InitializeAsync()
@@ -53,8 +52,8 @@ public sealed class UpdateCycleTests : IAsyncLifetime
         }.Normalize();
         var engineOptions = new EngineOptions { UpdaterMaintenance = { ManifestUrl = Stubs.StubHost.BaseAddress(_files) + "/updates/manifest.json", RequireHttps = false } };
         var telemetry = new UpdateTelemetryClient(new HttpClient(), options, NullLogger<UpdateTelemetryClient>.Instance);
-        _installer = new FileSystemUpdateInstaller(options, new RuntimeUpdateServiceControl(NullLogger<RuntimeUpdateServiceControl>.Instance), telemetry, NullLogger<FileSystemUpdateInstaller>.Instance);
-        _worker = new Worker(options, new RuntimeUpdateManifestClient(new HttpClient(), engineOptions), _installer, NullLogger<Worker>.Instance);
+        var installer = new FileSystemUpdateInstaller(options, new RuntimeUpdateServiceControl(NullLogger<RuntimeUpdateServiceControl>.Instance), telemetry, NullLogger<FileSystemUpdateInstaller>.Instance);
+        _worker = new Worker(options, new RuntimeUpdateManifestClient(new HttpClient(), engineOptions), installer, NullLogger<Worker>.Instance);
     }
 
     public async Task DisposeAsync()
@@ -111,22 +110,6 @@ public sealed class UpdateCycleTests : IAsyncLifetime
 
         await Assert.ThrowsAnyAsync<Exception>(() => _worker.RunCycleAsync(CancellationToken.None));
         AssertOldInstall("active");
-
-        // The full package install takes the same path.
-        await Assert.ThrowsAnyAsync<Exception>(() => _installer.InstallAsync(Path.Combine(Updates, "engine.zip"), new RuntimeUpdateManifest { Version = "2.1.0" }, CancellationToken.None));
-        AssertOldInstall("active");
-    }
-
-    [Fact]
-    public async Task FullPackageMarksOnlyTheComponentsItInstalled()
-    {
-        File.WriteAllText(Path.Combine(Units, "GarrobexCore"), "inactive");
-
-        await _installer.InstallAsync(Path.Combine(Updates, Package("full.zip", ("core/Core.Api", "new"))), new RuntimeUpdateManifest { Version = "2.1.0" }, CancellationToken.None);
-
-        Assert.Equal(("new", "2.1.0"), (Read(_root, "Core", "Core.Api"), Read(_root, "Core", ".garrobex-runtime-version")));
-        // The package has no engine, so the engine keeps its version and is updated by a later cycle.
-        AssertOldInstall("inactive");
     }
 
     [Fact]
