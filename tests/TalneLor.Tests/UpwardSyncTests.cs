@@ -187,6 +187,20 @@ public sealed class UpwardSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnAddressOrEmailCarryingAnotherCustomersKeysGetsTheKeysOfTheRowItMatched()
+    {
+        // Customer 1's own address and e-mail, sent with the id of customer 2's row and a code of neither.
+        var address = Queue("clientes_enderecos", """{"idPessoaGestores": 1, "idPesEndGestores": 2, "codPesEnd": 9, "endereco": "Rua A", "numero": "10", "bairro": "Centro", "cidade": "Campinas", "uf": "SP", "cep": "13010-000"}""");
+        var email = Queue("clientes_emails", """{"idPessoaGestores": 1, "idEmailGestores": 2, "codEmail": 9, "email": "maria@exemplo.com"}""");
+
+        await Upward.SyncClientesEnderecosAsync(Tenant1, default);
+        await Upward.SyncClientesEmailsAsync(Tenant1, default);
+
+        Assert.Equal((1L, 1L), ((long)Confirmed(address)!["idPesEndGestores"]!, (long)Confirmed(address)!["codPesEnd"]!));
+        Assert.Equal((1L, 1L), ((long)Confirmed(email)!["idEmailGestores"]!, (long)Confirmed(email)!["codEmail"]!));
+    }
+
+    [Fact]
     public async Task RecordsGestoresCannotTakeStayPending()
     {
         var phone = Queue("clientes_telefones", """{"idPessoaGestores": 1, "telefone": "(19) 98888-7777", "padrao": true}""");

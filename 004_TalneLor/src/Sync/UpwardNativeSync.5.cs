@@ -317,7 +317,7 @@ public sealed partial class UpwardNativeSync
             connection,
             transaction))
         {
-            insertCommand.Parameters.AddWithValue("idpessoa", reference.CodPessoa);
+            insertCommand.Parameters.AddWithValue("idpessoa", reference.IdPessoa);
             insertCommand.Parameters.AddWithValue("codfilial", storeCode.Value);
             insertCommand.Parameters.AddWithValue("vendaapppix", valorGarantia.Value);
             await insertCommand.ExecuteNonQueryAsync(cancellationToken);
@@ -328,7 +328,7 @@ public sealed partial class UpwardNativeSync
         return new Dictionary<string, object?>
         {
             ["success"] = true,
-            ["idPessoa"] = reference.CodPessoa,
+            ["idPessoa"] = reference.IdPessoa,
             ["codFilial"] = storeCode.Value,
             ["confirmedValue"] = valorGarantia.Value
         };
@@ -661,6 +661,8 @@ public sealed partial class UpwardNativeSync
         CancellationToken cancellationToken)
     {
         // Rows with a null dthr sort last, so they are used only when no dated row exists.
+        // In a transaction "for update" locks the row read until commit or rollback, so a concurrent
+        // confirmation waits and then reads the numbers this one stores.
         await using var command = transaction is null
             ? new NpgsqlCommand(
                 """
@@ -680,6 +682,7 @@ public sealed partial class UpwardNativeSync
                 from tb_geral g
                 order by g.dthr desc nulls last
                 limit 1
+                for update
                 """,
                 connection,
                 transaction);

@@ -171,7 +171,8 @@ public sealed partial class UpwardNativeSync
                         BuildAddressParameters(address, customer.IdPessoa, idPesEnd.Value, markAsDefault),
                         cancellationToken);
 
-                    codPesEnd ??= await GetAddressCodeAsync(connection, transaction, idPesEnd.Value, customer.IdPessoa, cancellationToken);
+                    // The matched row's own code: a carried code went with the carried id.
+                    codPesEnd = await GetAddressCodeAsync(connection, transaction, idPesEnd.Value, customer.IdPessoa, cancellationToken);
                     wroteIntoExisting = true;
                 }
             }
@@ -208,7 +209,7 @@ public sealed partial class UpwardNativeSync
                         BuildAddressParameters(address, customer.IdPessoa, idPesEnd.Value, markAsDefault),
                         cancellationToken);
 
-                    codPesEnd ??= await GetAddressCodeAsync(connection, transaction, idPesEnd.Value, customer.IdPessoa, cancellationToken);
+                    codPesEnd = await GetAddressCodeAsync(connection, transaction, idPesEnd.Value, customer.IdPessoa, cancellationToken);
                     wroteIntoExisting = true;
                 }
             }

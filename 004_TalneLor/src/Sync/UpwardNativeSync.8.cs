@@ -124,8 +124,8 @@ public sealed partial class UpwardNativeSync
                             ? [email, padraoYesNo, idEmailGestores.Value, customer.IdPessoa]
                             : [email, idEmailGestores.Value, customer.IdPessoa],
                         cancellationToken);
-                    if (!codEmail.HasValue)
-                        codEmail = await GetEmailCodeAsync(connection, transaction, idEmailGestores.Value, customer.IdPessoa, cancellationToken);
+                    // The matched row's own code: a carried code went with the carried id.
+                    codEmail = await GetEmailCodeAsync(connection, transaction, idEmailGestores.Value, customer.IdPessoa, cancellationToken);
                     updatedExisting = true;
                 }
             }
@@ -220,11 +220,11 @@ public sealed partial class UpwardNativeSync
             int? codTel = ReadCustomerInt(phoneRecord, "codTel", "cod_tel");
             var updatedExisting = false;
 
-            // When an id is supplied, the update runs by id and customer and the record counts as
-            // applied, whatever the number of affected rows.
+            // When an id is supplied, the update runs by id and customer. Zero rows means the id is
+            // unknown or another customer's, and the code or a new row is tried next.
             if (idTelGestores.HasValue)
             {
-                await ExecuteAsync(
+                var rows = await ExecuteAsync(
                     connection,
                     transaction,
                     """
@@ -238,7 +238,7 @@ public sealed partial class UpwardNativeSync
                     """,
                     [phoneType, dddValue, branchValue, number, idTelGestores.Value, customer.IdPessoa],
                     cancellationToken);
-                updatedExisting = true;
+                updatedExisting = rows > 0;
             }
 
             if (!updatedExisting)
@@ -246,7 +246,7 @@ public sealed partial class UpwardNativeSync
                 int phoneCode;
                 // A supplied code is tried first, so the remote side can keep its numbering. If
                 // that code already exists for the customer, the row is updated. Otherwise a row
-                // is inserted under exactly that code.
+                // is inserted under that code, unless its id is already taken.
                 if (codTel.HasValue)
                 {
                     var existingCode = await ScalarAsync(
@@ -285,6 +285,10 @@ public sealed partial class UpwardNativeSync
                     else
                     {
                         phoneCode = codTel.Value;
+                        // A code whose id another customer already holds is not reused: the next
+                        // code of the branch is taken instead.
+                        if (await ScalarAsync(connection, transaction, "select 1 from pes_telefone where id_telefone = @p0", [ComposeGestoresId(customer.CodFilial, phoneCode)], cancellationToken) is not null)
+                            codTel = phoneCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_telefone", customer.CodFilial, cancellationToken);
                         idTelGestores = ComposeGestoresId(customer.CodFilial, phoneCode);
                         await ExecuteAsync(
                             connection,
