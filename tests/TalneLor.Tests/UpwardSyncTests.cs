@@ -231,17 +231,20 @@ public sealed class UpwardSyncTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AnAddressOrEmailCarryingAnotherCustomersKeysGetsTheKeysOfTheRowItMatched()
+    public async Task AnAddressEmailOrPhoneCarryingAnotherCustomersKeysGetsTheKeysOfTheRowItMatched()
     {
-        // Customer 1's own address and e-mail, sent with the id of customer 2's row and a code of neither.
+        // Customer 1's own address, e-mail and phone, sent with the id of customer 2's row and a code of neither.
         var address = Queue("clientes_enderecos", """{"idPessoaGestores": 1, "idPesEndGestores": 2, "codPesEnd": 9, "endereco": "Rua A", "numero": "10", "bairro": "Centro", "cidade": "Campinas", "uf": "SP", "cep": "13010-000"}""");
         var email = Queue("clientes_emails", """{"idPessoaGestores": 1, "idEmailGestores": 2, "codEmail": 9, "email": "maria@exemplo.com"}""");
+        var phone = Queue("clientes_telefones", """{"idPessoaGestores": 1, "idTelefoneGestores": 2, "codTelefone": 9, "telefone": "(19) 99999-0001"}""");
 
         await Upward.SyncClientesEnderecosAsync(Tenant1, default);
         await Upward.SyncClientesEmailsAsync(Tenant1, default);
+        await Upward.SyncClientesTelefonesAsync(Tenant1, default);
 
         Assert.Equal((1L, 1L), ((long)Confirmed(address)!["idPesEndGestores"]!, (long)Confirmed(address)!["codPesEnd"]!));
         Assert.Equal((1L, 1L), ((long)Confirmed(email)!["idEmailGestores"]!, (long)Confirmed(email)!["codEmail"]!));
+        Assert.Equal((1L, 1L), ((long)Confirmed(phone)!["idTelefoneGestores"]!, (long)Confirmed(phone)!["codTelefone"]!));
     }
 
     [Fact]

@@ -152,7 +152,8 @@ public sealed partial class UpwardNativeSync
                             customer.IdPessoa
                         ],
                         cancellationToken);
-                    codTelefone ??= await GetPhoneCodeAsync(
+                    // The matched row's own code: a carried code went with the carried id.
+                    codTelefone = await GetPhoneCodeAsync(
                         connection,
                         transaction,
                         idTelefoneGestores.Value,
