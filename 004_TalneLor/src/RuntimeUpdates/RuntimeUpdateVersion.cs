@@ -18,8 +18,8 @@ public static class RuntimeUpdateVersion
 
     private static bool TryParse(string version, out Version parsed)
     {
-        // Drops any prerelease or metadata suffix and pads to three parts, e.g. "2.1-beta+7"
-        // becomes 2.1.0.
+        // Drops any prerelease or metadata suffix, pads to three parts and adds the build number,
+        // e.g. "2.1-beta+7" becomes 2.1.0.7.
         var normalized = version.Split('-', '+')[0].Split('.', StringSplitOptions.RemoveEmptyEntries).ToList();
         while (normalized.Count < 3)
         {
