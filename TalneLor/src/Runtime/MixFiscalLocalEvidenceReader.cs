@@ -383,7 +383,7 @@ public static class MixFiscalLocalEvidenceReader
                 lastAt = at;
             }
             if (active < 0) continue;
-            var active_ = rows[active];
+            var aggregate = rows[active];
             var exceptionType = ExceptionType(line);
             var lineCode = Classify(line);
             // Only the first five-character token that appears in the known SQLSTATE set is taken.
@@ -394,55 +394,54 @@ public static class MixFiscalLocalEvidenceReader
             if (!MixFiscalLocalDiagnosticRules.Identifiers.Contains(identifier))
                 identifier = "";
             var operation = Operation(line);
-            var (lineValidation, detailCode, unknownFields) =
+            var (lineFields, detailCode, unknownFields) =
                 MixFiscalValidationDetails.Read(line, lineCode,
-                    active_.Code);
-            var validation = lineValidation;
+                    aggregate.Code);
+            string validation;
             // Fields accumulate as a sorted, de-duplicated union across all lines of the
             // aggregate. Only 16 are stored, and any overflow sets UnknownFields.
-            var fields = active_.Fields.Split(',',
+            var fields = aggregate.Fields.Split(',',
                     StringSplitOptions.RemoveEmptyEntries)
-                .Concat(validation.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                .Concat(lineFields.Split(',', StringSplitOptions.RemoveEmptyEntries))
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(x => x, StringComparer.Ordinal).ToArray();
             var validationDetail = detailCode.Length > 0;
             // A detail code replaces the stored validation only when none is set yet, or when it
             // is one of the two required-values codes, which override earlier ones.
             if (validationDetail &&
-                (active_.Validation.Length == 0 ||
+                (aggregate.Validation.Length == 0 ||
                     detailCode is "icms_required_values" or
                         "ibs_required_values"))
                 validation = detailCode;
             else
-                validation = active_.Validation;
-            var updated = active_ with
+                validation = aggregate.Validation;
+            rows[active] = aggregate with
             {
-                Code = sqlState.Length > 0 || active_.SqlState.Length > 0
+                Code = sqlState.Length > 0 || aggregate.SqlState.Length > 0
                     ? "database"
-                    : lineCode == "unclassified" ? active_.Code : lineCode,
-                SqlState = sqlState.Length > 0 ? sqlState : active_.SqlState,
+                    : lineCode == "unclassified" ? aggregate.Code : lineCode,
+                SqlState = sqlState.Length > 0 ? sqlState : aggregate.SqlState,
                 ExceptionType = exceptionType.Length > 0
-                    ? exceptionType : active_.ExceptionType,
+                    ? exceptionType : aggregate.ExceptionType,
                 Identifier = identifier.Length > 0
-                    ? identifier : active_.Identifier,
+                    ? identifier : aggregate.Identifier,
                 Fields = string.Join(',', fields.Take(16)),
                 Validation = validation,
-                UnknownFields = active_.UnknownFields || unknownFields ||
+                UnknownFields = aggregate.UnknownFields || unknownFields ||
                     fields.Length > 16,
-                Subject = active_.Subject == "unknown"
+                Subject = aggregate.Subject == "unknown"
                     ? MixFiscalValidationDetails.Subject(validation,
                         string.Join(',', fields))
-                    : active_.Subject,
-                Operation = Rank(operation) > Rank(active_.Operation)
-                    ? operation : active_.Operation,
+                    : aggregate.Subject,
+                Operation = Rank(operation) > Rank(aggregate.Operation)
+                    ? operation : aggregate.Operation,
                 Phase = operation is "persist_inbox" or "mark_status"
                     ? "persist"
                     : operation is "normalize" or "page_application" or "fiscal_evidence" &&
-                        active_.Phase != "persist"
+                        aggregate.Phase != "persist"
                         ? "apply"
-                        : active_.Phase
+                        : aggregate.Phase
             };
-            rows[active] = updated;
         }
     }
 
