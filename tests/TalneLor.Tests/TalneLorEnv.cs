@@ -57,9 +57,8 @@ public sealed class TalneLorEnv : IAsyncDisposable
     /// </summary>
     public static void UseSystemctlStandIn(string units)
     {
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
-        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(StubsDir))
+            Environment.SetEnvironmentVariable("PATH", StubsDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("SYSTEMCTL_STUB_DIR", units);
     }
 

@@ -12,8 +12,7 @@ public sealed class HeartbeatDiagnosticsSampler<T> where T : class
         TimeSpan budget,
         CancellationToken stoppingToken)
     {
-        var current = _pending;
-        if (current is { IsCompleted: false })
+        if (_pending is { IsCompleted: false })
         {
             // Byte-heavy probes are intentionally single-flight. A wedged
             // native probe must never pile up behind the operator button.

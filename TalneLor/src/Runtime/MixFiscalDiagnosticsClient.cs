@@ -6,7 +6,7 @@ using Garrobex.Integration;
 namespace TalneLor.Runtime;
 
 /// <summary>
-/// Reads MixFiscal diagnostics from the local IntegrationMix API over the
+/// Reads MixFiscal diagnostics from the local IntegracaoMix API over the
 /// loopback endpoint, without retrying.
 /// </summary>
 public static class MixFiscalDiagnosticsClient

@@ -52,8 +52,8 @@ public static class IntegrityContract
     public static void ValidateWireRows(JsonElement rows)
     { foreach(var row in rows.EnumerateArray()){ if(row.ValueKind!=JsonValueKind.Object)throw new InvalidDataException("Expected source record."); foreach(var p in row.EnumerateObject()){var valid=Fields.Contains(p.Name)&&(p.Value.ValueKind==JsonValueKind.String||p.Value.ValueKind==JsonValueKind.Number||p.Value.ValueKind==JsonValueKind.True||p.Value.ValueKind==JsonValueKind.False||p.Value.ValueKind==JsonValueKind.Null); if(!valid||(p.Value.ValueKind==JsonValueKind.String&&p.Value.GetString()!.Length>256))throw new InvalidDataException("Invalid source field.");}}
     }
-    private static void CheckParents(SortedDictionary<string,JsonElement[]> t,string headers,string items,string key)
-    { var ids=t[headers].Select(r=>r.GetProperty(key).GetInt64()).ToHashSet(); if(t[items].Any(r=>!ids.Contains(r.GetProperty(key).GetInt64()))) throw new InvalidDataException("Item without source header.");}
+    private static void CheckParents(SortedDictionary<string,JsonElement[]> tables,string headers,string items,string key)
+    { var ids=tables[headers].Select(r=>r.GetProperty(key).GetInt64()).ToHashSet(); if(tables[items].Any(r=>!ids.Contains(r.GetProperty(key).GetInt64()))) throw new InvalidDataException("Item without source header.");}
 }
 public sealed record IntegrityManifest(string TenantCNPJ,int CodFilial,DateOnly Day,Guid Lease,string Contract,string Hash,Dictionary<string,int> Counts,DateTime SourceReadAt);
 public sealed record IntegrityChunk(string TenantCNPJ,int CodFilial,DateOnly Day,Guid Lease,string Table,int Number,JsonElement Rows);
