@@ -27,9 +27,9 @@ public sealed class StartTests : IDisposable
         using var console = new ConsoleCapture();
         // The Gestores connection comes from its XML only (the password is blank in the settings).
         var dir = NewDir();
-        var g = env.Options.Gestores;
+        var gestores = env.Options.Gestores;
         await File.WriteAllTextAsync(Path.Combine(dir, "conexao.xml"),
-            $"<Gestores><Conexao><Host>{g.Host}</Host><Port>{g.Port}</Port><Database>{g.Database}</Database><Username>{g.Username}</Username><Password>{g.Password}</Password></Conexao></Gestores>");
+            $"<Gestores><Conexao><Host>{gestores.Host}</Host><Port>{gestores.Port}</Port><Database>{gestores.Database}</Database><Username>{gestores.Username}</Username><Password>{gestores.Password}</Password></Conexao></Gestores>");
         var (_, host, run) = await StartProgramAsync(env, dir, ["--GarrobexEngine:Gestores:Password=", "--GarrobexEngine:Gestores:Database=outro",
             "--GarrobexEngine:Gestores:ConnectionXmlPath=" + Path.Combine(dir, "conexao.xml"), "--GarrobexEngine:Gestores:CredentialStorePath=" + Path.Combine(dir, "credenciais.json")]);
 
