@@ -16,8 +16,8 @@ builder.Services.Configure<UpdaterOptions>(builder.Configuration.GetSection("Val
 // Registers the normalized options as a singleton. Normalize runs once, when the instance is first
 // resolved, so configuration changes after that are not picked up.
 builder.Services.AddSingleton(sp => sp.GetRequiredService<IOptions<UpdaterOptions>>().Value.Normalize());
-// ManifestClient (004's RuntimeUpdateManifestClient) reads ManifestUrl and RequireHttps from the
-// "VallaNix" section through 004's EngineOptions.
+// ManifestClient (TalneLor's RuntimeUpdateManifestClient) reads ManifestUrl and RequireHttps from the
+// "VallaNix" section through TalneLor's EngineOptions.
 builder.Services.AddSingleton(new TalneLor.Runtime.EngineOptions { UpdaterMaintenance = builder.Configuration.GetSection("VallaNix").Get<TalneLor.Runtime.UpdaterMaintenanceOptions>() ?? new() });
 builder.Services.AddHttpClient<ManifestClient>();
 builder.Services.AddHttpClient<UpdateTelemetryClient>();
