@@ -105,7 +105,7 @@ public sealed class FileSystemUpdateInstaller
                 "in_progress",
                 "service_stop",
                 components,
-                $"Iniciando atualizacao do runtime Garrobex.",
+                "Iniciando atualizacao do runtime Garrobex.",
                 cancellationToken);
 
             // Components whose service would not stop are dropped from this cycle; services that
