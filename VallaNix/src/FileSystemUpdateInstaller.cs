@@ -1388,8 +1388,8 @@ public sealed class FileSystemUpdateInstaller
     {
         // Both '-' and '+' cut here, so only the numeric core before any prerelease or build
         // suffix remains.
-        var coreAndPrerelease = version.Split('-', '+')[0];
-        var parts = coreAndPrerelease.Split('.', StringSplitOptions.RemoveEmptyEntries).ToList();
+        var coreVersion = version.Split('-', '+')[0];
+        var parts = coreVersion.Split('.', StringSplitOptions.RemoveEmptyEntries).ToList();
         // Pads to three parts so that the build number appended below lands in the fourth slot; a
         // version that has its own fourth part keeps it and takes no build number.
         while (parts.Count < 3)
