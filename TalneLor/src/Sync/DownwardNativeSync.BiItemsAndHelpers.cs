@@ -623,7 +623,7 @@ public sealed partial class DownwardNativeSync
     {
         // With no existing columns, the bare fallback SQL is returned, so the expression is always
         // valid.
-        var existing = columns.Where(column => !string.IsNullOrWhiteSpace(column)).Select(column => column).ToArray();
+        var existing = columns.Where(column => !string.IsNullOrWhiteSpace(column)).ToArray();
         return existing.Length switch
         {
             0 => fallbackSql,

@@ -202,7 +202,7 @@ order by ns.data_emissao nulls first, {hora} nulls first, nsi.id_nota_saida, nsi
                 }
                 var counts = payload.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetArrayLength());
                 var manifest = new Garrobex.Integrity.IntegrityManifest(tenant, branch, item.Day, item.Lease,
-                    "gestores-smart-v1", Garrobex.Integrity.IntegrityContract.Hash(payload), counts, readAt);
+                    Garrobex.Integrity.IntegrityContract.Version, Garrobex.Integrity.IntegrityContract.Hash(payload), counts, readAt);
                 // The probe sends only the hash and per-table counts. The row data is uploaded
                 // only when the remote side reports a mismatch.
                 var response = await _remoteEngine.SendIntegrityAsync("probe", tenant, manifest, budget.Token);
@@ -214,7 +214,7 @@ order by ns.data_emissao nulls first, {hora} nulls first, nsi.id_nota_saida, nsi
                         // Tables are uploaded in chunks of 500 rows, numbered from 0 within each
                         // table. For example, 1,201 rows go as chunks 0, 1 and 2 (500, 500 and 201
                         // rows).
-                        foreach (var chunk in table.Value.EnumerateArray().Chunk(500))
+                        foreach (var chunk in table.Value.EnumerateArray().Chunk(Garrobex.Integrity.IntegrityContract.ChunkSize))
                             await _remoteEngine.SendIntegrityAsync("chunk", tenant, new Garrobex.Integrity.IntegrityChunk(
                                 tenant, branch, item.Day, item.Lease, table.Name, number++,
                                 JsonSerializer.SerializeToElement(chunk)), budget.Token);

@@ -63,7 +63,7 @@ order by id_ped_venda, item nulls last, id_ped_item
 
         // Item rows with a null id_produto are dropped before grouping.
         var itensPorPedido = itemRows
-            .Where(row => (row["id_produto"] != null))
+            .Where(row => row["id_produto"] != null)
             .GroupBy(row => ToInt(row["id_ped_venda"]))
             .ToDictionary(
                 group => group.Key,

@@ -264,7 +264,7 @@ public sealed partial class DownwardNativeSync
             // inscricao_estadual are sent as null.
             documents.TryGetValue(idPessoa, out var documentos);
 
-            return (Dictionary<string, object?>)new Dictionary<string, object?>
+            return new Dictionary<string, object?>
             {
                 ["id_pessoa_gestores"] = idPessoa,
                 ["cod_pessoa"] = row["cod_pessoa"],
@@ -324,7 +324,7 @@ public sealed partial class DownwardNativeSync
             """;
 
         var rows = await _database.QueryAsync(sql, null, cancellationToken);
-        return rows.Select(row => (Dictionary<string, object?>)new Dictionary<string, object?>
+        return rows.Select(row => new Dictionary<string, object?>
         {
             ["id_pessoa_gestores"] = row["id_pessoa"],
             ["id_foto_gestores"] = row["id_pessoa"],

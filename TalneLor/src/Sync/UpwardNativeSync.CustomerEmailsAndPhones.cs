@@ -135,8 +135,7 @@ public sealed partial class UpwardNativeSync
             // both returned values refer to the inserted row.
             if (!updatedExisting)
             {
-                var nextEmailCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_email", customer.CodFilial, cancellationToken);
-                codEmail = nextEmailCode;
+                codEmail = await GetNextCustomerCodeAsync(connection, transaction, "pes_email", customer.CodFilial, cancellationToken);
                 idEmailGestores = ComposeGestoresId(customer.CodFilial, codEmail.Value);
                 await ExecuteAsync(
                     connection,
