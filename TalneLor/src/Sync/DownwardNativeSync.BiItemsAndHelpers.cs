@@ -17,7 +17,7 @@ public sealed partial class DownwardNativeSync
     {
         // The branch rules can map products to a different branch than codFilial. Products are
         // filtered by that branch (@p0), and prices are still read for codFilial (@p1).
-        var outroCredor = await _branchRules.GetDataBranchAsync(codFilial, "produtos", cancellationToken);
+        var dataBranch = await _branchRules.GetDataBranchAsync(codFilial, "produtos", cancellationToken);
         // Keyset paging on id_produto: the caller passes the last id of the previous page, and
         // null starts at 0. The order by id_produto is what makes the cursor valid.
         var itens = await _database.QueryAsync(
@@ -63,7 +63,7 @@ public sealed partial class DownwardNativeSync
             order by ep.id_produto
             limit @p3
             """,
-            new object[] { outroCredor, codFilial, lastIdProduto ?? 0, limit },
+            new object[] { dataBranch, codFilial, lastIdProduto ?? 0, limit },
             cancellationToken);
 
         // Text fields become an empty string when null or blank, while numeric fields become null

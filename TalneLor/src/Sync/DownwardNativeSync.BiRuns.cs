@@ -560,12 +560,12 @@ public sealed partial class DownwardNativeSync
             var batchSize = BatchSizeFor(module);
             foreach (var batch in records.Chunk(batchSize))
             {
-                var records2 = batch.ToList();
+                var batchRecords = batch.ToList();
                 // Each batch carries its own highest source watermark, so if a later batch fails,
                 // the remote state only reflects batches already accepted and the next run resumes
                 // from there.
-                var sourceWatermark = MaxSourceWatermark(records2);
-                sent += await SyncDownWithRetryAsync(module, table, records2, tenantCnpj, sourceWatermark, cancellationToken);
+                var sourceWatermark = MaxSourceWatermark(batchRecords);
+                sent += await SyncDownWithRetryAsync(module, table, batchRecords, tenantCnpj, sourceWatermark, cancellationToken);
             }
 
             _logger.LogInformation(

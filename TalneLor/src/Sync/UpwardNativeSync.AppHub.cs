@@ -6,10 +6,10 @@ namespace TalneLor.Sync;
 public sealed partial class UpwardNativeSync
 {
     public Task<int> SyncAppHubInventoryAdjustmentsAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync(AppHubInventoryAdjustmentsModule, tenantCnpj, ApplyAppHubInventoryAdjustmentAsync!, cancellationToken);
+        RunRecordModuleAsync(AppHubInventoryAdjustmentsModule, tenantCnpj, ApplyAppHubInventoryAdjustmentAsync!, cancellationToken);
 
     public Task<int> SyncAppHubProductLookupRequestsAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync(AppHubProductLookupRequestsModule, tenantCnpj, AnswerAppHubProductLookupAsync!, cancellationToken);
+        RunRecordModuleAsync(AppHubProductLookupRequestsModule, tenantCnpj, AnswerAppHubProductLookupAsync!, cancellationToken);
 
     /// <summary>
     /// Sets the counted stock of a product in the branch's stock location (tab_configuracao) and
@@ -59,7 +59,7 @@ public sealed partial class UpwardNativeSync
                 [confirmedQuantity, codFilial, idProduto, idLocal], cancellationToken);
             if (updated == 0)
             {
-                var codEstoque = await GetNextCustomerCodeAsync(connection, transaction, "est_estoque", codFilial.Value, cancellationToken);
+                var codEstoque = await GetNextCodeAsync(connection, transaction, "est_estoque", codFilial.Value, cancellationToken);
                 await ExecuteAsync(connection, transaction,
                     "insert into est_estoque (cod_estoque, cod_filial, id_produto, id_local, saldo_atual) values (@p0, @p1, @p2, @p3, @p4)",
                     [codEstoque, codFilial, idProduto, idLocal, confirmedQuantity], cancellationToken);

@@ -219,7 +219,7 @@ public sealed partial class UpwardNativeSync
                 // A new address takes the next code for the customer's branch, and its id is
                 // composed from that branch and code, so both keys are returned for the remote
                 // side to store.
-                codPesEnd = await GetNextCustomerCodeAsync(connection, transaction, "pes_endereco", customer.CodFilial, cancellationToken);
+                codPesEnd = await GetNextCodeAsync(connection, transaction, "pes_endereco", customer.CodFilial, cancellationToken);
                 idPesEnd = ComposeGestoresId(customer.CodFilial, codPesEnd.Value);
 
                 await ExecuteAsync(

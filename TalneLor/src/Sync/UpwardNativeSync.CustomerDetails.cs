@@ -171,7 +171,7 @@ public sealed partial class UpwardNativeSync
     /// Finds the branch whose data a given branch shares. New codes are drawn from that branch's
     /// sequence, so branches that share data don't hand out clashing codes.
     /// </summary>
-    private static async Task<int> ResolveSharedCustomerWriteBranchAsync(
+    private static async Task<int> ResolveSharedWriteBranchAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         int codFilial,
@@ -260,7 +260,7 @@ public sealed partial class UpwardNativeSync
 
         // The code is reserved before the old defaults are cleared. Both steps run in the same
         // transaction, so a failed insert rolls back the counter and the flags together.
-        var nextCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_telefone", codFilial, cancellationToken);
+        var nextCode = await GetNextCodeAsync(connection, transaction, "pes_telefone", codFilial, cancellationToken);
         var idTelefone = ComposeGestoresId(codFilial, nextCode);
 
         // Clearing happens before the insert because the new row is written with flg_def = 'S' and
@@ -307,7 +307,7 @@ public sealed partial class UpwardNativeSync
             """;
         await ExecuteAsync(connection, transaction, clearDefaultsSql, [idPessoa], cancellationToken);
 
-        var nextCodePesEnd = await GetNextCustomerCodeAsync(connection, transaction, "pes_endereco", codFilial, cancellationToken);
+        var nextCodePesEnd = await GetNextCodeAsync(connection, transaction, "pes_endereco", codFilial, cancellationToken);
         var idPesEnd = ComposeGestoresId(codFilial, nextCodePesEnd);
 
         // If no active type matches, the type id is null and the row is inserted without a type.
@@ -422,7 +422,7 @@ public sealed partial class UpwardNativeSync
             return;
         }
 
-        var nextCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_documento", codFilial, cancellationToken);
+        var nextCode = await GetNextCodeAsync(connection, transaction, "pes_documento", codFilial, cancellationToken);
         const string insertSql = """
             insert into pes_documento (
                 id_pes_doc, cod_pes_doc, cod_filial, id_pessoa, id_tip_documento, num_doc
@@ -491,14 +491,14 @@ public sealed partial class UpwardNativeSync
     /// Reserves the next code for a table by incrementing seg_tabela.seq. For example, a stored seq
     /// of 41 returns 42 and stores 42.
     /// </summary>
-    internal static async Task<int> GetNextCustomerCodeAsync(
+    internal static async Task<int> GetNextCodeAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         string table,
         int codFilial,
         CancellationToken cancellationToken)
     {
-        var sequenceBranch = await ResolveSharedCustomerWriteBranchAsync(connection, transaction, codFilial, cancellationToken);
+        var sequenceBranch = await ResolveSharedWriteBranchAsync(connection, transaction, codFilial, cancellationToken);
         // FOR UPDATE locks the counter row until the transaction ends, so concurrent writers on
         // the same branch wait instead of reading the same seq.
         const string selectSql = """

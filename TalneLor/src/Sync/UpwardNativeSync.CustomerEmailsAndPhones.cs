@@ -135,7 +135,7 @@ public sealed partial class UpwardNativeSync
             // both returned values refer to the inserted row.
             if (!updatedExisting)
             {
-                codEmail = await GetNextCustomerCodeAsync(connection, transaction, "pes_email", customer.CodFilial, cancellationToken);
+                codEmail = await GetNextCodeAsync(connection, transaction, "pes_email", customer.CodFilial, cancellationToken);
                 idEmailGestores = ComposeGestoresId(customer.CodFilial, codEmail.Value);
                 await ExecuteAsync(
                     connection,
@@ -193,7 +193,7 @@ public sealed partial class UpwardNativeSync
         var number = TruncateCustomerText(ReadCustomerString(phoneRecord, "numero"), 20);
         var phoneType = ReadCustomerString(phoneRecord, "tipoTelefone", "tipo_telefone")?.Trim();
         var dddValue = ReadCustomerString(phoneRecord, "ddd");
-        var branchValue = ReadCustomerString(phoneRecord, "ramal");
+        var extensionValue = ReadCustomerString(phoneRecord, "ramal");
 
         // The number, the type and the customer id are required. The DDD and extension may be null
         // and are written as they are.
@@ -235,7 +235,7 @@ public sealed partial class UpwardNativeSync
                     where id_telefone = @p4
                       and id_pessoa = @p5
                     """,
-                    [phoneType, dddValue, branchValue, number, idTelGestores.Value, customer.IdPessoa],
+                    [phoneType, dddValue, extensionValue, number, idTelGestores.Value, customer.IdPessoa],
                     cancellationToken);
                 updatedExisting = rows > 0;
             }
@@ -277,7 +277,7 @@ public sealed partial class UpwardNativeSync
                             where id_pessoa = @p4
                               and cod_telefone = @p5
                             """,
-                            [phoneType, dddValue, branchValue, number, customer.IdPessoa, phoneCode],
+                            [phoneType, dddValue, extensionValue, number, customer.IdPessoa, phoneCode],
                             cancellationToken);
                         updatedExisting = true;
                     }
@@ -287,7 +287,7 @@ public sealed partial class UpwardNativeSync
                         // A code whose id another customer already holds is not reused: the next
                         // code of the branch is taken instead.
                         if (await ScalarAsync(connection, transaction, "select 1 from pes_telefone where id_telefone = @p0", [ComposeGestoresId(customer.CodFilial, phoneCode)], cancellationToken) is not null)
-                            codTel = phoneCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_telefone", customer.CodFilial, cancellationToken);
+                            codTel = phoneCode = await GetNextCodeAsync(connection, transaction, "pes_telefone", customer.CodFilial, cancellationToken);
                         idTelGestores = ComposeGestoresId(customer.CodFilial, phoneCode);
                         await ExecuteAsync(
                             connection,
@@ -300,7 +300,7 @@ public sealed partial class UpwardNativeSync
                                 @p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7
                             )
                             """,
-                            [idTelGestores, phoneCode, customer.CodFilial, customer.IdPessoa, phoneType, dddValue, branchValue, number],
+                            [idTelGestores, phoneCode, customer.CodFilial, customer.IdPessoa, phoneType, dddValue, extensionValue, number],
                             cancellationToken);
                         updatedExisting = true;
                     }
@@ -309,7 +309,7 @@ public sealed partial class UpwardNativeSync
                 {
                     // Without a code, the next free code for the branch is taken, and the id is
                     // derived from it the same way as for e-mails.
-                    phoneCode = await GetNextCustomerCodeAsync(connection, transaction, "pes_telefone", customer.CodFilial, cancellationToken);
+                    phoneCode = await GetNextCodeAsync(connection, transaction, "pes_telefone", customer.CodFilial, cancellationToken);
                     codTel = phoneCode;
                     idTelGestores = ComposeGestoresId(customer.CodFilial, phoneCode);
                     await ExecuteAsync(
@@ -323,7 +323,7 @@ public sealed partial class UpwardNativeSync
                             @p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7
                         )
                         """,
-                        [idTelGestores, phoneCode, customer.CodFilial, customer.IdPessoa, phoneType, dddValue, branchValue, number],
+                        [idTelGestores, phoneCode, customer.CodFilial, customer.IdPessoa, phoneType, dddValue, extensionValue, number],
                         cancellationToken);
                     updatedExisting = true;
                 }

@@ -168,7 +168,7 @@ public sealed partial class UpwardNativeSync
             // customer.CodFilial used for both.
             if (!updated)
             {
-                codTelefone = await GetNextCustomerCodeAsync(
+                codTelefone = await GetNextCodeAsync(
                     connection,
                     transaction,
                     "pes_telefone",

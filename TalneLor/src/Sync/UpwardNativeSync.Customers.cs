@@ -74,8 +74,8 @@ public sealed partial class UpwardNativeSync
                 // The code is allocated in the resolved branch rather than the payload branch, and
                 // the composed id is built from that same pair, so id, code and branch stay
                 // consistent.
-                var sharedBranch = await ResolveSharedCustomerWriteBranchAsync(connection, transaction, payloadBranch.Value, cancellationToken);
-                var sharedCodePessoa = await GetNextCustomerCodeAsync(connection, transaction, "pes_pessoa", sharedBranch, cancellationToken);
+                var sharedBranch = await ResolveSharedWriteBranchAsync(connection, transaction, payloadBranch.Value, cancellationToken);
+                var sharedCodePessoa = await GetNextCodeAsync(connection, transaction, "pes_pessoa", sharedBranch, cancellationToken);
                 pessoa = new PersonReference(ComposeGestoresId(sharedBranch, sharedCodePessoa), sharedCodePessoa, sharedBranch);
 
                 await ExecuteAsync(connection, transaction, """

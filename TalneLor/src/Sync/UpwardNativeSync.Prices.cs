@@ -165,7 +165,7 @@ where id_produto = @p2 and cod_filial = @p3
             {
                 // Runs inside the branch advisory lock taken above, so no other caller using this
                 // method can read the same max for this branch before this insert commits.
-                var codPrecoPreco = await GetNextCodProdutoPrecoAsync(connection, transaction, codFilial, cancellationToken);
+                var codPrPreco = await GetNextCodProdutoPrecoAsync(connection, transaction, codFilial, cancellationToken);
                 await using var insertCommand = new NpgsqlCommand(
                     """
 insert into est_produto_preco (
@@ -186,7 +186,7 @@ insert into est_produto_preco (
 """,
                     connection,
                     transaction);
-                insertCommand.Parameters.AddWithValue("p0", codPrecoPreco);
+                insertCommand.Parameters.AddWithValue("p0", codPrPreco);
                 insertCommand.Parameters.AddWithValue("p1", idProdutoGestores);
                 insertCommand.Parameters.AddWithValue("p2", codFilial);
                 insertCommand.Parameters.AddWithValue("p3", precoVenda);

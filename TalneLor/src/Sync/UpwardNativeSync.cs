@@ -488,18 +488,18 @@ limit 1", [search, digits, codFilial], cancellationToken);
     internal static int SyncUpMaxRoundsPerCycle(EngineOptions options) => Math.Max(1, options.SyncUpMaxRoundsPerCycle);
 
     public Task<int> SyncClientesAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes", tenantCnpj, ApplyCustomerAsync, cancellationToken);
+        RunRecordModuleAsync("clientes", tenantCnpj, ApplyCustomerAsync, cancellationToken);
 
     public Task<int> SyncClientesEnderecosAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes_enderecos", tenantCnpj, UpsertRemoteCustomerAddressAsync!, cancellationToken);
+        RunRecordModuleAsync("clientes_enderecos", tenantCnpj, UpsertRemoteCustomerAddressAsync!, cancellationToken);
 
     public Task<int> SyncClientesTelefonesAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes_telefones", tenantCnpj, ApplyCustomerPhoneToGestoresAsync!, cancellationToken);
+        RunRecordModuleAsync("clientes_telefones", tenantCnpj, ApplyCustomerPhoneToGestoresAsync!, cancellationToken);
 
     public Task<int> SyncClientesEmailsAsync(string tenantCnpj, CancellationToken cancellationToken) =>
-        RunCustomerModuleAsync("clientes_emails", tenantCnpj, ApplyCustomerEmailAsync, cancellationToken);
+        RunRecordModuleAsync("clientes_emails", tenantCnpj, ApplyCustomerEmailAsync, cancellationToken);
 
-    private Task<int> RunCustomerModuleAsync(
+    private Task<int> RunRecordModuleAsync(
         string table,
         string tenantCnpj,
         Func<Dictionary<string, object?>, CancellationToken, Task<Dictionary<string, object?>>> apply,

@@ -64,7 +64,7 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
             return Confirmation(remoteId, existing[0]["id_ped_venda_gestores"], existing[0]["cod_ped_venda_gestores"], existing[0]["cod_filial"]);
         }
 
-        var codPedVenda = await GetNextCustomerCodeAsync(connection, transaction, "mv_pedido_venda", codFilial.Value, cancellationToken);
+        var codPedVenda = await GetNextCodeAsync(connection, transaction, "mv_pedido_venda", codFilial.Value, cancellationToken);
         var idPedVenda = ComposeGestoresId(codFilial.Value, codPedVenda);
         var bonificacao = string.Equals(ReadCustomerString(pedido, "tipo"), "BONIFICACAO", StringComparison.OrdinalIgnoreCase);
         await ExecuteAsync(connection, transaction, """
@@ -96,7 +96,7 @@ public sealed class UpwardOrdersNativeSync : UpwardRecordNativeSync
         var ordem = 0;
         foreach (var item in itens)
         {
-            var codItem = await GetNextCustomerCodeAsync(connection, transaction, "mv_pedido_venda_produto", codFilial.Value, cancellationToken);
+            var codItem = await GetNextCodeAsync(connection, transaction, "mv_pedido_venda_produto", codFilial.Value, cancellationToken);
             ordem++;
             await ExecuteAsync(connection, transaction, """
                 insert into mv_pedido_venda_produto (

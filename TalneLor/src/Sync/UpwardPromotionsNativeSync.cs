@@ -69,7 +69,7 @@ public sealed class UpwardPromotionsNativeSync : UpwardRecordNativeSync
         }
         else
         {
-            codPro = await GetNextCustomerCodeAsync(connection, transaction, "est_promocao", codFilial.Value, cancellationToken);
+            codPro = await GetNextCodeAsync(connection, transaction, "est_promocao", codFilial.Value, cancellationToken);
             idPro = ComposeGestoresId(codFilial.Value, codPro);
             var columns = string.Join(", ", HeaderColumns.Select(column => column.Column));
             var values = string.Join(", ", HeaderColumns.Select((_, index) => $"@p{index + 5}"));
@@ -80,7 +80,7 @@ public sealed class UpwardPromotionsNativeSync : UpwardRecordNativeSync
 
         foreach (var produto in ReadChildren(promocao, "produtos"))
         {
-            var code = await GetNextCustomerCodeAsync(connection, transaction, "est_promocao_produtos", codFilial.Value, cancellationToken);
+            var code = await GetNextCodeAsync(connection, transaction, "est_promocao_produtos", codFilial.Value, cancellationToken);
             await ExecuteAsync(connection, transaction, """
                 insert into est_promocao_produtos (
                     id_prom_prod, cod_prom_prod, id_pro, cod_filial, id_produto, preco_promocao,
@@ -97,7 +97,7 @@ public sealed class UpwardPromotionsNativeSync : UpwardRecordNativeSync
 
         foreach (var filial in ReadChildren(promocao, "filiais"))
         {
-            var code = await GetNextCustomerCodeAsync(connection, transaction, "est_promocao_filiais", codFilial.Value, cancellationToken);
+            var code = await GetNextCodeAsync(connection, transaction, "est_promocao_filiais", codFilial.Value, cancellationToken);
             await ExecuteAsync(connection, transaction, """
                 insert into est_promocao_filiais (id_fl_pro, cod_fl_pro, id_pro, cod_filial, cod_filial_pro, ativo)
                 values (@p0, @p1, @p2, @p3, @p4, @p5)
