@@ -690,7 +690,7 @@ public sealed partial class UpwardNativeSync
             ? ""
             : $" and upper(trim(coalesce({ufPredicateColumn}::text, ''))) = upper(trim(@p1))";
         var parameters = string.IsNullOrWhiteSpace(uf) ? new object[] { city } : new object[] { city, uf };
-        var bySql = $"""
+        var byNameSql = $"""
             select desc_cidade, {ufSelect} as uf, {ibgeSelect} as ibge
             from cad_cidade c
             {ufJoin}
@@ -699,6 +699,6 @@ public sealed partial class UpwardNativeSync
             order by c.id_cidade
             limit 1
             """;
-        return await QueryCustomerCityAsync(connection, transaction, bySql, parameters, cancellationToken);
+        return await QueryCustomerCityAsync(connection, transaction, byNameSql, parameters, cancellationToken);
     }
 }

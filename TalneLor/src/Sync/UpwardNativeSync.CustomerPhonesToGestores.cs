@@ -51,7 +51,7 @@ public sealed partial class UpwardNativeSync
             var codTelefone = ReadCustomerInt(phoneRecord, "codTelefone", "cod_telefone");
             // Resolved per customer branch; coalesce(@p3, ...) in the updates keeps the stored
             // type when this yields null.
-            var codTipoTelefone = await ResolveCustomerPhoneTypeAsync(
+            var idTipoTelefone = await ResolveCustomerPhoneTypeAsync(
                 connection,
                 transaction,
                 customer.CodFilial,
@@ -84,7 +84,7 @@ public sealed partial class UpwardNativeSync
                         phoneValue,
                         ToCustomerYesNo(isDefault),
                         observation,
-                        codTipoTelefone,
+                        idTipoTelefone,
                         idTelefoneGestores.Value,
                         customer.IdPessoa
                     ],
@@ -147,7 +147,7 @@ public sealed partial class UpwardNativeSync
                             phoneValue,
                             ToCustomerYesNo(isDefault),
                             observation,
-                            codTipoTelefone,
+                            idTipoTelefone,
                             idTelefoneGestores.Value,
                             customer.IdPessoa
                         ],
@@ -192,7 +192,7 @@ public sealed partial class UpwardNativeSync
                         codTelefone.Value,
                         customer.CodFilial,
                         customer.IdPessoa,
-                        codTipoTelefone,
+                        idTipoTelefone,
                         phoneValue,
                         ToCustomerYesNo(isDefault),
                         observation
