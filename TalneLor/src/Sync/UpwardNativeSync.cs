@@ -145,7 +145,7 @@ limit 1", [search, digits, codFilial], cancellationToken);
             int intValue => intValue,
             long longValue when longValue >= int.MinValue && longValue <= int.MaxValue => (int)longValue,
             decimal decimalValue => Convert.ToInt32(decimalValue),
-            _ => int.TryParse(value.ToString(), out var parsed) ? parsed : (int?)null
+            _ => int.TryParse(value.ToString(), out var parsed) ? parsed : null
         };
     }
 
