@@ -18,7 +18,7 @@ public sealed partial class DownwardNativeSync
             return [];
         var timestampDateExpression = await BuildTimestampDateExpressionWithFallbackAsync("mv_nota_saida", "ns",
             "mv_nota_saida", "ns", "ns.data_emissao::date", cancellationToken);
-        var hora = await BuildTimestampTimeExpressionWithFallbackAsync("mv_nota_saida", "ns",
+        var timestampTimeExpression = await BuildTimestampTimeExpressionWithFallbackAsync("mv_nota_saida", "ns",
             "mv_nota_saida", "ns", "coalesce(ns.hora_saida, time '00:00')", cancellationToken);
 
         var sql = $@"select ns.id_nota_saida,
@@ -38,7 +38,7 @@ public sealed partial class DownwardNativeSync
        ns.id_pessoa,
        ns.id_vendedor,
        {timestampDateExpression} as data_sync,
-       {hora} as hora_sync
+       {timestampTimeExpression} as hora_sync
 from mv_nota_saida ns
 where ns.cod_filial = @p0
   and ns.modelo in ('55', '65')
@@ -48,7 +48,7 @@ where ns.cod_filial = @p0
   and (ns.cfop::text = any(@p1) or ns.modelo::text = '65')
   and (not @p4 or coalesce(ns.cfop::text, '') not in ('5929', '6929'))
   and ns.data_emissao between @p2::date and @p3::date
-order by ns.data_emissao nulls first, {hora} nulls first, ns.id_nota_saida";
+order by ns.data_emissao nulls first, {timestampTimeExpression} nulls first, ns.id_nota_saida";
 
         // Parameter order gives @p0 branch, @p1 CFOPs, @p2/@p3 the day range (both ends inclusive,
         // dates only) and @p4 the integrity flag.
@@ -79,7 +79,7 @@ order by ns.data_emissao nulls first, {hora} nulls first, ns.id_nota_saida";
             return [];
         var timestampDateExpression = await BuildTimestampDateExpressionWithFallbackAsync("mv_nota_saida", "ns",
             "mv_nota_saida", "ns", "ns.data_emissao::date", cancellationToken);
-        var hora = await BuildTimestampTimeExpressionWithFallbackAsync("mv_nota_saida", "ns",
+        var timestampTimeExpression = await BuildTimestampTimeExpressionWithFallbackAsync("mv_nota_saida", "ns",
             "mv_nota_saida", "ns", "coalesce(ns.hora_saida, time '00:00')", cancellationToken);
 
         var sql = $@"select nsi.id_ns_itens,
@@ -115,7 +115,7 @@ order by ns.data_emissao nulls first, {hora} nulls first, ns.id_nota_saida";
            0
        ) as preco_custo_medio,
        {timestampDateExpression} as data_sync,
-       {hora} as hora_sync
+       {timestampTimeExpression} as hora_sync
 from mv_nota_saida_itens nsi
 inner join mv_nota_saida ns on nsi.id_nota_saida = ns.id_nota_saida
                           and nsi.cod_filial = ns.cod_filial
@@ -129,7 +129,7 @@ where nsi.cod_filial = @p0
   and (ns.cfop::text = any(@p1) or ns.modelo::text = '65')
   and (not @p4 or coalesce(ns.cfop::text, '') not in ('5929', '6929'))
   and ns.data_emissao between @p2::date and @p3::date
-order by ns.data_emissao nulls first, {hora} nulls first, nsi.id_nota_saida, nsi.item";
+order by ns.data_emissao nulls first, {timestampTimeExpression} nulls first, nsi.id_nota_saida, nsi.item";
 
         var rows = await _database.QueryAsync(sql, [codFilial, cfopCodigos.ToArray(), startDate.Date,
             endDate.Date, _integrityCfops.Value is not null], cancellationToken);
