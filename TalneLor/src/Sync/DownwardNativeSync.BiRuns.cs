@@ -261,8 +261,7 @@ public sealed partial class DownwardNativeSync
             // End date is the last day of the month, e.g. 2024-02-01 gives 2024-02-29; this
             // assumes month.Month is always the first day, which the date_trunc query guarantees.
             var endDate = startDate.AddMonths(1).AddDays(-1);
-            var message = $"Enviando carga geral de {startDate:MM/yyyy} para o BI - filial {codFilial}, vendas {month.SalesCount}, total {month.SalesTotal.ToString("N2", CultureInfo.GetCultureInfo("pt-BR"))}.";
-            _consoleTelemetry.PrintProgress(message);
+            _consoleTelemetry.PrintProgress($"Enviando carga geral de {startDate:MM/yyyy} para o BI - filial {codFilial}, vendas {month.SalesCount}, total {month.SalesTotal.ToString("N2", CultureInfo.GetCultureInfo("pt-BR"))}.");
             _logger.LogInformation(
                 "Enviando carga geral de {Month:MM/yyyy} para o BI: filial {CodFilial}, tenant {TenantCnpj}, vendas {SalesCount}, total {SalesTotal}.",
                 startDate,
