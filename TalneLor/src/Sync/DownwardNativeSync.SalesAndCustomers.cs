@@ -101,7 +101,7 @@ public sealed partial class DownwardNativeSync
     /// </summary>
     private async Task<List<Dictionary<string, object?>>> GetVendasByPeriodAsync(int codFilial, DateTime startDate, DateTime endDate, CancellationToken cancellationToken)
     {
-        var sql = $"""
+        var sql = """
             select v.id_venda, v.cod_filial, v.id_caixa, c.desc_caixa,
                    v.id_vendedor, coalesce(pp.razao_social, pp.fantasia) as nome_vendedor,
                    v.id_pessoa, v.id_operacao, o.desc_operacao,
