@@ -26,11 +26,11 @@ public sealed class ManagementCommandsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private const string T1 = "11222333000181", T2 = "11222333000262";
+    private const string Tenant1 = "11222333000181", Tenant2 = "11222333000262";
 
     // Built here (the One activation stays a licence check).
     private static readonly EngineActivationState Activation =
-        new(true, 1, T1, [T1, T2], "token-de-teste", DateTimeOffset.UtcNow, new SyncOptions(), null);
+        new(true, 1, Tenant1, [Tenant1, Tenant2], "token-de-teste", DateTimeOffset.UtcNow, new SyncOptions(), null);
 
     /// <summary>
     /// The Worker with its classes registered as Program.cs registers them, the remote configured.
@@ -59,7 +59,7 @@ public sealed class ManagementCommandsTests : IDisposable
     private static async Task<int> QueueAsync(TalneLorEnv env, string type, object? payload = null)
     {
         using var http = new HttpClient();
-        var response = await http.PostAsJsonAsync(StubHost.BaseAddress(env.Stubs) + "/stub/remote/management/command", new { tenantCnpj = T1, type, payload });
+        var response = await http.PostAsJsonAsync(StubHost.BaseAddress(env.Stubs) + "/stub/remote/management/command", new { tenantCnpj = Tenant1, type, payload });
         return (int)(await response.Content.ReadFromJsonAsync<JsonObject>())!["id"]!;
     }
 
@@ -77,7 +77,7 @@ public sealed class ManagementCommandsTests : IDisposable
         var carga = await QueueAsync(env, "carga_geral");
         var users = await QueueAsync(env, "gestores_users", new { targetTenantCnpj = "11.222.333/0002-62" });
         var reload = await QueueAsync(env, "bi_period_reload",
-            new { startDate = today.AddDays(-2).ToString("yyyy-MM-dd"), endDate = today.ToString("yyyy-MM-dd"), targetTenantCnpjs = new[] { T1 } });
+            new { startDate = today.AddDays(-2).ToString("yyyy-MM-dd"), endDate = today.ToString("yyyy-MM-dd"), targetTenantCnpjs = new[] { Tenant1 } });
 
         await worker.SendManagementHeartbeatAsync(Activation, default);
 
@@ -85,15 +85,15 @@ public sealed class ManagementCommandsTests : IDisposable
         lock (env.RemoteState.Gate)
         {
             // No cycle ran yet: the status is the preview of the next one; both tenants beat.
-            Assert.Equal([(T1, "bi_live_sync"), (T2, "bi_live_sync")], env.RemoteState.Heartbeats.Select(item => (item.Tenant, (string)item.Body["syncStatus"]!)));
-            Assert.Equal([T1], env.RemoteState.CargaGeralQueue);
+            Assert.Equal([(Tenant1, "bi_live_sync"), (Tenant2, "bi_live_sync")], env.RemoteState.Heartbeats.Select(item => (item.Tenant, (string)item.Body["syncStatus"]!)));
+            Assert.Equal([Tenant1], env.RemoteState.CargaGeralQueue);
         }
 
         await worker.RunCycleTickAsync(Activation, default);
 
         lock (env.RemoteState.Gate)
         {
-            Assert.Equal((T1, true), env.RemoteState.CargaGeralDone.Select(done => (done.Tenant, done.Success)).Single());
+            Assert.Equal((Tenant1, true), env.RemoteState.CargaGeralDone.Select(done => (done.Tenant, done.Success)).Single());
             Assert.Empty(env.RemoteState.CargaGeralQueue);
             Assert.Equal("success", (string)env.RemoteState.Heartbeats[^1].Body["syncStatus"]!);
         }
@@ -108,13 +108,13 @@ public sealed class ManagementCommandsTests : IDisposable
         File.WriteAllText(Path.Combine(units, "VallaNix"), "inactive");
         TalneLorEnv.UseSystemctlStandIn(units);
         using var http = new HttpClient();
-        await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = "1", branchName = "Centro", branchCnpj = T1, pendingItems = 4 });
-        var runtime = await QueueAsync(env, "mixfiscal_runtime", new { targetCnpj = T1, branchEnabled = true, token = "token-mixfiscal" });
+        await http.PostAsJsonAsync("http://127.0.0.1:5038/stub/integracaomix/branches", new { branchId = "1", branchName = "Centro", branchCnpj = Tenant1, pendingItems = 4 });
+        var runtime = await QueueAsync(env, "mixfiscal_runtime", new { targetCnpj = Tenant1, branchEnabled = true, token = "token-mixfiscal" });
         var operation = await QueueAsync(env, "mixfiscal_operation",
-            new { targetCnpj = T1, action = "send_products", operationId = Guid.NewGuid().ToString("N"), expiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
-        var report = await QueueAsync(env, "mixfiscal_review_report", new { targetTenantCnpj = T1, reportKind = "divergences" });
+            new { targetCnpj = Tenant1, action = "send_products", operationId = Guid.NewGuid().ToString("N"), expiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
+        var report = await QueueAsync(env, "mixfiscal_review_report", new { targetTenantCnpj = Tenant1, reportKind = "divergences" });
         var mixDiagnostics = await QueueAsync(env, "mixfiscal_diagnostics",
-            new { targetCnpj = T1, fromUtc = DateTimeOffset.UtcNow.AddHours(-1), toUtc = DateTimeOffset.UtcNow.AddMinutes(1) });
+            new { targetCnpj = Tenant1, fromUtc = DateTimeOffset.UtcNow.AddHours(-1), toUtc = DateTimeOffset.UtcNow.AddMinutes(1) });
         var diagnostics = await QueueAsync(env, "diagnostics");
         var start = await QueueAsync(env, "service", new { serviceName = "VallaNix", action = "start" });
 
@@ -151,9 +151,9 @@ public sealed class ManagementCommandsTests : IDisposable
             new[] { unknown, service, period }.Select(id => (bool)Answer(env, id)["success"]! ? "" : (string)Answer(env, id)["error"]!));
         lock (env.RemoteState.Gate)
         {
-            var heartbeat = env.RemoteState.Heartbeats.First(item => item.Tenant == T1).Body;
+            var heartbeat = env.RemoteState.Heartbeats.First(item => item.Tenant == Tenant1).Body;
             Assert.Equal("error", (string)heartbeat["syncStatus"]!);
-            var log = env.RemoteState.Logs.Single(item => item.Tenant == T1).Body["logs"]!.AsArray().Single()!;
+            var log = env.RemoteState.Logs.Single(item => item.Tenant == Tenant1).Body["logs"]!.AsArray().Single()!;
             Assert.Equal(((string)heartbeat["syncError"]!, "error"), ((string)log["message"]!, (string)log["level"]!));
             Assert.NotEmpty((string)heartbeat["syncError"]!);
         }
