@@ -205,8 +205,8 @@ public static class MixFiscalLocalEvidenceReader
         }
 
         // A tail stamped before the request end means the whole file precedes it; else bisect.
-        var first = await Sample(Math.Max(0, length - 8_192));
-        if (first.Stamp is null || first.Stamp.Value < toUtc)
+        var tail = await Sample(Math.Max(0, length - 8_192));
+        if (tail.Stamp is null || tail.Stamp.Value < toUtc)
             return (length, charged);
 
         var low = 0L;

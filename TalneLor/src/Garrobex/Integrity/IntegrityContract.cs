@@ -15,7 +15,7 @@ public static class IntegrityContract
     /// Fingerprint is SHA-256 of this canonical JSON form, as lowercase hex.
     /// </summary>
     public static string Hash(JsonElement value)
-    { using var ms = new MemoryStream(); using(var w = new Utf8JsonWriter(ms)) Write(w,value); return Convert.ToHexStringLower(SHA256.HashData(ms.ToArray()));}
+    { using var ms = new MemoryStream(); using(var writer = new Utf8JsonWriter(ms)) Write(writer,value); return Convert.ToHexStringLower(SHA256.HashData(ms.ToArray()));}
     private static void Write(Utf8JsonWriter writer, JsonElement value)
     { switch(value.ValueKind){case JsonValueKind.Object:writer.WriteStartObject();var props=value.EnumerateObject().OrderBy(p=>p.Name,StringComparer.Ordinal).ToArray();if(props.Select(p=>p.Name).Distinct(StringComparer.Ordinal).Count()!=props.Length)throw new InvalidDataException("Duplicate JSON property.");foreach(var p in props){writer.WritePropertyName(p.Name);Write(writer,p.Value);}writer.WriteEndObject();break;
       case JsonValueKind.Array:writer.WriteStartArray();foreach(var v in value.EnumerateArray())Write(writer,v);writer.WriteEndArray();break;
